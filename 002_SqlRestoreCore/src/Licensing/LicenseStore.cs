@@ -1,0 +1,1 @@
+namespace SqlRestore.Core.Licensing;

@@ -1,0 +1,88 @@
+namespace SqlRestore.Core.Rows.Columnstore;
+
+using System.Buffers.Binary;
+using System.Numerics;
+using SqlRestore.Core.Catalog;
+
+/// <summary>
+/// Turning decoded columnstore integers back into typed SQL values. Columnstore stores
+/// exact numerics, dates and times and money as 64-bit integers.
+/// </summary>
+internal static class ColumnstoreValues
+{
+    /// <summary>True for sys type ids whose columnstore form is one 64-bit integer.</summary>
+    public static bool IsInteger(SysRsCol c) => c.XType switch
+    {
+        40 or 41 or 42 or 48 or 52 or 56 or 58 or 59 or 60 or 61 or 62 or 104 or 122 or 127 => true,
+        // decimal/numeric up to precision 18
+        106 or 108 => c.TiPrecision <= 18,
+        43 => c.TiScale <= 2, // datetimeoffset up to scale 2
+        _ => false,
+    };
+
+    /// <summary>
+    /// Maps one 64-bit columnstore integer to the CLR value for the column's sys type id; types
+    /// without a case throw.
+    /// </summary>
+    public static object? FromInteger(SysRsCol c, long v) => c.XType switch
+    {
+        127 => v,
+        56 => (int)v,
+        52 => (short)v,
+        48 => (byte)v,
+        104 => v != 0,
+        106 or 108 => ValueDecoder.DecimalFrom(v < 0 ? -(BigInteger)v : (BigInteger)v, v >= 0, c.TiScale),
+        60 => ValueDecoder.MoneyValue(v),
+        122 => ValueDecoder.MoneyValue(v),
+        // float and real keep the bit pattern of the double
+        62 => BitConverter.Int64BitsToDouble(v),
+        59 => (float)BitConverter.Int64BitsToDouble(v),
+        61 => DateTimeOf(v),
+        58 => new DateTime(1900, 1, 1).AddDays(v >> 16).AddMinutes(v & 0xFFFF), // smalldatetime
+        40 => Epoch0001.AddDays(v), // date stores days since 0001-01-01
+        41 => TimeSpan.FromTicks(v), // time stores 100 ns ticks (scale 7)
+        42 => Epoch0001.AddDays(v >> 40).AddTicks(v & 0xFFFFFFFFFF), // datetime2 at scale 7
+        // datetimeoffset: offset minutes in the top 16 bits, days from bit 24, and
+        // units of 10 ms below.
+        43 => DatetimeOffsetOf(v),
+        _ => throw new NotSupportedException($"Columnstore integer values of type {c.XType} are not supported."),
+    };
+
+    private static object DateTimeOf(long v)
+    {
+        // Rebuilds the 8-byte little-endian row store form so the shared datetime decoder can read
+        // it.
+        Span<byte> bytes = stackalloc byte[8];
+        BinaryPrimitives.WriteInt64LittleEndian(bytes, v);
+        return ValueDecoder.DateTimeValue(bytes);
+    }
+
+    private static DateTimeOffset DatetimeOffsetOf(long v)
+    {
+        // The top 16 bits are a signed minute offset; 0xFED4 reads as -300, that is UTC-05:00.
+        var offset = TimeSpan.FromMinutes((short)(v >> 48));
+        // The low 24 bits count 10 ms units, each 100,000 ticks; 150 units give 1.5 seconds.
+        var ticks = (v & 0xFFFFFF) * 100_000;
+        var utc = Epoch0001.AddDays((int)((v >> 24) & 0xFFFFFF)).AddTicks(ticks);
+        // The stored time is UTC; adding the offset gives the local clock time that DateTimeOffset
+        // expects with that offset.
+        return new DateTimeOffset(utc + offset, offset);
+    }
+
+    public static object FromScaledFloat(SysRsCol c, long id, double magnitude)
+    {
+        // The id holds the value multiplied by the magnitude; id 314 with magnitude 100 gives
+        // 3.14.
+        var d = id / magnitude;
+        return c.XType == 59 ? (float)d : d;
+    }
+
+    private static long Pow10(int n)
+    {
+        long m = 1;
+        for (var i = 0; i < n; i++) m *= 10;
+        return m;
+    }
+
+    private static readonly DateTime Epoch0001 = new(1, 1, 1);
+}

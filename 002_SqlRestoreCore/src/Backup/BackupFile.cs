@@ -375,6 +375,7 @@ public sealed class BackupFile : IDisposable
             long offset = dataOffset;
             set.Attributes = ReadSetAttributes(set.Block);
             set.Header = BackupHeader.Read(set.ConfigStreams.Select(ReadStream).ToList());
+            set.Header.IsCopyOnly = (set.Attributes & 0x2) != 0;
             // page addresses are a cross check for native backups only; in striped ones
             // they are relative to the whole data set, which a single stripe does not cover
             var checkAgainst = IsStriped ? null : set.Header;

@@ -39,8 +39,8 @@ public sealed class PageStore
     internal PageStore(
         BackupFile file,
         IReadOnlyList<MtfStream> dataStreams,
-        BackupHeader header,
-        Action<long, long> progress = null)
+        BackupHeader? header = null,
+        Action<long, long>? progress = null)
     {
         _file = file;
         _streams = dataStreams;
@@ -159,7 +159,7 @@ public sealed class PageStore
             for (int i = 0; i < pages; i++)
             {
                 long p = start + i;
-                var header = chunk.AsSpan(i * PageSize, PageHeader.Length);
+                var header = chunk.AsSpan(i * PageSize, PageHeader.Size);
                 long offset = pageStart + p * PageSize;
                 if (PageHeader.LooksValid(header))
                 {
@@ -427,7 +427,7 @@ public sealed class PageStore
         UnformattedPages = unformatted;
 
         // The extras come from the other data streams and are read one by one.
-        var page = new byte[PageHeader.Length];
+        var page = new byte[PageHeader.Size];
         foreach (var (id, offset) in extra)
         {
             _file.ReadAt(offset, page);
@@ -446,7 +446,7 @@ public sealed class PageStore
         {
             // THE PAGE IS CONFIRMED BEFORE IT IS USED: its own header has to say it is the page the
             // index put at this offset.
-            var header = chunk.AsSpan(i * PageSize, PageHeader.Length);
+            var header = chunk.AsSpan(i * PageSize, PageHeader.Size);
             // An unformatted slot is counted but not reported; nothing is located there.
             if (!PageHeader.LooksValid(header)) { unformatted++; continue; }    // an unformatted page
             var h = PageHeader.Read(header);
@@ -461,7 +461,7 @@ public sealed class PageStore
 
     public bool TryGetInfo(PageId id, out PageInfo info)
     {
-        Span<byte> h = stackalloc byte[PageHeader.Length];
+        Span<byte> h = stackalloc byte[PageHeader.Size];
         // ReadStored may fall back and move the page. The offset reported is the one located
         // before that read.
         if (TryLocate(id, out var source, out long off, out byte layer) && ReadStored(id, h))
@@ -474,10 +474,10 @@ public sealed class PageStore
         return false;
     }
 
-    public bool Contains(PageId id) { Span<byte> h = stackalloc byte[PageHeader.Length]; return ReadStored(id, h); }
+    public bool Contains(PageId id) { Span<byte> h = stackalloc byte[PageHeader.Size]; return ReadStored(id, h); }
 
     /// <summary>Reads only the 96-byte header of a page – for building the index cheaply.</summary>
-    public bool TryReadHeader(PageId id, Span<byte> header) => ReadStored(id, header[..PageHeader.Length]);
+    public bool TryReadHeader(PageId id, Span<byte> header) => ReadStored(id, header[..PageHeader.Size]);
 
     public bool TryRead(PageId id, Span<byte> page)
     {

@@ -28,7 +28,7 @@ public static class SystemTables
     public const int SysScalarTypes = 50;
     public const int SysIdxStats = 54;
     /// <summary>
-    /// This constant also serves as the byte offset 60 in ReadCsColSegments, where it reads BaseId.
+    /// This constant also serves as the byte offset 60 in ReadCsColSegments, where it reads MinDataId.
     /// </summary>
     public const int SysSeObjValues = 60;
     public const int SysCsColSegments = 62;
@@ -39,19 +39,19 @@ public static class SystemTables
     public static List<SysCsRowGroup> ReadCsRowGroups(PageStore pages, AllocationMap map,
         IEnumerable<long> allocationUnits) =>
         Read(pages, map, allocationUnits, r => new SysCsRowGroup(
-            HobtId: I64(r, 4), ColumnId: I32(r, 12), RowGroupId: I32(r, 16), TotalRows: I64(r, 20),
-            State: I32(r, 28), SizeInRows: I32(r, 32), DeletedRows: I32(r, 36),
-            SegmentId: I32(r, 40), OnDiskSize: I64(r, 44)));
+            I64(r, 4), I32(r, 12), I32(r, 16), I64(r, 20),
+            I32(r, 28), I32(r, 32), I32(r, 36),
+            I32(r, 40), I64(r, 44)));
 
     /// <summary>sys.column_store_segments — one row per per-column piece of a rowgroup.</summary>
     public static List<SysCsColSegment> ReadCsColSegments(PageStore pages, AllocationMap map) =>
         Read(pages, map, SysCsColSegments, r => new SysCsColSegment(
-            HobtId: I64(r, 4), PartitionId: I32(r, 12), ColumnId: I32(r, 16), SegmentId: I32(r, 20),
-            RowGroupId: I32(r, 24), EncodingType: I32(r, 28), Version: I32(r, 32), RowCount: I64(r, 36),
-            Magnitude: BinaryPrimitives.ReadDoubleLittleEndian(r.Fixed(44, 8)),
-            PrimaryDictionaryId: I32(r, 52), SecondaryDictionaryId: I32(r, 56),
-            BaseId: I64(r, SysSeObjValues), MinDataId: I64(r, 68), MaxDataId: I64(r, 76),
-            NullValue: I64(r, 84), StatisticsBlob: r.Fixed(92, 16).ToArray()));
+            I64(r, 4), I32(r, 12), I32(r, 16), I32(r, 20),
+            I32(r, 24), I32(r, 28), I32(r, 32), I64(r, 36),
+            BinaryPrimitives.ReadDoubleLittleEndian(r.Fixed(44, 8)),
+            I32(r, 52), I32(r, 56),
+            I64(r, SysSeObjValues), I64(r, 68), I64(r, 76),
+            I64(r, 84), r.Fixed(92, 16).ToArray()));
 
     /// <summary>sys.column_store_dictionaries — one row per dictionary.</summary>
     public static List<SysCsDictionary> ReadCsDictionaries(PageStore pages, AllocationMap map) =>
@@ -63,10 +63,10 @@ public static class SystemTables
     /// <summary>sys.sysschobjs — every table, index and statistics object in the database.</summary>
     public static List<SysSchObj> ReadSchObjs(PageStore pages, AllocationMap map) =>
         Read(pages, map, SysSchObjs, r => new SysSchObj(
-            Id: I32(r, 4), Name: Str(r, 1), PrincipalId: I32(r, 8),
-            Subtype: Encoding.ASCII.GetString(r.Fixed(17, 2)).TrimEnd(), NameSpaceId: I32(r, 13),
-            RootPageId: I32(r, 19), Created: DateTimeValue(r.Fixed(28, 8)),
-            Modified: DateTimeValue(r.Fixed(36, 8)), Status: I32(r, 44)));
+            I32(r, 4), Str(r, 1), I32(r, 8),
+            Encoding.ASCII.GetString(r.Fixed(17, 2)).TrimEnd(), I32(r, 13),
+            I32(r, 19), DateTimeValue(r.Fixed(28, 8)),
+            DateTimeValue(r.Fixed(36, 8)), I32(r, 44)));
 
     /// <summary>sys.sysrowsets — one row per rowset, the partition link between object, rowgroups and AUs.</summary>
     public static List<SysRowset> ReadRowsets(PageStore pages, AllocationMap map) =>
@@ -77,39 +77,39 @@ public static class SystemTables
     /// <summary>sys.sysallocunits — the allocation units (IN_ROW / LOB_DATA / ROW_OVERFLOW) of each rowset.</summary>
     public static List<SysAllocUnit> ReadAllocUnits(PageStore pages, AllocationMap map) =>
         Read(pages, map, SysAllocUnits, r => new SysAllocUnit(
-            AllocUnitId: I64(r, 4), Type: r.Fixed(12, 1)[0], OwnerId: I64(r, 13), Status: I32(r, 21),
-            FgId: I16(r, 25), FirstIam: Ptr(r, 27), FirstData: Ptr(r, 33), RootPage: Ptr(r, 39),
-            TotalPages: I64(r, 45), UsedPages: I64(r, 53), DataPages: I64(r, 61)));
+            I64(r, 4), r.Fixed(12, 1)[0], I64(r, 13), I32(r, 21),
+            I16(r, 25), Ptr(r, 27), Ptr(r, 33), Ptr(r, 39),
+            I64(r, 45), I64(r, 53), I64(r, 61)));
 
     /// <summary>sys.sysrscols — the rowset column map: lets a reorganised heap be read by source slot.</summary>
     public static List<SysRsCol> ReadRsCols(PageStore pages, AllocationMap map) =>
         Read(pages, map, SysRsCols, r => new SysRsCol(
-            RsId: I64(r, 4), HBCol: I32(r, 12), RowsetColId: I32(r, 16), EndBit: I32(r, 28),
-            OffBit: I32(r, 32), IdxOff: I16(r, 36), MaxLen: I16(r, 38), NullBit: I32(r, 40),
-            StatBlobLeafLevel: I32(r, 44), StatBlobRootLevel: I32(r, 48), DefaultId: I16(r, 52)));
+            I64(r, 4), I32(r, 12), I32(r, 16), I32(r, 28),
+            I32(r, 32), I16(r, 36), I16(r, 38), I32(r, 40),
+            I32(r, 44), I32(r, 48), I16(r, 52)));
 
     /// <summary>sys.sysclsobjs — one row per class object, with its name, schema and subtype.</summary>
     public static List<SysClsObj> ReadClsObjs(PageStore pages, AllocationMap map) =>
         Read(pages, map, SysClsObjs, r => new SysClsObj(
-            Class: r.Fixed(4, 1)[0], ObjId: I32(r, 5), Name: Str(r, 1), NameSpaceId: I32(r, 9),
-            Subtype: Encoding.ASCII.GetString(r.Fixed(13, 2)).TrimEnd()));
+            r.Fixed(4, 1)[0], I32(r, 5), Str(r, 1), I32(r, 9),
+            Encoding.ASCII.GetString(r.Fixed(13, 2)).TrimEnd()));
 
     /// <summary>
     /// sys.sysscalartypes — the named types with their stored type byte, length, precision and scale.
     /// </summary>
     public static List<SysScalarType> ReadScalarTypes(PageStore pages, AllocationMap map) =>
         Read(pages, map, SysScalarTypes, r => new SysScalarType(
-            TypeId: I32(r, 4), Schid: I32(r, 8), Name: Str(r, 1),
-            Xtype: r.Fixed(12, 1)[0], Length: I16(r, 13), Prec: r.Fixed(15, 1)[0],
-            Scale: r.Fixed(16, 1)[0]));
+            I32(r, 4), I32(r, 8), Str(r, 1),
+            r.Fixed(12, 1)[0], I16(r, 13), r.Fixed(15, 1)[0],
+            r.Fixed(16, 1)[0]));
 
     /// <summary>
     /// sys.sysidxstats — one row per index; the name is null when the record marks it so.
     /// </summary>
     public static List<SysIdxStat> ReadIdxStats(PageStore pages, AllocationMap map) =>
         Read(pages, map, SysIdxStats, r => new SysIdxStat(
-            Id: I32(r, 4), IndId: I32(r, 8), Name: r.IsNull(3) ? null : Str(r, 1),
-            FirstIamPageId: I32(r, 12), SortInTempDB: r.Fixed(21, 1)[0]));
+            I32(r, 4), I32(r, 8), r.IsNull(3) ? null : Str(r, 1),
+            I32(r, 12), r.Fixed(21, 1)[0]));
 
     /// <summary>Keeps only the rows it accepts.</summary>
     private delegate bool Filter(Record r);
@@ -123,9 +123,9 @@ public static class SystemTables
     /// </summary>
     public static List<SysColPar> ReadColPars(PageStore pages, AllocationMap map) =>
         Read(pages, map, SysColPars, r => new SysColPar(
-            ColId: I32(r, 4), XId: I32(r, 10), Name: Str(r, 1), Xtype: r.Fixed(14, 1)[0],
-            Length: I32(r, 15), Prec: I16(r, 19), Scale: r.Fixed(21, 1)[0],
-            ColOrder: r.Fixed(22, 1)[0], SubId: I32(r, 23), TyPropBufSize: I32(r, 27))
+            I32(r, 4), I32(r, 10), Str(r, 1), r.Fixed(14, 1)[0],
+            I32(r, 15), I16(r, 19), r.Fixed(21, 1)[0],
+            r.Fixed(22, 1)[0], I32(r, 23), I32(r, 27))
         { DefaultObjectId = I32(r, 37) },
         where: r => I16(r, 8) == 0);
 

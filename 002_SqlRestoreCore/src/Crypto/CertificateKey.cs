@@ -83,7 +83,7 @@ public sealed class CertificateKey : IDisposable
 /// Backup data is encrypted with a certificate that is not on this computer
 /// (backup certificate encryption, SQL Server 2014+).
 /// </summary>
-public sealed class EncryptedBackupException(string message, string thumbprint) : Exception(message)
+public sealed class EncryptedBackupException(string message, string? thumbprint = null) : Exception(message)
 {
-    public string Thumbprint { get; } = thumbprint;
+    public string? Thumbprint { get; } = thumbprint;
 }

@@ -69,7 +69,7 @@ public static class CsvExporter
 
     /// <summary>The columns written, and the indices of each in a row read under a full projection — the same mapping <see cref="ExportAsync(ITableReader,BackupSetSummary,TableInfo,System.IO.Stream,IProgress{long},CancellationToken)"/> uses.</summary>
     public static List<(ColumnInfo Column, int Index)> Columns(TableInfo table) =>
-        table.Columns.Select((c, i) => (c, i)).Where(c => !c.Column.IsComputed || c.Column.IsPersisted).ToList();
+        table.Columns.Select((c, i) => (Column: c, Index: i)).Where(c => !c.Column.IsComputed || c.Column.IsPersisted).ToList();
 
     public static async Task<long> ExportAsync(ITableReader reader, BackupSetSummary set, TableInfo table,
         Stream output, IProgress<long>? progress = null, CancellationToken cancellationToken = default)

@@ -116,17 +116,20 @@ public sealed class BackupInspector : IBackupInspector
             var summary = Summarize(backup, set, progress, cancellationToken);
             if (backup.IsStriped)
             {
-                // The with expression makes a copy. The changes below go on that copy, and the
-                // stripe report replaces the set's own warning.
-                var whole = summary with { StripeFiles = resolved.Files, StripeCount = backup.FamilyCount, MissingStripes = missingStripes };
-                whole.Warning = StripeReport(summary) ?? summary.Warning;
-                whole.IsIncomplete = summary.IsIncomplete || resolved.Missing > 0;
-                // The table list is kept unchanged when no stripe is missing.
-                whole.Tables = missingStripes.Count == 0 ? summary.Tables
-                    : ExplainMissingLayout(summary.Tables,
-                        $"The column layout of this table is in a missing file of this striped backup " +
-                        $"({(missingStripes.Count == 1 ? "file" : "files")} {string.Join(", ", missingStripes)} of {backup.FamilyCount}). " +
-                        $"Put all files of the backup in the same folder to read it.");
+                // The with expression makes a copy, and the stripe report replaces the set's own
+                // warning.
+                var whole = summary with
+                {
+                    StripeFiles = resolved.Files, StripeCount = backup.FamilyCount, MissingStripes = missingStripes,
+                    Warning = StripeReport(summary) ?? summary.Warning,
+                    IsIncomplete = summary.IsIncomplete || resolved.Missing > 0,
+                    // The table list is kept unchanged when no stripe is missing.
+                    Tables = missingStripes.Count == 0 ? summary.Tables
+                        : ExplainMissingLayout(summary.Tables,
+                            $"The column layout of this table is in a missing file of this striped backup " +
+                            $"({(missingStripes.Count == 1 ? "file" : "files")} {string.Join(", ", missingStripes)} of {backup.FamilyCount}). " +
+                            $"Put all files of the backup in the same folder to read it."),
+                };
                 summary = whole;
             }
             sets.Add(summary);
@@ -253,7 +256,7 @@ public sealed class BackupInspector : IBackupInspector
             FileId: f.FileId,
             LogicalName: f.LogicalName,
             PhysicalName: f.PhysicalName,
-            Kind: f.Type == 2 ? "L" : "D",
+            Type: f.Type == 2 ? "L" : "D",
             FileGroup: f.Type == 2 ? null : set.Header.FileGroups.FirstOrDefault(g => g.Id == f.FileGroupId)?.Name,
             SizeBytes: f.SizeBytes,
             BackupSizeBytes: f.BackupSizeBytes)).ToList();

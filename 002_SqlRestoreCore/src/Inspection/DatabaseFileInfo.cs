@@ -8,6 +8,6 @@ public sealed record DatabaseFileInfo(
     string LogicalName,
     string PhysicalName,
     string Type,
-    string FileGroup,
+    string? FileGroup,
     long SizeBytes,
     long BackupSizeBytes);

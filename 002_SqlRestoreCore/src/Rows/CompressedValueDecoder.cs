@@ -24,31 +24,31 @@ public static class CompressedValueDecoder
         {
             case TypeId.BigInt:
                 return SignedInt(payload);
-            case TypeId.Int4:
+            case TypeId.Int:
                 // The narrower integers truncate the shared sign-flipped long, which is exact for
                 // values that fit the column.
                 return (int)SignedInt(payload);
-            case TypeId.Int2:
+            case TypeId.SmallInt:
                 return (short)SignedInt(payload);
-            case TypeId.Int1: // An empty payload is zero.
+            case TypeId.TinyInt: // An empty payload is zero.
                 // tinyint is unsigned, so its single byte is taken as is without the sign-bit
                 // flip.
                 return payload.Length == 0 ? (byte)0 : payload[0];
-            case TypeId.BitN:
+            case TypeId.Bit:
                 // A bit is true only when a first byte is present and nonzero.
                 return payload.Length > 0 && payload[0] != 0;
-            case TypeId.DecimalN or TypeId.NumericN: // Stored in vardecimal form.
+            case TypeId.Decimal or TypeId.Numeric: // Stored in vardecimal form.
                 return VarDecimal(payload, scale);
             case TypeId.Money:
                 return ValueDecoder.MoneyValue(SignedInt(payload));
             case TypeId.SmallMoney:
                 // smallmoney goes through the same money scaling as money.
                 return ValueDecoder.MoneyValue(SignedInt(payload));
-            case TypeId.Flt8:
+            case TypeId.Float:
                 // Floats keep their low-order bytes and lose leading zero bytes, so zeros are
                 // restored at the front before reading little-endian.
                 return BinaryPrimitives.ReadDoubleLittleEndian(PadLeft(payload, 8));
-            case TypeId.Flt4:
+            case TypeId.Real:
                 return BinaryPrimitives.ReadSingleLittleEndian(PadLeft(payload, 4));
             case TypeId.DateTime:
             {
@@ -104,9 +104,9 @@ public static class CompressedValueDecoder
                 // length.
                 return scsu.PadRight(tiLength / 2);
             }
-            case TypeId.NVarChar when tiLength == 0: // With no recorded length the value is plain UTF-16.
+            case TypeId.NVarchar when tiLength == 0: // With no recorded length the value is plain UTF-16.
                 return Encoding.Unicode.GetString(payload);
-            case TypeId.NVarChar:
+            case TypeId.NVarchar:
                 // SCSU-compressed Unicode.
                 return Scsu.DecodeUnicodeValue(payload);
             case TypeId.Binary:
@@ -115,7 +115,7 @@ public static class CompressedValueDecoder
             case TypeId.Timestamp:
                 // Its leading zero bytes are dropped.
                 return PadLeft(payload, 8).ToArray();
-            case TypeId.Guid:
+            case TypeId.UniqueIdentifier:
                 // An empty payload is the all-zero GUID; any other length not sixteen makes the
                 // Guid constructor throw.
                 return payload.Length == 0 ? Guid.Empty : new Guid(payload);

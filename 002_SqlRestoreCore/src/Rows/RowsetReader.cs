@@ -173,7 +173,8 @@ public sealed class RowsetReader
         List<SysAllocUnit> units,
         IReadOnlyList<int> outputColumns,
         CancellationToken cancellation = default,
-        bool withDefinitions = true)
+        bool withDefinitions = true,
+        bool allowDeleted = false)
     {
         _pages = catalog.Pages;
         _map = catalog.Map;
@@ -360,6 +361,9 @@ public sealed class RowsetReader
     private IEnumerable<AllocationMap.PageEntry> LeafPages() =>
         _units.Where(a => a.Type == AuType.InRow)
             .SelectMany(au => _map.LeafPages(au.Id, _rowset.IndexId != 0));
+
+    private object?[] Decode(CompressedRecord r, CompressionInfo? ci) =>
+        throw new NotSupportedException("Tables with ROW or PAGE compression are not read yet.");
 
     private object?[] Decode(Record r)
     {

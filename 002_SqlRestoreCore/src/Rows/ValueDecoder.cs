@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Globalization;
 using System.Numerics;
 using System.Text;
 using SqlRestore.Core.Inspection;
@@ -90,6 +91,22 @@ public static partial class ValueDecoder {
 		// unsigned magnitude.
 		var value = new BigInteger(b[1..], isUnsigned: true, isBigEndian: false);
 		return DecimalFrom(value, b[0] != 0, scale);
+	}
+
+	/// <summary>
+	/// A decimal or numeric value from its magnitude, sign and scale. Up to 28 digits it is a
+	/// decimal; a wider value does not fit one and is given as its exact text instead.
+	/// </summary>
+	public static object DecimalFrom(BigInteger magnitude, bool positive, int scale) {
+		if (magnitude.GetBitLength() <= 96 && scale <= 28) {
+			Span<byte> bits = stackalloc byte[12];
+			magnitude.TryWriteBytes(bits, out _, isUnsigned: true);
+			return new decimal(BinaryPrimitives.ReadInt32LittleEndian(bits), BinaryPrimitives.ReadInt32LittleEndian(bits[4..]),
+				BinaryPrimitives.ReadInt32LittleEndian(bits[8..]), !positive && !magnitude.IsZero, (byte)scale);
+		}
+		string digits = magnitude.ToString(CultureInfo.InvariantCulture).PadLeft(scale + 1, '0');
+		string text = scale == 0 ? digits : digits[..^scale] + "." + digits[^scale..];
+		return positive || magnitude.IsZero ? text : "-" + text;
 	}
 
 	/// <summary>

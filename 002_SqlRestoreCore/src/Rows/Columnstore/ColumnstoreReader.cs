@@ -24,17 +24,17 @@ internal sealed class ColumnstoreReader(
     /// Keyed by segment id and column id; the segment id is matched against the row group id when
     /// segments are looked up.
     /// </summary>
-    private readonly Dictionary<(int SegmentId, int ColumnId), SysCsColSegment> _segments = [.. catalog.CsColSegments
+    private readonly Dictionary<(int SegmentId, int ColumnId), SysCsColSegment> _segments = new(catalog.CsColSegments
         .Where(s => s.HobtId == rowset.RowsetId)
-        .Select(s => new KeyValuePair<(int, int), SysCsColSegment>((s.SegmentId, s.ColumnId), s))];
+        .Select(s => new KeyValuePair<(int, int), SysCsColSegment>((s.SegmentId, s.ColumnId), s)));
 
     /// <summary>
     /// Only metadata is loaded here; dictionary contents are read on first use and cached in
     /// _dictionaries.
     /// </summary>
-    private readonly Dictionary<(int ColumnId, int DictionaryId), SysCsDictionary> _dictionaryMeta = [.. catalog.CsDictionaries
+    private readonly Dictionary<(int ColumnId, int DictionaryId), SysCsDictionary> _dictionaryMeta = new(catalog.CsDictionaries
         .Where(d => d.HobtId == rowset.RowsetId)
-        .Select(d => new KeyValuePair<(int, int), SysCsDictionary>((d.ColumnId, d.DictionaryId), d))];
+        .Select(d => new KeyValuePair<(int, int), SysCsDictionary>((d.ColumnId, d.DictionaryId), d)));
 
     private readonly List<ColumnLayout> _layout = BuildLayout(catalog, rowset, rowsetColumns, outputColumns);
     private readonly Dictionary<(int ColumnId, int DictionaryId), ColumnstoreDictionary> _dictionaries = [];

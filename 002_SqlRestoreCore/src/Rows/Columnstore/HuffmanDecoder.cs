@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.IO.Compression;
-using SqlRestore.Core.Catalog.Serialization;
 using SqlRestore.Core.Pages;
 
 namespace SqlRestore.Core.Rows.Columnstore;

@@ -1,0 +1,19 @@
+namespace SqlRestore.Tests;
+
+/// <summary>Finds ../shared/testdata beside the repository (the folder that holds SqlRestore.sln).</summary>
+internal static class TestData
+{
+    public static string Root { get; } = Find();
+
+    public static string Path(string relative) => System.IO.Path.Combine(Root, relative);
+
+    private static string Find()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+        {
+            if (File.Exists(System.IO.Path.Combine(dir.FullName, "SqlRestore.sln")))
+                return System.IO.Path.GetFullPath(System.IO.Path.Combine(dir.FullName, "..", "shared", "testdata"));
+        }
+        throw new DirectoryNotFoundException("SqlRestore.sln was not found above the test assembly.");
+    }
+}

@@ -1,3 +1,5 @@
+using System.Runtime.CompilerServices;
+
 namespace SqlRestore.Tests;
 
 /// <summary>Finds ../shared/testdata beside the repository (the folder that holds SqlRestore.sln).</summary>
@@ -6,6 +8,11 @@ internal static class TestData
     public static string Root { get; } = Find();
 
     public static string Path(string relative) => System.IO.Path.Combine(Root, relative);
+
+    /// <summary>Keeps the engine's index cache out of the user's profile while the tests run.</summary>
+    [ModuleInitializer]
+    internal static void UseTemporaryIndexFolder() => Environment.SetEnvironmentVariable("SQLRESTORE_INDEX_FOLDER",
+        Directory.CreateTempSubdirectory("sqlrestore-index-").FullName);
 
     private static string Find()
     {

@@ -207,13 +207,14 @@ public static class SystemTables
 
     /// <summary>
     /// Offsets passed to these helpers are byte positions inside the record's fixed part, read
-    /// little-endian.
+    /// little-endian. A column that older versions do not store (such as sysschobjs.status2 before
+    /// SQL Server 2012) lies past the fixed part and reads as zero.
     /// </summary>
-    private static int I32(Record r, int at) => BinaryPrimitives.ReadInt32LittleEndian(r.Fixed(at, 4));
+    private static int I32(Record r, int at) => r.Fixed(at, 4) is { Length: 4 } b ? BinaryPrimitives.ReadInt32LittleEndian(b) : 0;
 
-    private static long I64(Record r, int at) => BinaryPrimitives.ReadInt64LittleEndian(r.Fixed(at, 8));
+    private static long I64(Record r, int at) => r.Fixed(at, 8) is { Length: 8 } b ? BinaryPrimitives.ReadInt64LittleEndian(b) : 0;
 
-    private static short I16(Record r, int at) => BinaryPrimitives.ReadInt16LittleEndian(r.Fixed(at, 2));
+    private static short I16(Record r, int at) => r.Fixed(at, 2) is { Length: 2 } b ? BinaryPrimitives.ReadInt16LittleEndian(b) : (short)0;
 
     /// <summary>
     /// Names are stored as UTF-16LE in the variable part; varIndex counts variable columns from the

@@ -57,6 +57,15 @@ public sealed class LicenseServiceTests : IDisposable
     }
 
     [Fact]
+    public void AnUnreadableLicenseFileIsNotAFirstStart()
+    {
+        File.WriteAllText(Path.Combine(folder, "license.json"), "{ not json");
+        var manager = Manager();
+        Assert.True(manager.State.Unreadable);
+        Assert.False(manager.ShouldWelcome);
+    }
+
+    [Fact]
     public async Task KeyThatIsNoGuidIsRefusedBeforeTheServiceIsAsked()
     {
         var manager = Manager();

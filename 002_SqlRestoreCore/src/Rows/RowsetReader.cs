@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using SqlRestore.Core.Backup;
@@ -158,6 +159,11 @@ public sealed class RowsetReader
     private readonly int _outputColumns;
     private readonly bool _compressed;
     /// <summary>
+    /// Ghost data records, deleted rows the page still holds until ghost cleanup removes them,
+    /// are read as rows too.
+    /// </summary>
+    private readonly bool _allowDeleted;
+    /// <summary>
     /// The scratch buffer is shared by compressed page and record parsing and may be replaced
     /// through ref. One reader must therefore not be enumerated concurrently.
     /// </summary>
@@ -183,6 +189,7 @@ public sealed class RowsetReader
         _units = units;
         _outputColumns = outputColumns.Count;
         _compressed = rowset.CompressionLevel != 0;
+        _allowDeleted = allowDeleted;
         _layout = [];
         _sparse = [];
         // Dropped columns and the uniqueifier are never mapped to an output, even when requested.
@@ -273,7 +280,7 @@ public sealed class RowsetReader
                 try
                 {
                     row = _compressed
-                        ? DecodeSlot(bytes, ci!)
+                        ? DecodeSlot(bytes, ci)
                         : DecodeSlot(bytes);
                 }
                 catch (MissingPageException)
@@ -303,7 +310,7 @@ public sealed class RowsetReader
         }
     }
 
-    private object?[]? DecodeSlot(ReadOnlySpan<byte> bytes)
+    internal object?[]? DecodeSlot(ReadOnlySpan<byte> bytes)
     {
         var record = new Record(bytes);
         // Forwarded records fall to null here. They decode only through their stub, so each row is
@@ -311,17 +318,19 @@ public sealed class RowsetReader
         return record.Type switch
         {
             RecordType.Primary => Decode(record),
+            RecordType.GhostData when _allowDeleted => Decode(record),
             RecordType.ForwardingStub => ReadForwarded(record.ForwardingTarget()),
             _ => null,
         };
     }
 
-    private object?[]? DecodeSlot(ReadOnlySpan<byte> bytes, CompressionInfo ci)
+    internal object?[]? DecodeSlot(ReadOnlySpan<byte> bytes, CompressionInfo? ci)
     {
         var record = new CompressedRecord(bytes, ref _scratch);
         return record.Type switch
         {
             CompressedRecordType.Primary => Decode(record, ci),
+            CompressedRecordType.GhostData when _allowDeleted => Decode(record, ci),
             CompressedRecordType.ForwardingStub => ReadForwarded(record.ForwardingTarget()),
             _ => null,
         };
@@ -362,8 +371,73 @@ public sealed class RowsetReader
         _units.Where(a => a.Type == AuType.InRow)
             .SelectMany(au => _map.LeafPages(au.Id, _rowset.IndexId != 0));
 
-    private object?[] Decode(CompressedRecord r, CompressionInfo? ci) =>
-        throw new NotSupportedException("Tables with ROW or PAGE compression are not read yet.");
+    /// <summary>
+    /// A compressed record's columns sit in CD array order, which is the null bitmap order of an
+    /// uncompressed record. On a PAGE compressed page a column with an anchor value stores each
+    /// value as the length of the anchor prefix it shares followed by the rest, and a symbol
+    /// stands for a page dictionary entry, itself stored that way.
+    /// </summary>
+    private object?[] Decode(CompressedRecord r, CompressionInfo? ci)
+    {
+        var row = new object?[_outputColumns];
+        foreach (var c in _layout)
+        {
+            var column = c.Column;
+            var at = column.LeafNullBit;
+            if (r.IsBeyondColumnCount(at))
+            {
+                row[c.Output] = c.Missing;
+                continue;
+            }
+            var raw = r.Value(at, out var code, out var complex);
+            switch (code)
+            {
+                case CdCode.Null:
+                    row[c.Output] = null;
+                    continue;
+                case CdCode.BitOne:
+                    raw = [1];
+                    break;
+                // A symbol outside the dictionary, or on a page without one, fails as damage.
+                case CdCode.Symbol1:
+                    raw = ci!.Dictionary[raw[0]];
+                    break;
+                case CdCode.Symbol2:
+                    raw = ci!.Dictionary[BinaryPrimitives.ReadUInt16LittleEndian(raw)];
+                    break;
+            }
+            // Off-row data is stored uncompressed on LOB pages, as for an uncompressed row.
+            if (complex)
+            {
+                row[c.Output] = ValueDecoder.Decode(c.XType, _lobs.Read(raw, c.IsTextType),
+                    column.TiPrecision, column.TiScale, column.CollationId);
+                continue;
+            }
+            if (code is not (CdCode.Empty or CdCode.BitOne) && ci?.Anchor(at) is { } anchor)
+            {
+                raw = WithAnchorPrefix(anchor, raw);
+            }
+            row[c.Output] = CompressedValueDecoder.Decode(c.XType, raw, column.TiLength,
+                column.TiPrecision, column.TiScale, column.CollationId);
+        }
+        return row;
+    }
+
+    /// <summary>
+    /// The prefix length takes one byte, or two big-endian bytes with the top bit of the first
+    /// set, as the record's column count does.
+    /// </summary>
+    private static byte[] WithAnchorPrefix(byte[] anchor, ReadOnlySpan<byte> value)
+    {
+        var length = value[0] & 0x7F;
+        var skip = 1;
+        if ((value[0] & 0x80) != 0)
+        {
+            length = (length << 8) | value[1];
+            skip = 2;
+        }
+        return [.. anchor.AsSpan(0, length), .. value[skip..]];
+    }
 
     private object?[] Decode(Record r)
     {

@@ -96,18 +96,19 @@ public class RowFormatTests
     public void PageCompressedRecordUsesAnchorAndDictionary()
     {
         // Compression info: flags for anchor and dictionary, their end offsets, an anchor record
-        // with column 2 = "Anton", and a dictionary of one entry, "Maria".
+        // with column 2 = "Anton" and column 4 = "Paulo", and a dictionary of one entry, "Maria".
         var page = new byte[8192];
         page[2] = 0x80;
-        Convert.FromHexString("0600000F001800" + "010260" + Convert.ToHexString("Anton"u8) + "01000900"
+        Convert.FromHexString("060000" + "15001E00" + "01046060" + Convert.ToHexString("AntonPaulo"u8) + "01000900"
             + Convert.ToHexString("Maria"u8)).CopyTo(page, CompressionInfo.Offset);
         var scratch = new int[64];
         var ci = CompressionInfo.Read(page, ref scratch);
-        // int 5; prefix 5 of the anchor then "io"; dictionary symbol 0.
-        var record = Convert.FromHexString("0103420C8505696F00");
+        // int 5; prefix 5 of the anchor then "io"; dictionary symbol 0; the empty code, which is
+        // the anchor value itself.
+        var record = Convert.FromHexString("0104421C8505696F00");
         var row = Reader(2, false, Column(1, TypeId.Int, 4), Column(2, TypeId.Varchar, 50),
-            Column(3, TypeId.Varchar, 50)).DecodeSlot(record, ci);
-        Assert.Equal(new object?[] { 5, "Antonio", "Maria" }, row);
+            Column(3, TypeId.Varchar, 50), Column(4, TypeId.Varchar, 50)).DecodeSlot(record, ci);
+        Assert.Equal(new object?[] { 5, "Antonio", "Maria", "Paulo" }, row);
     }
 
     [Fact]

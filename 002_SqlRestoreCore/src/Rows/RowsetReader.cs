@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using SqlRestore.Core.Backup;
@@ -374,8 +373,9 @@ public sealed class RowsetReader
     /// <summary>
     /// A compressed record's columns sit in CD array order, which is the null bitmap order of an
     /// uncompressed record. On a PAGE compressed page a column with an anchor value stores each
-    /// value as the length of the anchor prefix it shares followed by the rest, and a symbol
-    /// stands for a page dictionary entry, itself stored that way.
+    /// value as the length of the anchor prefix it shares followed by the rest, or as the empty
+    /// code when it is the anchor value itself; a symbol stands for a page dictionary entry,
+    /// itself stored that way.
     /// </summary>
     private object?[] Decode(CompressedRecord r, CompressionInfo? ci)
     {
@@ -403,7 +403,7 @@ public sealed class RowsetReader
                     raw = ci!.Dictionary[raw[0]];
                     break;
                 case CdCode.Symbol2:
-                    raw = ci!.Dictionary[BinaryPrimitives.ReadUInt16LittleEndian(raw)];
+                    raw = ci!.Dictionary[ShortInt(raw, out _)];
                     break;
             }
             // Off-row data is stored uncompressed on LOB pages, as for an uncompressed row.
@@ -413,9 +413,9 @@ public sealed class RowsetReader
                     column.TiPrecision, column.TiScale, column.CollationId);
                 continue;
             }
-            if (code is not (CdCode.Empty or CdCode.BitOne) && ci?.Anchor(at) is { } anchor)
+            if (code is not CdCode.BitOne && ci?.Anchor(at) is { } anchor)
             {
-                raw = WithAnchorPrefix(anchor, raw);
+                raw = code == CdCode.Empty ? anchor : [.. anchor.AsSpan(0, ShortInt(raw, out var skip)), .. raw[skip..]];
             }
             row[c.Output] = CompressedValueDecoder.Decode(c.XType, raw, column.TiLength,
                 column.TiPrecision, column.TiScale, column.CollationId);
@@ -424,19 +424,13 @@ public sealed class RowsetReader
     }
 
     /// <summary>
-    /// The prefix length takes one byte, or two big-endian bytes with the top bit of the first
-    /// set, as the record's column count does.
+    /// Anchor prefix lengths and two-byte symbols take one byte, or two big-endian bytes with the
+    /// top bit of the first set, as the record's column count does.
     /// </summary>
-    private static byte[] WithAnchorPrefix(byte[] anchor, ReadOnlySpan<byte> value)
+    private static int ShortInt(ReadOnlySpan<byte> value, out int size)
     {
-        var length = value[0] & 0x7F;
-        var skip = 1;
-        if ((value[0] & 0x80) != 0)
-        {
-            length = (length << 8) | value[1];
-            skip = 2;
-        }
-        return [.. anchor.AsSpan(0, length), .. value[skip..]];
+        size = (value[0] & 0x80) != 0 ? 2 : 1;
+        return size == 2 ? ((value[0] & 0x7F) << 8) | value[1] : value[0];
     }
 
     private object?[] Decode(Record r)

@@ -54,7 +54,9 @@ public sealed class LobReader(PageStore pages, CancellationToken cancellation = 
     {
         // Each read gets its own visited set, so one value's cycle check does not affect another.
         var value = new Value();
-        if (isTextType)
+        // A max column converted from text, ntext or image keeps the 16-byte text pointers of the
+        // rows written before the change; an in-row root is never 16 bytes (12 plus 12 per entry).
+        if (isTextType || pointer.Length == Text16Length)
         {
             if (pointer.Length != Text16Length)
             {

@@ -117,7 +117,7 @@ public partial class App : Application
 
     /// <summary>Counted once. Sending it again on failure could record one user several times,
     /// while not sending at all would leave the number lower than it should be.</summary>
-    static void ReportStart(string licenseKey)
+    static void ReportStart(string? licenseKey)
     {
         // Created here, on the first report, rather than when the settings file is first saved.
         // Otherwise an install that only had a translation saved, and then fell back to the
@@ -132,7 +132,7 @@ public partial class App : Application
         // never touches Settings.
         AppStartReport report = AppStartReport.ForThisComputer(
             AppVersion.Current, Settings.InstallId, licenseKey, DateTime.UtcNow);
-        string serviceUrl = Settings.LicenseServiceUrl;
+        string? serviceUrl = Settings.LicenseServiceUrl;
         // Not awaited: start-up never waits on the service, and a failure is only logged.
         _ = Task.Run(async () =>
         {
@@ -189,7 +189,7 @@ public partial class App : Application
                 KeyEnteredUtc = utcNow,
                 LastValidatedUtc = utcNow,
                 LastAttemptUtc = utcNow,
-                ServiceStatus = LicenseCheckStatus.Active,
+                ServiceStatus = 1,
                 LicensedTo = "Contoso demo",
                 ExpiresUtc = new DateTime(utcNow.Year + 1, 12, 31, 0, 0, 0, DateTimeKind.Utc),
                 WelcomeShown = true
@@ -572,6 +572,20 @@ public partial class App : Application
                 await Task.Delay(700);
                 return dialog;
             }
+        }
+        return null;
+    }
+
+    /// <summary>The first element of type <typeparamref name="T"/> below <paramref name="parent"/>, depth first.</summary>
+    internal static T? FindChild<T>(DependencyObject? parent) where T : DependencyObject
+    {
+        if (parent is null)
+            return null;
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            DependencyObject child = VisualTreeHelper.GetChild(parent, i);
+            if ((child as T ?? FindChild<T>(child)) is { } found)
+                return found;
         }
         return null;
     }

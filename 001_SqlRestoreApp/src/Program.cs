@@ -1,5 +1,4 @@
 using System.Windows;
-using SqlRestore.Core.Diagnostics;
 using Velopack;
 
 namespace SqlRestore.App;

@@ -19,7 +19,7 @@ public sealed class AppDialogs : IAppDialogs
     public string? PickExportFolder(string? initialFolder)
         => DialogService.OpenFolder("Export to CSV: choose a folder", initialFolder);
 
-    public Task<Models.ConnectionInfo?> PickCopyTargetAsync(MainViewModel main, string? suggestedDatabase)
+    public Task<Models.ConnectionInfo?> PickCopyTargetAsync(MainViewModel main, string suggestedDatabase)
         => ConnectionDialog.ShowAsync((main.Owner ?? Application.Current?.MainWindow)!, main, suggestedDatabase);
 
     public Task ShowErrorAsync(string title, string message) => DialogService.ShowErrorAsync(title, message);

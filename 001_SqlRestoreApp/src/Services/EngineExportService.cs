@@ -1,4 +1,5 @@
 using System.Data;
+using System.IO;
 using Microsoft.Data.SqlClient;
 using SqlRestore.Core.Export;
 using SqlRestore.Core.Inspection;

@@ -13,7 +13,7 @@ public sealed class FakeUpdateService : IUpdateService
 
     public string CurrentVersion => AppVersion.Current;
 
-    public Task<UpdateCheckResult?> CheckAsync(string skipVersion, CancellationToken ct)
+    public Task<UpdateCheckResult?> CheckAsync(string? skipVersion, CancellationToken ct)
     {
         var version = new Version(0, 1, 0);
         // Only the part before '-' is parsed, so a prerelease such as "0.4.2-beta" yields 0.4.2;

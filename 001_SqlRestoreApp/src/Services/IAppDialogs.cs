@@ -25,5 +25,5 @@ public interface IAppDialogs
     /// The incompatible list is optional and may be null.
     /// </summary>
     Task<ExistingTablesChoice> AskExistingTablesAsync(IReadOnlyList<string> tables, string target, IReadOnlyList<string>? incompatible = null);
-    Task<LoadedCertificate?> PickCertificateAsync(string requiredThumbprint);
+    Task<LoadedCertificate?> PickCertificateAsync(string? requiredThumbprint);
 }

@@ -21,7 +21,7 @@ public sealed class VelopackUpdateService : IUpdateService
     private readonly Lazy<UpdateManager?> _stable;
     private string? _error;
 
-    public VelopackUpdateService(string feedUrl, bool betaChannel)
+    public VelopackUpdateService(string? feedUrl, bool betaChannel)
     {
         // Any value that is not an absolute http or https URL, including null or blank, falls back
         // to DefaultFeedUrl, so FeedUrl is never empty.
@@ -90,7 +90,7 @@ public sealed class VelopackUpdateService : IUpdateService
     /// </summary>
     public string CurrentVersion => _manager.Value?.CurrentVersion?.ToString() ?? AppVersion.Current;
 
-    public async Task<UpdateCheckResult?> CheckAsync(string skipVersion, CancellationToken ct)
+    public async Task<UpdateCheckResult?> CheckAsync(string? skipVersion, CancellationToken ct)
     {
         // Unsupported builds return null without touching the feed, the same answer as "no
         // update".

@@ -296,7 +296,7 @@ public partial class BackupViewModel : ObservableObject
             return;
 
         // Combining the same differential twice would show the same data twice.
-        var existing = Sets.FirstOrDefault(s => s.Kind == BackupKind.DatabaseMerge
+        var existing = Sets.FirstOrDefault(s => s.Kind == BackupKind.FullWithDifferential
             && s.DifferentialPosition == differential.Position
             && string.Equals(s.DifferentialPath, differential.BackupPath, StringComparison.OrdinalIgnoreCase));
         if (existing != null)
@@ -355,7 +355,7 @@ public partial class BackupViewModel : ObservableObject
                 }
                 ShowOperation(InfoBarSeverity.Informational, "Combining with the full backup…", $"Reading {System.IO.Path.GetFileName(file)}…");
                 var backupFile = await inspector.OpenAsync(file, progress, cts.Token);
-                var fulls = backupFile.Sets.Where(s => s.Kind == BackupKind.Database).ToList();
+                var fulls = backupFile.Sets.Where(s => s.Kind == BackupKind.Full).ToList();
                 // The file's full backup whose set GUID equals the differential's base GUID wins.
                 // Failing that, a file with exactly one full backup is taken as it stands; with
                 // several and no match, nothing is taken.
@@ -402,8 +402,8 @@ public partial class BackupViewModel : ObservableObject
     public string DatabaseName => SelectedSet?.DatabaseName ?? System.IO.Path.GetFileNameWithoutExtension(Path);
 
     public string SetHeading => SelectedSet is not { } s ? ""
-        : s.Kind == BackupKind.DatabaseMerge ? "Full + differential backup"
-        : $"{Format.Kind(s.Kind)} backup  ·  set {s.Position} of {Sets.Count(x => x.Kind != BackupKind.DatabaseMerge)}";
+        : s.Kind == BackupKind.FullWithDifferential ? "Full + differential backup"
+        : $"{Format.Kind(s.Kind)} backup  ·  set {s.Position} of {Sets.Count(x => x.Kind != BackupKind.FullWithDifferential)}";
     public string? Warning => SelectedSet?.Warning;
     public bool HasWarning => !string.IsNullOrWhiteSpace(Warning);
 
@@ -813,7 +813,7 @@ public partial class BackupViewModel : ObservableObject
 
         // With no existing tables there is nothing to replace, so using existing ones writes into
         // new tables only.
-        ExistingTableMode? mode = ExistingTableMode.UseExisting;
+        ExistingTableMode? mode = ExistingTableMode.Append;
         if (existing.Count > 0)
         {
             var problems = incompatible.Select(p => exporter.TargetTableName(p.Table) + ": " + p.Reason).ToList();
@@ -826,7 +826,7 @@ public partial class BackupViewModel : ObservableObject
             mode = choice switch
             {
                 ExistingTablesChoice.Replace => ExistingTableMode.Replace,
-                ExistingTablesChoice.Append => ExistingTableMode.UseExisting,
+                ExistingTablesChoice.Append => ExistingTableMode.Append,
                 _ => (ExistingTableMode?)null,
             };
             if (mode == null)
@@ -912,6 +912,53 @@ public partial class BackupViewModel : ObservableObject
         // The parent tab reads this; only the past verb "copied" marks a copy.
         RunningOperation = pastVerb == "copied" ? "copy" : "export";
         return OperationTask = RunOperationCoreAsync(verb, action, pastVerb, tables, run, cancelledMessage);
+    }
+
+    // Shows the run on the card: its progress while it writes, then its outcome.
+    private async Task RunOperationCoreAsync(string verb, string action, string pastVerb, IReadOnlyList<TableInfo> tables,
+        Func<IProgress<ExportProgress>, CancellationToken, Task<ExportResult>> run, string cancelledMessage)
+    {
+        _operationCts?.Cancel();
+        var cts = _operationCts = new CancellationTokenSource();
+        OperationBusy = true;
+        OperationProgress = 0;
+        ShowOperation(InfoBarSeverity.Informational, $"{verb}…",
+            $"{verb} {tables.Count} {(tables.Count == 1 ? "table" : "tables")}…");
+        // As with combining, a report that arrives after the end must not overwrite the outcome.
+        var progress = new Progress<ExportProgress>(p =>
+        {
+            if (!OperationBusy)
+                return;
+            double part = p.TotalRows > 0 ? (double)p.Rows / p.TotalRows : 0;
+            OperationProgress = 100 * (p.Index + part) / Math.Max(1, p.Count);
+            if (p.Table.Length > 0)
+                OperationMessage = $"{verb} {p.Table} ({p.Index + 1} of {p.Count}): {Format.Count(p.Rows)} of {Format.Count(p.TotalRows)} rows";
+        });
+        try
+        {
+            var result = await run(progress, cts.Token);
+            lock (_operationLock) OperationBusy = false;
+            ShowOutcome(action, pastVerb, result);
+        }
+        catch (OperationCanceledException)
+        {
+            lock (_operationLock) OperationBusy = false;
+            ShowOperation(InfoBarSeverity.Warning, action + ": stopped", cancelledMessage);
+        }
+        catch (Exception ex)
+        {
+            lock (_operationLock) OperationBusy = false;
+            ShowOperation(InfoBarSeverity.Error, action + " failed", ex.Message);
+        }
+    }
+
+    // The outcome of an export or copy on the card; a capped run marks the card as a preview.
+    public void ShowOutcome(string action, string pastVerb, ExportResult result)
+    {
+        var (severity, title, message) = Outcome(action, pastVerb, result);
+        ShowOperation(severity, title, message, OutcomeDetails(action, pastVerb, result));
+        OperationProgress = 100;
+        OperationIsPreview = result.RowLimit != null;
     }
 
     // Severity, title and message for the card after an export or copy.

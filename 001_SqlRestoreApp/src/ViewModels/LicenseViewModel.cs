@@ -53,14 +53,14 @@ public partial class LicenseViewModel : ObservableObject
     public string StatusText => _manager.StatusText;
     public bool IsAllowed => _manager.IsAllowed;
     public bool IsLicensed => _manager.IsLicensed;
-    public bool IsNotLicensed => Status == LicenseStatus.NoKey;
+    public bool IsNotLicensed => Status == LicenseStatus.NotLicensed;
     public bool HasKey => _manager.State.HasKey;
     public int? DaysLeft => _manager.DaysLeft;
     public string LicensedTo => _manager.State.LicensedTo ?? "";
     public string MachineName => _manager.State.MachineName;
 
     /// <summary>The expiry date for a valid, expired or unverified key; "-" otherwise.</summary>
-    public string ExpiresText => Status is LicenseStatus.Valid or LicenseStatus.Expired or LicenseStatus.ServiceUnavailable
+    public string ExpiresText => Status is LicenseStatus.Licensed or LicenseStatus.Expired or LicenseStatus.Unverified
         && _manager.State.ExpiresUtc is { } expiryUtc && expiryUtc != DateTime.MinValue && expiryUtc.Year < 2100
             ? expiryUtc.ToLocalTime().ToString("d")
             : "-";
@@ -79,12 +79,12 @@ public partial class LicenseViewModel : ObservableObject
     /// <summary>One line for the status badge.</summary>
     public string ShortStatus => Status switch
     {
-        LicenseStatus.NoKey => NotLicensedTitle,
-        LicenseStatus.Valid => string.IsNullOrWhiteSpace(LicensedTo) ? "Licensed" : $"Licensed to {LicensedTo}",
-        LicenseStatus.ServiceUnavailable => "License verification pending",
+        LicenseStatus.NotLicensed => NotLicensedTitle,
+        LicenseStatus.Licensed => string.IsNullOrWhiteSpace(LicensedTo) ? "Licensed" : $"Licensed to {LicensedTo}",
+        LicenseStatus.Unverified => "License verification pending",
         LicenseStatus.Expired => "License expired",
-        LicenseStatus.Inactive => "License deactivated",
-        LicenseStatus.Tampered => "License file damaged",
+        LicenseStatus.Deactivated => "License deactivated",
+        LicenseStatus.Unreadable => "License file damaged",
         _ => "No valid license",
     };
 
@@ -94,28 +94,28 @@ public partial class LicenseViewModel : ObservableObject
     /// </summary>
     public InfoBarSeverity Severity => RenewalDue
         ? InfoBarSeverity.Warning
-        : Status == LicenseStatus.ServiceUnavailable
+        : Status == LicenseStatus.Unverified
             ? InfoBarSeverity.Warning
-            : Status == LicenseStatus.NoKey
+            : Status == LicenseStatus.NotLicensed
                 ? InfoBarSeverity.Informational
-                : Status == LicenseStatus.Valid
+                : Status == LicenseStatus.Licensed
                     ? InfoBarSeverity.Success
                     : InfoBarSeverity.Error;
 
     /// <summary>Banner at the top of the window: not licensed, or renewal due.</summary>
-    public bool ShowBanner => !IsBannerDismissed && (RenewalDue || Status != LicenseStatus.Valid);
+    public bool ShowBanner => !IsBannerDismissed && (RenewalDue || Status != LicenseStatus.Licensed);
 
     public string BannerTitle => RenewalDue
         // Before it lapses: reassuring, with a renewal link.
         ? (DaysLeft == 0 ? "Your license ends today" : $"Your license ends in {Days(DaysLeft)}")
         : Status switch
         {
-            LicenseStatus.NoKey => NotLicensedTitle,
+            LicenseStatus.NotLicensed => NotLicensedTitle,
             // After it lapses: honest that it is no longer valid.
             LicenseStatus.Expired => "Your license has expired",
-            LicenseStatus.Inactive => "Your license has been deactivated",
-            LicenseStatus.ServiceUnavailable => "License not verified yet",
-            LicenseStatus.Tampered => "The license file could not be read",
+            LicenseStatus.Deactivated => "Your license has been deactivated",
+            LicenseStatus.Unverified => "License not verified yet",
+            LicenseStatus.Unreadable => "The license file could not be read",
             _ => "License key invalid",
         };
 
@@ -123,7 +123,7 @@ public partial class LicenseViewModel : ObservableObject
     /// The no-key text is checked first; an allowed state that is not renewal-due covers keys that
     /// still work but are not fully valid, for example while verification is pending.
     /// </summary>
-    public string BannerMessage => Status == LicenseStatus.NoKey
+    public string BannerMessage => Status == LicenseStatus.NotLicensed
         ? $"You can {FreeFeatures} for free, and export or copy {PreviewRows} to try it. A license key exports and copies all rows and lets you copy data out of the preview."
         : RenewalDue
             ? $"Renew it online to keep exporting and copying tables. Without a renewal the application is view only from {ExpiresText}: you can still {FreeFeatures}, and export or copy {PreviewRows}."
@@ -151,7 +151,7 @@ public partial class LicenseViewModel : ObservableObject
         {
             // With no key at all there is nothing to explain beyond "requires a key"; for any
             // other state the manager's status text says why the key is not accepted.
-            var reason = Status == LicenseStatus.NoKey ? "" : $" {StatusText}";
+            var reason = Status == LicenseStatus.NotLicensed ? "" : $" {StatusText}";
             switch (await _dialogs.LicensePromptAsync(
                         "License required",
                         $"{feature} requires a valid license key.{reason}\n\n" +
@@ -331,9 +331,9 @@ public partial class LicenseViewModel : ObservableObject
         {
             var status = await _manager.ApplyKeyAsync(KeyInput);
             LastResult = _manager.StatusText;
-            LastResultSeverity = status == LicenseStatus.Valid
+            LastResultSeverity = status == LicenseStatus.Licensed
                 ? InfoBarSeverity.Success
-                : status == LicenseStatus.ServiceUnavailable ? InfoBarSeverity.Warning : InfoBarSeverity.Error;
+                : status == LicenseStatus.Unverified ? InfoBarSeverity.Warning : InfoBarSeverity.Error;
             // A new key attempt brings back a banner the user dismissed earlier, since the license
             // state may now be different.
             IsBannerDismissed = false;

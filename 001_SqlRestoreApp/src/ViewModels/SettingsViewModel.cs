@@ -76,7 +76,7 @@ public partial class SettingsViewModel : ObservableObject
     public LicenseViewModel License => _main.License;
 
     public string Version => AppVersion.Current;
-    public string ProductName => AppIdentity.ProductName;
+    public string ProductName => AppInfo.ProductName;
     public string SettingsFolder => SettingsStore.Folder;
 
     public bool UpdatesSupported => Update.IsSupported;
@@ -104,7 +104,7 @@ public partial class SettingsViewModel : ObservableObject
     {
         // LastCheckText is raised here too, so the text updates even when the LastChecked
         // notification does not fire.
-        await Update.CheckAsync(manual: true);
+        await Update.CheckAsync(userInitiated: true);
         OnPropertyChanged(nameof(LastCheckText));
     }
 
@@ -234,7 +234,7 @@ public partial class SettingsViewModel : ObservableObject
     {
         // Nothing is removed unless the user confirms.
         if (!await _main.Dialogs.ConfirmAsync("Remove certificate",
-                $"{certificate.Subject} ({certificate.Thumbprint}) is removed from {AppIdentity.ProductName}, with its stored password. " +
+                $"{certificate.Subject} ({certificate.Thumbprint}) is removed from {AppInfo.ProductName}, with its stored password. " +
                 "The certificate files themselves are not deleted.",
                 "Remove", "Cancel"))
             return;
@@ -250,7 +250,7 @@ public partial class SettingsViewModel : ObservableObject
 
     [RelayCommand]
     private void ShowEula() => LegalTextWindow.Show(
-        $"{AppIdentity.ProductName} license agreement", LegalTexts.Eula, _main.Owner, false);
+        $"{AppInfo.ProductName} license agreement", LegalTexts.Eula, _main.Owner, false);
 
     [RelayCommand]
     private void ShowNotices() => LegalTextWindow.Show(
@@ -262,7 +262,7 @@ public partial class SettingsViewModel : ObservableObject
         try
         {
             // Shell execute hands the address to the default browser. Failures are ignored.
-            Process.Start(new ProcessStartInfo(AppIdentity.Website) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(AppInfo.Website) { UseShellExecute = true });
         }
         catch
         {

@@ -64,7 +64,7 @@ public partial class StartViewModel : ObservableObject
     public string UpdateButtonText => $"Update to {Update.AvailableVersion}";
 
     /// <summary>Status shown next to the idle Check for Updates button.</summary>
-    public string UpdateStatusText => Update.State == UpdateState.Idle && Update.IsSupported
+    public string UpdateStatusText => Update.State == UpdateState.Hidden && Update.IsSupported
         ? "Click to check whether a newer version is available."
         : Update.StatusText;
 

@@ -28,8 +28,8 @@ public partial class BackupView
         Loaded += (_, _) => Attach(DataContext as BackupViewModel);
         // With no view model the copy is allowed; otherwise IsAllowed decides, and the license
         // request runs when it is false.
-        CopyGuard.Attach(PreviewGrid, isLicensed: () => _viewModel?.License.IsAllowed ?? true,
-            requireLicense: () => _viewModel?.RequirePreviewCopyLicenseAsync());
+        CopyGuard.Attach(PreviewGrid, isAllowed: () => _viewModel?.License.IsAllowed ?? true,
+            onBlocked: () => _viewModel?.RequirePreviewCopyLicenseAsync());
     }
 
     void Attach(BackupViewModel? vm)

@@ -28,7 +28,7 @@ public partial class ConnectionDialog : FluentWindow
         var target = main.LastTarget() ?? new ConnectionInfo();
         if (string.IsNullOrWhiteSpace(target.Database))
             target.Database = suggestedDatabase;
-        return new ConnectionViewModel(target, copyMode: true, s.RecentServers, connections,
+        return new ConnectionViewModel(target, requiresDatabase: true, s.RecentServers, connections,
             main.ForgetConnection)
         {
             Heading = "Copy to SQL Server",

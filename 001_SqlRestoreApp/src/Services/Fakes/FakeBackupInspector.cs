@@ -193,7 +193,7 @@ public sealed class FakeBackupInspector : IBackupInspector
         // Keeps the full backup's tables and takes the differential's times, path and position.
         return full with
         {
-            Kind = BackupKind.FullPlusDifferential,
+            Kind = BackupKind.FullWithDifferential,
             DifferentialPath = differential.BackupPath,
             DifferentialPosition = differential.Position,
             BackupStart = differential.BackupStart,

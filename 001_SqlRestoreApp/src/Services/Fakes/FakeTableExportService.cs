@@ -74,7 +74,7 @@ public sealed class FakeTableExportService : ITableExportService
         }
 
         progress?.Report(new ExportProgress("", readable.Count, readable.Count, 0, 0));
-        return new ExportResult(readable.Count, rows, destination, Succeeded: true)
+        return new ExportResult(readable.Count, rows, destination, Simulated: true)
         {
             RowLimit = limit,
             SourceRows = source,

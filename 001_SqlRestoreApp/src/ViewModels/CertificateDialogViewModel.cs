@@ -24,7 +24,7 @@ public partial class CertificateDialogViewModel(string? requiredThumbprint) : Ob
 	[ObservableProperty, NotifyPropertyChangedFor(nameof(CanAdd))]
 	private string privateKeyPath = "";
 
-	[ObservableProperty] private partial string? Error { get; set; }
+	[ObservableProperty] public partial string? Error { get; set; }
 
 	public string? RequiredThumbprint { get; } = requiredThumbprint;
 

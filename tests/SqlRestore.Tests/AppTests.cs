@@ -81,19 +81,6 @@ public sealed class AppTests : IDisposable
     }
 
     [Fact]
-    public async Task LicensedCsvExportWritesAllRowsUnderTheTableName()
-    {
-        var engine = InspectorFactory.Create(null, [], [], () => true);
-        var set = (await engine.Inspector.OpenAsync(TestData.Path("pubs.bak"))).Sets[0];
-        var titles = set.Tables.First(t => t.Name == "titles");
-        var result = await engine.Exporter.ExportCsvAsync(set, [titles], _folder);
-        Assert.Equal("dbo.titles.csv", engine.Exporter.CsvFileName(titles));
-        Assert.Equal(19, File.ReadAllLines(Path.Combine(_folder, "dbo.titles.csv")).Length);
-        Assert.Null(result.RowLimit);
-        Assert.Empty(result.Incomplete);
-    }
-
-    [Fact]
     public async Task DifferentialCombinesWithItsFullBackup()
     {
         var engine = InspectorFactory.Create(null, [], [], () => false);

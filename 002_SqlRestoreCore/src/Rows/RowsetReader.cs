@@ -158,6 +158,11 @@ public sealed class RowsetReader
     private readonly int _outputColumns;
     private readonly bool _compressed;
     /// <summary>
+    /// Ghost data records, deleted rows the page still holds until ghost cleanup removes them,
+    /// are read as rows too.
+    /// </summary>
+    private readonly bool _allowDeleted;
+    /// <summary>
     /// The scratch buffer is shared by compressed page and record parsing and may be replaced
     /// through ref. One reader must therefore not be enumerated concurrently.
     /// </summary>
@@ -183,6 +188,7 @@ public sealed class RowsetReader
         _units = units;
         _outputColumns = outputColumns.Count;
         _compressed = rowset.CompressionLevel != 0;
+        _allowDeleted = allowDeleted;
         _layout = [];
         _sparse = [];
         // Dropped columns and the uniqueifier are never mapped to an output, even when requested.
@@ -273,7 +279,7 @@ public sealed class RowsetReader
                 try
                 {
                     row = _compressed
-                        ? DecodeSlot(bytes, ci!)
+                        ? DecodeSlot(bytes, ci)
                         : DecodeSlot(bytes);
                 }
                 catch (MissingPageException)
@@ -303,7 +309,7 @@ public sealed class RowsetReader
         }
     }
 
-    private object?[]? DecodeSlot(ReadOnlySpan<byte> bytes)
+    internal object?[]? DecodeSlot(ReadOnlySpan<byte> bytes)
     {
         var record = new Record(bytes);
         // Forwarded records fall to null here. They decode only through their stub, so each row is
@@ -311,17 +317,19 @@ public sealed class RowsetReader
         return record.Type switch
         {
             RecordType.Primary => Decode(record),
+            RecordType.GhostData when _allowDeleted => Decode(record),
             RecordType.ForwardingStub => ReadForwarded(record.ForwardingTarget()),
             _ => null,
         };
     }
 
-    private object?[]? DecodeSlot(ReadOnlySpan<byte> bytes, CompressionInfo ci)
+    internal object?[]? DecodeSlot(ReadOnlySpan<byte> bytes, CompressionInfo? ci)
     {
         var record = new CompressedRecord(bytes, ref _scratch);
         return record.Type switch
         {
             CompressedRecordType.Primary => Decode(record, ci),
+            CompressedRecordType.GhostData when _allowDeleted => Decode(record, ci),
             CompressedRecordType.ForwardingStub => ReadForwarded(record.ForwardingTarget()),
             _ => null,
         };
@@ -362,8 +370,68 @@ public sealed class RowsetReader
         _units.Where(a => a.Type == AuType.InRow)
             .SelectMany(au => _map.LeafPages(au.Id, _rowset.IndexId != 0));
 
-    private object?[] Decode(CompressedRecord r, CompressionInfo? ci) =>
-        throw new NotSupportedException("Tables with ROW or PAGE compression are not read yet.");
+    /// <summary>
+    /// A compressed record's columns sit in CD array order, which is the null bitmap order of an
+    /// uncompressed record. On a PAGE compressed page a column with an anchor value stores each
+    /// value as the length of the anchor prefix it shares followed by the rest, or as the empty
+    /// code when it is the anchor value itself; a symbol stands for a page dictionary entry,
+    /// itself stored that way.
+    /// </summary>
+    private object?[] Decode(CompressedRecord r, CompressionInfo? ci)
+    {
+        var row = new object?[_outputColumns];
+        foreach (var c in _layout)
+        {
+            var column = c.Column;
+            var at = column.LeafNullBit;
+            if (r.IsBeyondColumnCount(at))
+            {
+                row[c.Output] = c.Missing;
+                continue;
+            }
+            var raw = r.Value(at, out var code, out var complex);
+            switch (code)
+            {
+                case CdCode.Null:
+                    row[c.Output] = null;
+                    continue;
+                case CdCode.BitOne:
+                    raw = [1];
+                    break;
+                // A symbol outside the dictionary, or on a page without one, fails as damage.
+                case CdCode.Symbol1:
+                    raw = ci!.Dictionary[raw[0]];
+                    break;
+                case CdCode.Symbol2:
+                    raw = ci!.Dictionary[ShortInt(raw, out _)];
+                    break;
+            }
+            // Off-row data is stored uncompressed on LOB pages, as for an uncompressed row.
+            if (complex)
+            {
+                row[c.Output] = ValueDecoder.Decode(c.XType, _lobs.Read(raw, c.IsTextType),
+                    column.TiPrecision, column.TiScale, column.CollationId);
+                continue;
+            }
+            if (code is not CdCode.BitOne && ci?.Anchor(at) is { } anchor)
+            {
+                raw = code == CdCode.Empty ? anchor : [.. anchor.AsSpan(0, ShortInt(raw, out var skip)), .. raw[skip..]];
+            }
+            row[c.Output] = CompressedValueDecoder.Decode(c.XType, raw, column.TiLength,
+                column.TiPrecision, column.TiScale, column.CollationId);
+        }
+        return row;
+    }
+
+    /// <summary>
+    /// Anchor prefix lengths and two-byte symbols take one byte, or two big-endian bytes with the
+    /// top bit of the first set, as the record's column count does.
+    /// </summary>
+    private static int ShortInt(ReadOnlySpan<byte> value, out int size)
+    {
+        size = (value[0] & 0x80) != 0 ? 2 : 1;
+        return size == 2 ? ((value[0] & 0x7F) << 8) | value[1] : value[0];
+    }
 
     private object?[] Decode(Record r)
     {

@@ -181,6 +181,8 @@ public sealed class EngineExportService : ITableExportService
         {
             await using var connection = new SqlConnection(target.ConnectionString);
             await connection.OpenAsync(cancellationToken);
+            // The tables are compared where they are: in the target database.
+            await connection.ChangeDatabaseAsync(target.Database, cancellationToken);
 
             var limit = RowLimit;
             HashSet<TableInfo> onTarget;
@@ -202,12 +204,15 @@ public sealed class EngineExportService : ITableExportService
             }
 
             // Under a cap, each problem names the preview table as what the copy will write, while
-            // the source table stays the key.
-            return existing
-                .Select(t => new TableProblem(t, onTarget.Contains(t),
-                    limit is null ? t : LicenseRules.PreviewTable(t)))
-                .Where(p => p.Incompatible)
-                .ToList();
+            // the source table stays the key. Only a table whose shape does not match is a problem.
+            var problems = new List<TableProblem>();
+            foreach (var t in existing.Where(onTarget.Contains))
+            {
+                var written = limit is null ? t : LicenseRules.PreviewTable(t);
+                if (await SqlServerCopier.IncompatibilityAsync(connection, t, written.Name, cancellationToken) is { } reason)
+                    problems.Add(new TableProblem(t, true, written, reason));
+            }
+            return problems;
         }, cancellationToken);
     }
 

@@ -1,0 +1,118 @@
+using Microsoft.Data.SqlClient;
+using SqlRestore.App.Models;
+using SqlRestore.App.Services;
+using SqlRestore.App.ViewModels;
+using SqlRestore.Core.Export;
+using SqlRestore.Core.Inspection;
+using SqlRestore.Core.Licensing;
+using SqlServerStandIn;
+
+namespace SqlRestore.Tests;
+
+// Copying tables to SQL Server, against the SQL Server stand-in on a free loopback port.
+public sealed class CopyTests : IDisposable
+{
+    readonly TdsServer _server = new(0, "copier", "Copy#1");
+    readonly TableReader _reader = new(TestData.Path("pubs.bak"));
+
+    public CopyTests() => _server.Start();
+
+    public void Dispose()
+    {
+        SqlConnection.ClearAllPools();
+        _server.Dispose();
+    }
+
+    ConnectionInfo Info(string password = "Copy#1") => new()
+    {
+        Server = $"127.0.0.1,{_server.Port}", Authentication = AuthenticationMode.SqlServer, UserName = "copier",
+        Password = password, Database = "PubsCopy", Encrypt = false,
+    };
+
+    CopyTarget Target => new(Info().BuildConnectionString(includeDatabase: false), Info().Server, "PubsCopy");
+
+    static async Task<(BackupSetSummary Set, List<TableInfo> Tables)> Pubs(params string[] names)
+    {
+        var set = (await new BackupInspector().OpenAsync(TestData.Path("pubs.bak"))).Sets[0];
+        return (set, names.Select(n => set.Tables.Single(t => t.Name == n)).ToList());
+    }
+
+    async Task<List<object?[]>> Rows(BackupSetSummary set, TableInfo table)
+    {
+        var rows = new List<object?[]>();
+        await foreach (var row in _reader.ReadRowsAsync(set, table))
+            rows.Add(row);
+        return rows;
+    }
+
+    async Task<List<object?[]>> Sql(string sql, string database = "PubsCopy")
+    {
+        await using var connection = new SqlConnection(Info().BuildConnectionString(includeDatabase: false));
+        await connection.OpenAsync();
+        await connection.ChangeDatabaseAsync(database);
+        await using var reader = await new SqlCommand(sql, connection).ExecuteReaderAsync();
+        var rows = new List<object?[]>();
+        while (await reader.ReadAsync())
+        {
+            var row = new object?[reader.FieldCount];
+            reader.GetValues(row!);
+            rows.Add(row.Select(v => v is DBNull ? null : v).ToArray());
+        }
+        return rows;
+    }
+
+    [Fact]
+    public async Task UnlicensedCopyWritesEachTableUnderItsPreviewName()
+    {
+        var (set, tables) = await Pubs("authors", "titles", "discounts", "employee", "pub_info");
+        ITableExportService exporter = new EngineExportService(_reader, () => false);
+
+        var result = await exporter.CopyToServerAsync(set, tables, Target, ExistingTableMode.Append);
+
+        Assert.Empty(result.Failed);
+        Assert.Equal((5, tables.Sum(t => t.RowCount), 1000), (result.Tables, result.Rows, result.RowLimit));
+        foreach (var table in tables)
+            Assert.Equal(await Rows(set, table), await Sql("SELECT * FROM " + LicenseRules.PreviewTable(table).FullName));
+    }
+
+    [Fact]
+    public async Task AppendIntoAnotherShapeFailsThatTableAloneAndReplaceRecreatesIt()
+    {
+        var (set, tables) = await Pubs("authors", "titles");
+        ITableExportService exporter = new EngineExportService(_reader, () => false);
+        await exporter.CopyToServerAsync(set, [tables[0]], Target, ExistingTableMode.Append);
+        await Sql("CREATE TABLE dbo.titles_preview ([title_id] int NOT NULL)");
+
+        var existing = await exporter.ExistingTablesAsync(tables, Target);
+        var problem = Assert.Single(await exporter.IncompatibleTablesAsync(existing, Target));
+        var append = await exporter.CopyToServerAsync(set, tables, Target, ExistingTableMode.Append);
+
+        Assert.Equal(2, existing.Count);
+        Assert.Equal(("titles", "the target table has 1 columns, the backup's table 10."), (problem.Table.Name, problem.Reason));
+        Assert.Equal("dbo.titles was not copied: the target table has 1 columns, the backup's table 10.", Assert.Single(append.Failed));
+        Assert.Equal(2 * tables[0].RowCount, (await Sql("SELECT * FROM dbo.authors_preview")).Count);
+        Assert.Empty(await Sql("SELECT * FROM dbo.titles_preview"));
+
+        var replace = await exporter.CopyToServerAsync(set, tables, Target, ExistingTableMode.Replace);
+
+        Assert.Empty(replace.Failed);
+        Assert.Equal(tables[0].RowCount, (await Sql("SELECT * FROM dbo.authors_preview")).Count);
+        Assert.Equal(await Rows(set, tables[1]), await Sql("SELECT * FROM dbo.titles_preview"));
+    }
+
+    [Fact]
+    public async Task ConnectionDialogTestsTheConnectionAndListsTheDatabases()
+    {
+        await Sql("CREATE DATABASE [Sales]", "master");
+        var dialog = new ConnectionViewModel(Info(), requiresDatabase: true, [], [], _ => { });
+
+        await dialog.TestConnectionCommand.ExecuteAsync(null);
+        Assert.Equal("Connected to SQL Server 16.0.1000.6 (Stand-in Edition). Database PubsCopy does not exist yet and will be created.", dialog.TestResult);
+        await dialog.LoadDatabasesCommand.ExecuteAsync(null);
+        Assert.Equal(["PubsCopy", "Sales"], dialog.Databases);
+
+        dialog.Password = "wrong";
+        await dialog.TestConnectionCommand.ExecuteAsync(null);
+        Assert.Equal((false, "Login failed for user 'copier'."), (dialog.TestSucceeded, dialog.TestResult));
+    }
+}

@@ -38,6 +38,7 @@ public sealed class Database(int id, string name)
 public sealed class Catalog
 {
     private int _nextObjectId = 1000;
+    private long _timestamp = 2000;
 
     public List<Database> Databases { get; } =
         [new(1, "master"), new(2, "tempdb"), new(3, "model"), new(4, "msdb")];
@@ -45,4 +46,6 @@ public sealed class Catalog
     public Database? Database(string name) => Databases.FirstOrDefault(d => d.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
     public int NextObjectId() => ++_nextObjectId;
+
+    public long NextTimestamp() => ++_timestamp;
 }

@@ -533,7 +533,11 @@ public sealed class SqlBatch
         {
             Expect("(");
             while (!Accept(")"))
+            {
+                if (Peek.Kind == Kind.End)
+                    throw Syntax();
                 _pos++;
+            }
         }
         return () =>
         {

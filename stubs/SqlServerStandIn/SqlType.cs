@@ -35,7 +35,7 @@ public sealed record SqlType(string Name, int Length = 0, byte Precision = 0, by
     private static readonly string[] Others =
     [
         "decimal", "numeric", "date", "time", "datetime2", "datetimeoffset", "char", "varchar", "nchar", "nvarchar",
-        "binary", "varbinary", "text", "ntext", "image", "xml", "sql_variant", "sysname",
+        "binary", "varbinary", "text", "ntext", "image", "xml", "sql_variant", "sysname", "timestamp", "rowversion",
     ];
 
     public static bool IsKnown(string name) => Sized.ContainsKey(name) || Others.Contains(name, StringComparer.OrdinalIgnoreCase);
@@ -55,6 +55,7 @@ public sealed record SqlType(string Name, int Length = 0, byte Precision = 0, by
             "char" or "varchar" or "nchar" or "nvarchar" => new(name, Arg(0, 1), Collation: collation ?? DefaultCollation),
             "text" or "ntext" => new(name, Collation: collation ?? DefaultCollation),
             "binary" or "varbinary" => new(name, Arg(0, 1)),
+            "timestamp" or "rowversion" => new("timestamp"),
             "decimal" or "numeric" => new(name, Precision: (byte)Arg(0, 18), Scale: (byte)Arg(1, 0)),
             "time" or "datetime2" or "datetimeoffset" => new(name, Scale: (byte)Arg(0, 7)),
             "float" => Arg(0, 53) <= 24 ? new("real") : new("float"),
@@ -119,6 +120,10 @@ public sealed record SqlType(string Name, int Length = 0, byte Precision = 0, by
             case "time" or "datetime2" or "datetimeoffset":
                 w.Write((byte)(Name == "time" ? 0x29 : Name == "datetime2" ? 0x2A : 0x2B));
                 w.Write(Scale);
+                break;
+            case "timestamp":
+                w.Write((byte)0xAD);
+                w.Write((ushort)8);
                 break;
             case "char" or "varchar" or "nchar" or "nvarchar" or "binary" or "varbinary":
                 w.Write(Name switch { "char" => (byte)0xAF, "varchar" => (byte)0xA7, "nchar" => (byte)0xEF, "nvarchar" => (byte)0xE7, "binary" => (byte)0xAD, _ => (byte)0xA5 });
@@ -317,7 +322,7 @@ public sealed record SqlType(string Name, int Length = 0, byte Precision = 0, by
             w.Write(0);
             return;
         }
-        if (Name is "char" or "varchar" or "nchar" or "nvarchar" or "binary" or "varbinary")
+        if (Name is "char" or "varchar" or "nchar" or "nvarchar" or "binary" or "varbinary" or "timestamp")
         {
             if (value is null)
             {
@@ -392,7 +397,7 @@ public sealed record SqlType(string Name, int Length = 0, byte Precision = 0, by
                 return [.. Time(dto.UtcDateTime.TimeOfDay.Ticks), .. Days(dto.UtcDateTime), .. offset];
             case "char" or "varchar" or "text": return Collations.Encoding(Collation).GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture)!);
             case "nchar" or "nvarchar" or "ntext" or "xml": return Encoding.Unicode.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture)!);
-            case "binary" or "varbinary" or "image": return (byte[])value;
+            case "binary" or "varbinary" or "image" or "timestamp": return (byte[])value;
         }
         throw new SqlError(8009, $"Values of type {Name} are not supported.");
     }
@@ -439,7 +444,7 @@ public sealed record SqlType(string Name, int Length = 0, byte Precision = 0, by
                 return new DateTimeOffset(utc + offset, offset);
             case "char" or "varchar" or "text": return Collations.Encoding(Collation).GetString(b);
             case "nchar" or "nvarchar" or "ntext" or "xml": return Encoding.Unicode.GetString(b);
-            case "binary" or "varbinary" or "image": return b;
+            case "binary" or "varbinary" or "image" or "timestamp": return b;
         }
         throw new SqlError(8009, $"Values of type {Name} are not supported.");
     }

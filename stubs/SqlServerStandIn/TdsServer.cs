@@ -311,6 +311,9 @@ public sealed class Session(TdsServer server, Stream stream, int id)
                 row[map[i]] = columns[i].Type.ReadValue(r, columns[i].Token, inRow: true);
             for (int i = 0; i < row.Length; i++)
             {
+                // The server gives every new row a timestamp of its own.
+                if (table.Columns[i].Type.Name == "timestamp")
+                    row[i] = BitConverter.GetBytes(Server.Catalog.NextTimestamp()).Reverse().ToArray();
                 if (row[i] == null && !table.Columns[i].Nullable)
                     throw new SqlError(515, $"Cannot insert the value NULL into column '{table.Columns[i].Name}', table '{Database.Name}.{table.Schema}.{table.Name}'; column does not allow nulls. INSERT fails.");
             }
@@ -474,9 +477,10 @@ public sealed class TokenWriter
         Writer.Write((ushort)columns.Count);
         foreach (var column in columns)
         {
-            Writer.Write(0u);
-            // Nullable, and updatable (read/write).
-            Writer.Write((ushort)((column.Nullable ? 0x01 : 0) | 0x04));
+            // A timestamp column is marked by its user type, and is read-only; the others are read/write.
+            bool timestamp = column.Type.Name == "timestamp";
+            Writer.Write(timestamp ? 0x50u : 0u);
+            Writer.Write((ushort)((column.Nullable ? 0x01 : 0) | (timestamp ? 0 : 0x04)));
             column.Type.WriteColumnTypeInfo(Writer, table, column.Nullable);
             Writer.Write((byte)column.Name.Length);
             Writer.Write(Encoding.Unicode.GetBytes(column.Name));

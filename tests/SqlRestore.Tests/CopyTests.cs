@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Microsoft.Data.SqlClient;
 using SqlRestore.App.Models;
 using SqlRestore.App.Services;
@@ -98,6 +99,33 @@ public sealed class CopyTests : IDisposable
         Assert.Empty(replace.Failed);
         Assert.Equal(tables[0].RowCount, (await Sql("SELECT * FROM dbo.authors_preview")).Count);
         Assert.Equal(await Rows(set, tables[1]), await Sql("SELECT * FROM dbo.titles_preview"));
+    }
+
+    // Gives a table's first row, then fails as an unreadable backup would.
+    sealed class FailingReader(ITableReader inner) : ITableReader
+    {
+        public async IAsyncEnumerable<object?[]> ReadRowsAsync(BackupSetSummary set, TableInfo table, int? maxRows = null,
+            [EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            await foreach (var row in inner.ReadRowsAsync(set, table, maxRows, cancellationToken))
+            {
+                yield return row;
+                throw new IOException("A page could not be read.");
+            }
+        }
+    }
+
+    [Fact]
+    public async Task AFailedCopyLeavesTheTargetTableAsItWas()
+    {
+        var (set, tables) = await Pubs("authors");
+        await new EngineExportService(_reader, () => false).CopyToServerAsync(set, tables, Target, ExistingTableMode.Append);
+
+        var result = await new EngineExportService(new FailingReader(_reader), () => false)
+            .CopyToServerAsync(set, tables, Target, ExistingTableMode.Replace);
+
+        Assert.Equal("dbo.authors was not copied: A page could not be read.", Assert.Single(result.Failed));
+        Assert.Equal(await Rows(set, tables[0]), await Sql("SELECT * FROM dbo.authors_preview"));
     }
 
     [Fact]

@@ -78,9 +78,15 @@ public static class SqlServerCopier
             await FlushAsync();
             await transaction.CommitAsync(cancellationToken);
 
+            var notes = new List<string>();
             var skipped = table.Columns.Where(c => c.IsComputed && !c.IsPersisted).Select(c => c.Name).ToList();
-            return (rows, skipped.Count == 0 ? [] :
-                [$"{table.FullName}: computed column(s) {string.Join(", ", skipped)} left out, as the backup stores no values for them."]);
+            if (skipped.Count > 0)
+                notes.Add($"{table.FullName}: computed column(s) {string.Join(", ", skipped)} left out, as the backup stores no values for them.");
+            // SQL Server sets timestamp values itself, so SqlBulkCopy leaves these columns out.
+            var stamped = columns.Where(c => Definition(c.Column) is "timestamp" or "rowversion").Select(c => c.Column.Name).ToList();
+            if (stamped.Count > 0)
+                notes.Add($"{table.FullName}: timestamp column(s) {string.Join(", ", stamped)} hold new values, as SQL Server sets them itself.");
+            return (rows, notes);
         }
         catch (Exception ex) when (ex is not TableNotCopiedException)
         {

@@ -1,5 +1,5 @@
-// Part of the SQL Server stand-in (see Program.cs): the databases, schemas, tables, columns and rows
-// it keeps in memory while it runs.
+// Part of the stand-in for Microsoft SQL Server (see Program.cs): the databases, schemas, tables,
+// columns and rows it keeps in memory while it runs.
 namespace SqlServerStandIn;
 
 /// <summary>A server error, sent to the client as an ERROR token with SQL Server's number for it.</summary>

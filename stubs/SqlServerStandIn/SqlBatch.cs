@@ -1,6 +1,6 @@
-// Part of the SQL Server stand-in (see Program.cs): a small T-SQL parser and interpreter for the
-// statements this project sends. A batch is parsed whole, then run statement by statement against
-// the catalog.
+// Part of the stand-in for Microsoft SQL Server (see Program.cs): a small T-SQL parser and interpreter
+// for the statements this project sends. A batch is parsed whole, then run statement by statement
+// against the catalog.
 using System.Globalization;
 using System.Text;
 
@@ -723,7 +723,7 @@ public sealed class SqlBatch
                     };
                 })).ToList(), "");
         }
-        if (view.Equals("sys.all_columns", StringComparison.OrdinalIgnoreCase) || view.Equals("sys.columns", StringComparison.OrdinalIgnoreCase))
+        if (view.Equals("sys.all_columns", StringComparison.OrdinalIgnoreCase))
         {
             return ([new("object_id", SqlType.Int, false), new("name", sysname, true), new("column_id", SqlType.Int, false), new("is_nullable", new SqlType("bit"), true)],
                 database.Tables.SelectMany(t => t.Columns.Select((c, i) => new object?[] { t.Id, c.Name, i + 1, c.Nullable })).ToList(), "");
@@ -879,14 +879,9 @@ public sealed class SqlBatch
         {
             case Lit lit: return lit.Value;
             case Param p: return Parameter(p.Name).Value;
-            case Global g: return g.Name switch
-            {
-                "TRANCOUNT" => _session.Undo == null ? 0 : 1,
-                "SPID" => (short)_session.Id,
-                "VERSION" => _session.Server.VersionText,
-                "SERVERNAME" => _session.Server.Name,
-                _ => throw new SqlError(137, $"Must declare the scalar variable \"@@{g.Name}\".", 15),
-            };
+            case Global g: return g.Name == "TRANCOUNT"
+                ? _session.Undo == null ? 0 : 1
+                : throw new SqlError(137, $"Must declare the scalar variable \"@@{g.Name}\".", 15);
             case Col c: return scope.Row[scope.Index(c.Name)];
             case Cast cast: return Converted(Eval(cast.Inner, scope), cast.Type);
             case Not n: return Eval(n.Inner, scope) is bool b ? !b : null;
@@ -929,11 +924,6 @@ public sealed class SqlBatch
                 if (call.Args.Count == 0)
                     return _session.Database.Id;
                 return Text(0) is { } db ? Catalog.Database(db)?.Id : null;
-            case "DB_NAME":
-                if (call.Args.Count == 0)
-                    return _session.Database.Name;
-                int id = Convert.ToInt32(Arg(0), CultureInfo.InvariantCulture);
-                return Catalog.Databases.FirstOrDefault(d => d.Id == id)?.Name;
             case "SCHEMA_ID":
                 var schemas = _session.Database.Schemas;
                 int index = call.Args.Count == 0 ? 0 : schemas.FindIndex(s => s.Equals(Text(0), StringComparison.OrdinalIgnoreCase));
@@ -957,9 +947,6 @@ public sealed class SqlBatch
                     "PRODUCTVERSION" => _session.Server.Version,
                     "EDITION" => "Stand-in Edition",
                     "ENGINEEDITION" => "3",
-                    "PRODUCTLEVEL" => "RTM",
-                    "SERVERNAME" or "MACHINENAME" => _session.Server.Name,
-                    "COLLATION" => SqlType.DefaultCollation,
                     _ => null,
                 };
         }
@@ -970,9 +957,7 @@ public sealed class SqlBatch
     {
         Lit lit => lit.Type,
         Param p => Parameter(p.Name).Type,
-        Global { Name: "SPID" } => new SqlType("smallint"),
-        Global { Name: "TRANCOUNT" } => SqlType.Int,
-        Global => new SqlType("nvarchar", 256, Collation: SqlType.DefaultCollation),
+        Global => SqlType.Int,
         Col c => scope.Columns[scope.Index(c.Name)].Type,
         Cast cast => cast.Type,
         Not or IsNull => new SqlType("bit"),

@@ -1,5 +1,6 @@
-// Part of the SQL Server stand-in (see Program.cs): the column types SQL Server declares, and how
-// their values travel in TDS (TYPE_INFO and value encodings as [MS-TDS] 2.2.5 describes them).
+// Part of the stand-in for Microsoft SQL Server (see Program.cs): the column types SQL Server
+// declares, and how their values travel in TDS (TYPE_INFO and value encodings as [MS-TDS] 2.2.5
+// describes them).
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Numerics;

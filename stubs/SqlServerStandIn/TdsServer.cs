@@ -1,6 +1,6 @@
-// Part of the SQL Server stand-in (see Program.cs): the TDS listener and one session per client
-// connection, with the messages and tokens of [MS-TDS] that Microsoft.Data.SqlClient uses with SQL
-// Server authentication and without encryption.
+// Part of the stand-in for Microsoft SQL Server (see Program.cs): the TDS listener and one session per
+// client connection, with the messages and tokens of [MS-TDS] that Microsoft.Data.SqlClient uses with
+// SQL Server authentication and without encryption.
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
@@ -24,9 +24,7 @@ public sealed class TdsServer : IDisposable
 
     public string User { get; }
     public string Password { get; }
-    public string Name { get; } = "STANDIN";
     public string Version { get; } = "16.0.1000.6";
-    public string VersionText => $"SQL Server stand-in {Version}";
     public Catalog Catalog { get; } = new();
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 

@@ -21,14 +21,6 @@ public sealed class AppTests : IDisposable
         Directory.Delete(_folder, true);
     }
 
-    static async Task<List<object?[]>> Rows(Engine engine, BackupSetSummary set, string table)
-    {
-        var rows = new List<object?[]>();
-        await foreach (var row in engine.Reader.ReadRowsAsync(set, set.Tables.First(t => t.Name == table)))
-            rows.Add(row);
-        return rows;
-    }
-
     [Fact]
     public void StartPicksTheEngineAndReadsSettingsFromTheOverriddenFolder()
     {
@@ -58,7 +50,7 @@ public sealed class AppTests : IDisposable
         var set = Assert.Single(summary.Sets);
         Assert.Equal(BackupKind.Full, set.Kind);
         Assert.Equal(18, set.Tables.Count);
-        Assert.Equal(18, (await Rows(engine, set, "titles")).Count);
+        Assert.Equal(18, (await TestData.Rows(engine.Reader, set, "titles")).Count);
     }
 
     [Fact]
@@ -90,7 +82,7 @@ public sealed class AppTests : IDisposable
         var merged = await engine.Inspector.CombineAsync(full, differential);
         Assert.Equal(BackupKind.FullWithDifferential, merged.Kind);
         Assert.Equal(differential.BackupPath, merged.DifferentialPath);
-        Assert.NotEmpty(await Rows(engine, merged, "steps"));
+        Assert.NotEmpty(await TestData.Rows(engine.Reader, merged, "steps"));
     }
 
     [Fact]

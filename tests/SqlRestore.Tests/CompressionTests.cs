@@ -30,12 +30,8 @@ public class CompressionTests
         return input;
     }
 
-    private static async Task<List<object?[]>> Rows(BackupSetSummary set, string table)
-    {
-        var rows = new List<object?[]>();
-        await foreach (var r in new TableReader(set.BackupPath).ReadRowsAsync(set, set.Tables.Single(t => t.Name == table))) rows.Add(r);
-        return rows;
-    }
+    private static Task<List<object?[]>> Rows(BackupSetSummary set, string table) =>
+        TestData.Rows(new TableReader(set.BackupPath), set, table);
 
     [Fact]
     public async Task CompressedBackupOpensWithHeaderFilesTablesAndRows()

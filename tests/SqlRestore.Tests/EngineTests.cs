@@ -11,13 +11,8 @@ public class EngineTests
     private static async Task<BackupSetSummary> OpenSingle(string file) =>
         Assert.Single((await new BackupInspector().OpenAsync(TestData.Path(file))).Sets);
 
-    private static async Task<List<object?[]>> Rows(string file, BackupSetSummary set, string table)
-    {
-        var rows = new List<object?[]>();
-        await foreach (var row in new TableReader(TestData.Path(file)).ReadRowsAsync(set, set.Tables.Single(t => t.Name == table)))
-            rows.Add(row);
-        return rows;
-    }
+    private static Task<List<object?[]>> Rows(string file, BackupSetSummary set, string table) =>
+        TestData.Rows(new TableReader(TestData.Path(file)), set, table);
 
     [Fact]
     public async Task PubsOpensWithHeaderFilesAndTables()

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using SqlRestore.Core.Inspection;
 
 namespace SqlRestore.Tests;
 
@@ -8,6 +9,15 @@ internal static class TestData
     public static string Root { get; } = Find();
 
     public static string Path(string relative) => System.IO.Path.Combine(Root, relative);
+
+    /// <summary>Every row of the named table, read through <paramref name="reader"/>.</summary>
+    public static async Task<List<object?[]>> Rows(ITableReader reader, BackupSetSummary set, string table)
+    {
+        var rows = new List<object?[]>();
+        await foreach (var row in reader.ReadRowsAsync(set, set.Tables.Single(t => t.Name == table)))
+            rows.Add(row);
+        return rows;
+    }
 
     /// <summary>Keeps the engine's index cache out of the user's profile while the tests run.</summary>
     [ModuleInitializer]

@@ -1,5 +1,7 @@
 // Part of the stand-in for Microsoft SQL Server (see Program.cs): the databases, schemas, tables,
-// columns and rows it keeps in memory while it runs.
+// columns, primary keys and rows it keeps in memory while it runs.
+using System.Globalization;
+
 namespace SqlServerStandIn;
 
 /// <summary>A server error, sent to the client as an ERROR token with SQL Server's number for it.</summary>
@@ -18,6 +20,29 @@ public sealed class Table(int id, string schema, string name, List<Column> colum
     public string Name { get; } = name;
     public List<Column> Columns { get; } = columns;
     public List<object?[]> Rows { get; } = [];
+
+    /// <summary>The primary key's constraint name and the places of its key columns, if the table has one.</summary>
+    public (string Name, List<int> Columns)? PrimaryKey { get; init; }
+
+    /// <summary>Refuses <paramref name="added"/> with error 2627 when a row's key is in the table or earlier in the list already.</summary>
+    public void CheckKeys(List<object?[]> added)
+    {
+        if (PrimaryKey is not (var constraint, var columns))
+            return;
+        // Keys compare as the case-insensitive collation does: trailing spaces and case aside.
+        string Key(object?[] row) => string.Join("\u0001", columns.Select(i => row[i] switch
+        {
+            string s => s.TrimEnd().ToUpperInvariant(),
+            byte[] b => Convert.ToHexString(b),
+            var v => Convert.ToString(v, CultureInfo.InvariantCulture),
+        }));
+        var keys = Rows.Select(Key).ToHashSet();
+        foreach (var row in added.Where(r => !keys.Add(Key(r))))
+        {
+            var value = string.Join(", ", columns.Select(i => Convert.ToString(row[i], CultureInfo.InvariantCulture) ?? "<NULL>"));
+            throw new SqlError(2627, $"Violation of PRIMARY KEY constraint '{constraint}'. Cannot insert duplicate key in object '{Schema}.{Name}'. The duplicate key value is ({value}).", 14);
+        }
+    }
 }
 
 public sealed class Database(int id, string name)

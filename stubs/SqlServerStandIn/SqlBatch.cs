@@ -252,6 +252,7 @@ public sealed class SqlBatch
         if (Accept("EXEC") || Accept("EXECUTE")) return Exec();
         if (Accept("CREATE")) return Create();
         if (Accept("DROP")) return Drop();
+        if (Accept("DELETE")) return Delete();
         if (Accept("INSERT") && Accept("BULK")) return InsertBulk();
         throw Syntax();
     }
@@ -449,9 +450,13 @@ public sealed class SqlBatch
         }
         Expect("TABLE");
         var tableName = MultiPartName();
-        var columns = ColumnList(definitions: true);
+        var key = new List<string>();
+        var columns = ColumnList(definitions: true, key);
         return () =>
         {
+            var keyColumns = key.Select(k => columns.FindIndex(c => c.Name.Equals(k, StringComparison.OrdinalIgnoreCase))).ToList();
+            if (keyColumns.IndexOf(-1) is >= 0 and var missing)
+                throw new SqlError(1911, $"Column name '{key[missing]}' does not exist in the target table or view.");
             var database = Database(tableName);
             string schema = SchemaOf(database, tableName);
             if (database.Table(schema, tableName[^1]) != null)
@@ -459,20 +464,44 @@ public sealed class SqlBatch
             var duplicate = columns.GroupBy(c => c.Name, StringComparer.OrdinalIgnoreCase).FirstOrDefault(g => g.Count() > 1);
             if (duplicate != null)
                 throw new SqlError(2705, $"Column names in each table must be unique. Column name '{duplicate.Key}' in table '{tableName[^1]}' is specified more than once.");
-            var table = new Table(Catalog.NextObjectId(), schema, tableName[^1], columns);
+            int id = Catalog.NextObjectId();
+            // An unnamed key gets a name of SQL Server's form, PK__ and the table's name, then a number.
+            var table = new Table(id, schema, tableName[^1], columns)
+            {
+                PrimaryKey = key.Count == 0 ? null : ($"PK__{tableName[^1][..Math.Min(8, tableName[^1].Length)]}__{id:X16}", keyColumns),
+            };
             database.Tables.Add(table);
             _session.Changed(() => database.Tables.Remove(table));
             Out.Done(TokenWriter.DoneMore, 0, null);
         };
     }
 
-    /// <summary>A parenthesized list of columns as CREATE TABLE and INSERT BULK give them.</summary>
-    private List<Column> ColumnList(bool definitions)
+    /// <summary>
+    /// A parenthesized list of columns as CREATE TABLE and INSERT BULK give them; a PRIMARY KEY
+    /// among them adds its column names to <paramref name="key"/>.
+    /// </summary>
+    private List<Column> ColumnList(bool definitions, List<string>? key = null)
     {
         var columns = new List<Column>();
         Expect("(");
         do
         {
+            if (key != null && Accept("PRIMARY"))
+            {
+                Expect("KEY");
+                if (!Accept("CLUSTERED"))
+                    Accept("NONCLUSTERED");
+                Expect("(");
+                do
+                {
+                    key.Add(Name());
+                    if (!Accept("ASC"))
+                        Accept("DESC");
+                }
+                while (Accept(","));
+                Expect(")");
+                continue;
+            }
             string name = Name();
             var type = Type(collate: true);
             bool nullable = true;
@@ -516,6 +545,21 @@ public sealed class SqlBatch
                 _session.Changed(() => database.Tables.Insert(index, table));
             }
             Out.Done(TokenWriter.DoneMore, 0, null);
+        };
+    }
+
+    /// <summary>DELETE FROM a table: every row goes, and comes back on a rollback.</summary>
+    private Action Delete()
+    {
+        Expect("FROM");
+        var name = MultiPartName();
+        return () =>
+        {
+            var table = FindTable(Database(name), name);
+            var rows = table.Rows.ToList();
+            table.Rows.Clear();
+            _session.Changed(() => table.Rows.AddRange(rows));
+            Out.Done(TokenWriter.DoneMore, 0xC4, rows.Count);
         };
     }
 
@@ -655,7 +699,7 @@ public sealed class SqlBatch
     }
 
     private static bool IsKeyword(string word) =>
-        word.ToUpperInvariant() is "FROM" or "WHERE" or "ORDER" or "AND" or "OR" or "SET" or "SELECT" or "EXEC" or "IF" or "ELSE" or "USE" or "CREATE" or "DROP" or "INSERT"
+        word.ToUpperInvariant() is "FROM" or "WHERE" or "ORDER" or "AND" or "OR" or "SET" or "SELECT" or "EXEC" or "IF" or "ELSE" or "USE" or "CREATE" or "DROP" or "DELETE" or "INSERT"
             or "DECLARE" or "BEGIN" or "END" or "OUTPUT" or "OUT";
 
     private void Result(IReadOnlyList<Column> columns, List<object?[]> rows, string tableName)

@@ -317,6 +317,7 @@ public sealed class Session(TdsServer server, Stream stream, int id)
             }
             rows.Add(row);
         }
+        table.CheckKeys(rows);
         int start = table.Rows.Count;
         table.Rows.AddRange(rows);
         Changed(() => table.Rows.RemoveRange(start, rows.Count));

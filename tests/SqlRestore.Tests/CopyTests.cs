@@ -77,28 +77,52 @@ public sealed class CopyTests : IDisposable
     }
 
     [Fact]
-    public async Task AppendIntoAnotherShapeFailsThatTableAloneAndReplaceRecreatesIt()
+    public async Task AddRowsFailsATableWhoseKeysAreThereAlreadyAndLeavesIt()
     {
-        var (set, tables) = await Pubs("authors", "titles");
+        var (set, tables) = await Pubs("authors", "publishers");
         ITableExportService exporter = new EngineExportService(_reader, () => false);
         await exporter.CopyToServerAsync(set, [tables[0]], Target, ExistingTableMode.Append);
-        await Sql("CREATE TABLE dbo.titles_preview ([title_id] int NOT NULL)");
 
-        var existing = await exporter.ExistingTablesAsync(tables, Target);
-        var problem = Assert.Single(await exporter.IncompatibleTablesAsync(existing, Target));
         var append = await exporter.CopyToServerAsync(set, tables, Target, ExistingTableMode.Append);
 
-        Assert.Equal(2, existing.Count);
-        Assert.Equal(("titles", "the target table has 1 columns, the backup's table 10."), (problem.Table.Name, problem.Reason));
-        Assert.Equal("dbo.titles was not copied: the target table has 1 columns, the backup's table 10.", Assert.Single(append.Failed));
-        Assert.Equal(2 * tables[0].RowCount, (await Sql("SELECT * FROM dbo.authors_preview")).Count);
-        Assert.Empty(await Sql("SELECT * FROM dbo.titles_preview"));
+        Assert.Matches(@"^dbo\.authors was not copied: Violation of PRIMARY KEY constraint 'PK__authors___[0-9A-F]{16}'\. " +
+            @"Cannot insert duplicate key in object 'dbo\.authors_preview'\. The duplicate key value is \(172-32-1176\)\.$", Assert.Single(append.Failed));
+        Assert.Equal(await Rows(set, tables[0]), await Sql("SELECT * FROM dbo.authors_preview"));
+        Assert.Equal(await Rows(set, tables[1]), await Sql("SELECT * FROM dbo.publishers_preview"));
+    }
+
+    [Fact]
+    public async Task ReplaceRowsEmptiesTheTableAndKeepsItsKey()
+    {
+        var (set, tables) = await Pubs("authors");
+        ITableExportService exporter = new EngineExportService(_reader, () => false);
+        await exporter.CopyToServerAsync(set, tables, Target, ExistingTableMode.Append);
 
         var replace = await exporter.CopyToServerAsync(set, tables, Target, ExistingTableMode.Replace);
 
         Assert.Empty(replace.Failed);
-        Assert.Equal(tables[0].RowCount, (await Sql("SELECT * FROM dbo.authors_preview")).Count);
-        Assert.Equal(await Rows(set, tables[1]), await Sql("SELECT * FROM dbo.titles_preview"));
+        Assert.Equal(await Rows(set, tables[0]), await Sql("SELECT * FROM dbo.authors_preview"));
+        Assert.Contains("Violation of PRIMARY KEY", Assert.Single((await exporter.CopyToServerAsync(set, tables, Target, ExistingTableMode.Append)).Failed));
+    }
+
+    [Fact]
+    public async Task ATableOfAnotherShapeFailsUnderBothChoicesAndIsLeftAsItWas()
+    {
+        var (set, tables) = await Pubs("titles");
+        ITableExportService exporter = new EngineExportService(_reader, () => false);
+        await Sql("CREATE DATABASE [PubsCopy]", "master");
+        await Sql("CREATE TABLE dbo.titles_preview ([title_id] int NOT NULL)");
+        const string reason = "the target table has 1 columns, the backup's table 10.";
+
+        var existing = await exporter.ExistingTablesAsync(tables, Target);
+        var problem = Assert.Single(await exporter.IncompatibleTablesAsync(existing, Target));
+        var append = await exporter.CopyToServerAsync(set, tables, Target, ExistingTableMode.Append);
+        var replace = await exporter.CopyToServerAsync(set, tables, Target, ExistingTableMode.Replace);
+
+        Assert.Equal(("titles", reason), (problem.Table.Name, problem.Reason));
+        Assert.Equal("dbo.titles was not copied: " + reason, Assert.Single(append.Failed));
+        Assert.Equal("dbo.titles was not copied: " + reason, Assert.Single(replace.Failed));
+        Assert.Equal(reason, Assert.Single(await exporter.IncompatibleTablesAsync(existing, Target)).Reason);
     }
 
     // Gives a table's first row, then fails as an unreadable backup would.

@@ -6,8 +6,8 @@ namespace SqlRestore.Core.Export;
 
 /// <summary>
 /// Copies tables from a backup into a SQL Server database: each table is created from the backup's
-/// columns (or an existing one of the same shape is written into) and its rows go in with
-/// SqlBulkCopy, all in one transaction per table.
+/// columns and primary key (or an existing one of the same shape is written into, emptied first on
+/// Replace) and its rows go in with SqlBulkCopy, all in one transaction per table.
 /// </summary>
 public static class SqlServerCopier
 {
@@ -35,24 +35,26 @@ public static class SqlServerCopier
         {
             await using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(cancellationToken);
             var existing = await TargetColumnsAsync(connection, transaction, table.Schema, name, cancellationToken);
-            if (existing != null && existingTables == ExistingTableMode.Append)
+            if (existing != null)
             {
+                // A table of another shape fails under both choices; Replace empties one that fits.
                 if (Mismatch(columns, existing) is { } why)
                     throw new IncompatibleTableException($"{table.FullName} was not copied: {why}");
+                if (existingTables == ExistingTableMode.Replace)
+                    await ExecuteAsync(connection, transaction, "DELETE FROM " + target, cancellationToken);
             }
             else
             {
-                if (existing != null)
-                    await ExecuteAsync(connection, transaction, "DROP TABLE " + target, cancellationToken);
-                else
-                {
-                    await using var schema = new SqlCommand("SELECT SCHEMA_ID(@schema)", connection, transaction);
-                    schema.Parameters.AddWithValue("@schema", table.Schema);
-                    if (await schema.ExecuteScalarAsync(cancellationToken) is DBNull)
-                        await ExecuteAsync(connection, transaction, "CREATE SCHEMA " + Quote(table.Schema), cancellationToken);
-                }
+                await using var schema = new SqlCommand("SELECT SCHEMA_ID(@schema)", connection, transaction);
+                schema.Parameters.AddWithValue("@schema", table.Schema);
+                if (await schema.ExecuteScalarAsync(cancellationToken) is DBNull)
+                    await ExecuteAsync(connection, transaction, "CREATE SCHEMA " + Quote(table.Schema), cancellationToken);
                 var definitions = columns.Select(c => Quote(c.Column.Name) + " " + Definition(c.Column)
-                    + (c.Column.Collation is { } collation ? " COLLATE " + collation : "") + (c.Column.IsNullable ? " NULL" : " NOT NULL"));
+                    + (c.Column.Collation is { } collation ? " COLLATE " + collation : "") + (c.Column.IsNullable ? " NULL" : " NOT NULL")).ToList();
+                // The backup's primary key, unnamed, so that a preview table and the real one never clash on its name.
+                if (table.Indexes.FirstOrDefault(i => i.IsPrimaryKey) is { } key)
+                    definitions.Add("PRIMARY KEY " + (key.IsClustered ? "CLUSTERED" : "NONCLUSTERED") + " ("
+                        + string.Join(", ", key.KeyColumns.Select(k => Quote(k.Name) + (k.IsDescending ? " DESC" : " ASC"))) + ")");
                 await ExecuteAsync(connection, transaction, $"CREATE TABLE {target} ({string.Join(", ", definitions)})", cancellationToken);
             }
 

@@ -39,5 +39,5 @@ public static class DialogService
         return dialog;
     }
 
-    static TextBlock Text(string message) => new() { Text = message, TextWrapping = TextWrapping.Wrap, MaxWidth = 460 };
+    private static TextBlock Text(string message) => new() { Text = message, TextWrapping = TextWrapping.Wrap, MaxWidth = 460 };
 }

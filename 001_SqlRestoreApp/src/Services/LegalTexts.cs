@@ -9,7 +9,7 @@ public static class LegalTexts
 
     public static string ThirdPartyNotices { get; } = Read("ThirdPartyNotices.txt");
 
-    static string Read(string name)
+    private static string Read(string name)
     {
         using var stream = typeof(LegalTexts).Assembly.GetManifestResourceStream(name)
             ?? throw new InvalidOperationException($"The text {name} is missing from this build.");

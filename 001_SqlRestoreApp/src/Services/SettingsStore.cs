@@ -10,9 +10,9 @@ namespace SqlRestore.App.Services;
 /// </summary>
 public static class SettingsStore
 {
-    static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
-    static string? OverrideFolder => Environment.GetEnvironmentVariable("SQLRESTORE_SETTINGS_FOLDER") is { Length: > 0 } root
+    private static string? OverrideFolder => Environment.GetEnvironmentVariable("SQLRESTORE_SETTINGS_FOLDER") is { Length: > 0 } root
         ? Path.GetFullPath(root)
         : null;
 
@@ -22,7 +22,7 @@ public static class SettingsStore
     public static string Folder => OverrideFolder
         ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SqlRestore");
 
-    static string FilePath => Path.Combine(Folder, "settings.json");
+    private static string FilePath => Path.Combine(Folder, "settings.json");
 
     /// <summary>The saved settings; the defaults when there is no file or it cannot be read.</summary>
     public static AppSettings Load()

@@ -19,6 +19,8 @@ public partial class MainViewModel : ObservableObject
     private readonly StartViewModel _start;
     // The backup opened last; it stays behind the start and settings pages, so closing still waits for its work.
     private BackupViewModel? _backup;
+    // The page Settings was opened from; the licence banner opening Settings again keeps it.
+    private object? _beforeSettings;
     private List<CertificateKey> _certificates = [];
     private bool _closeConfirmed;
 
@@ -74,7 +76,22 @@ public partial class MainViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void OpenSettings() => CurrentPage = new SettingsViewModel(this);
+    private void OpenSettings()
+    {
+        if (CurrentPage is not SettingsViewModel)
+            _beforeSettings = CurrentPage;
+        CurrentPage = new SettingsViewModel(this);
+    }
+
+    /// <summary>Back to the backup page as it was when Settings was opened from it; otherwise home.</summary>
+    [RelayCommand]
+    private void LeaveSettings()
+    {
+        if (_beforeSettings is BackupViewModel page)
+            CurrentPage = page;
+        else
+            GoHome();
+    }
 
     /// <summary>Opens a backup into the backup page; a null path asks for the file first.</summary>
     public async Task OpenBackupAsync(string? path)

@@ -39,7 +39,6 @@ public sealed class BackupHeader
     public string? ServerName { get; private init; }
     public int SoftwareMajor { get; private init; }
     public string? SoftwareVersion { get; private init; }
-    public int DatabaseVersion { get; private init; }
     public DateTime? BackupStart { get; private init; }
     public DateTime? BackupFinish { get; private init; }
     public long BackupSizeBytes { get; private init; }
@@ -48,8 +47,6 @@ public sealed class BackupHeader
     /// <summary>Set from the SSET block's copy bit, which the configuration streams do not carry.</summary>
     public bool IsCopyOnly { get; internal set; }
 
-    public Lsn FirstLsn { get; private init; }
-    public Lsn LastLsn { get; private init; }
     public Lsn CheckpointLsn { get; private init; }
 
     /// <summary>For a differential, the checkpoint LSN of the full backup it is based on.</summary>
@@ -75,20 +72,16 @@ public sealed class BackupHeader
         var scin = Find(first, "SCIN");
         var lastScin = Find(last, "SCIN") ?? scin;
         if (scin is not { } s || lastScin is not { } l) return new BackupHeader();
-        var version = U16(s, 0x5E);
         return new BackupHeader
         {
             DatabaseName = Str(s, 0x68),
             ServerName = Str(s, 0x6C),
             SoftwareMajor = s[0x1B],
             SoftwareVersion = $"{s[0x1B]}.{s[0x1A]}.{U16(s, 0x18)}",
-            DatabaseVersion = version,
             BackupStart = MtfReader.DecodeDate(s.AsSpan(0x4D)),
             BackupFinish = MtfReader.DecodeDate(l.AsSpan(0x52)),
             BackupSizeBytes = (long)BinaryPrimitives.ReadUInt64LittleEndian(l.AsSpan(0x60)),
             IsDifferential = (char)s[0x57] == 'I',
-            FirstLsn = Lsn.Read(l.AsSpan(0x20)),
-            LastLsn = Lsn.Read(l.AsSpan(0x2A)),
             CheckpointLsn = Lsn.Read(l.AsSpan(0x34)),
             DifferentialBaseLsn = Lsn.Read(s.AsSpan(0x3E)),
             DifferentialBaseGuid = new Guid(s.AsSpan(0xC8, 16)),

@@ -12,15 +12,17 @@ public static class XpressHuffman
     private const int BlockSize = 65536;
 
     /// <summary>Decompresses <paramref name="input"/> into exactly the bytes of <paramref name="output"/>.</summary>
-    public static void Decompress(ReadOnlySpan<byte> input, Span<byte> output) => Decode(input, output.Length).CopyTo(output);
+    public static void Decompress(ReadOnlySpan<byte> input, byte[] output) => Decode(input, output, output.Length);
 
     /// <summary>Decompresses one chunk whose size is not given: it ends with the end symbol at the end of the input.</summary>
-    public static byte[] DecompressChunk(ReadOnlySpan<byte> input) => Decode(input, -1);
+    public static byte[] DecompressChunk(ReadOnlySpan<byte> input) => Decode(input, new byte[Math.Max(1024, input.Length * 4)], -1);
 
-    /// <summary>Decodes <paramref name="expected"/> bytes, or up to the final end symbol when it is -1.</summary>
-    private static byte[] Decode(ReadOnlySpan<byte> input, int expected)
+    /// <summary>
+    /// Decodes into <paramref name="output"/> <paramref name="expected"/> bytes, or up to the final end
+    /// symbol when it is -1, growing the array then.
+    /// </summary>
+    private static byte[] Decode(ReadOnlySpan<byte> input, byte[] output, int expected)
     {
-        var output = new byte[expected >= 0 ? expected : Math.Max(1024, input.Length * 4)];
         var table = new ushort[1 << 15];
         int done = 0, pos = 0, zeroWords = 0;
         while (expected < 0 || done < expected)

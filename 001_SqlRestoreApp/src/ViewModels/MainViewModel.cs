@@ -68,7 +68,6 @@ public partial class MainViewModel : ObservableObject
 
     // ---------- pages ----------
 
-    [RelayCommand]
     public void GoHome()
     {
         _start.RefreshRecent();

@@ -13,12 +13,8 @@ public class CompressionTests
     // giving 'a'..'v' 5 bits, 'w'..'z' and the end symbol 256 4 bits.
     private static readonly byte[] Example = BuildExample();
 
-    public CompressionTests()
-    {
-        // Opening a backup writes its index cache; it goes to a temporary folder.
-        Directory.CreateDirectory(Temp);
-        Environment.SetEnvironmentVariable("SQLRESTORE_INDEX_FOLDER", Path.Combine(Temp, "index"));
-    }
+    // The damaged copies go here; the index cache goes where TestData puts it for the whole run.
+    public CompressionTests() => Directory.CreateDirectory(Temp);
 
     private static byte[] BuildExample()
     {

@@ -38,13 +38,7 @@ public sealed class CopyTests : IDisposable
         return (set, names.Select(n => set.Tables.Single(t => t.Name == n)).ToList());
     }
 
-    async Task<List<object?[]>> Rows(BackupSetSummary set, TableInfo table)
-    {
-        var rows = new List<object?[]>();
-        await foreach (var row in _reader.ReadRowsAsync(set, table))
-            rows.Add(row);
-        return rows;
-    }
+    Task<List<object?[]>> Rows(BackupSetSummary set, TableInfo table) => TestData.Rows(_reader, set, table.Name);
 
     async Task<List<object?[]>> Sql(string sql, string database = "PubsCopy")
     {

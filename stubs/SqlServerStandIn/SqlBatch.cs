@@ -8,7 +8,7 @@ namespace SqlServerStandIn;
 
 public sealed class SqlBatch
 {
-    private enum Kind { Word, Quoted, Str, NStr, Num, Bin, Var, Sym, End }
+    private enum Kind { Word, Quoted, Str, NStr, Num, Var, Sym, End }
 
     private readonly record struct Token(Kind Kind, string Text);
 
@@ -20,9 +20,7 @@ public sealed class SqlBatch
     private sealed record Call(string Name, List<Expr> Args) : Expr;
     private sealed record Cast(Expr Inner, SqlType Type) : Expr;
     private sealed record Binary(string Op, Expr Left, Expr Right) : Expr;
-    private sealed record Not(Expr Inner) : Expr;
     private sealed record IsNull(Expr Inner, bool Negated) : Expr;
-    private sealed record In(Expr Inner, List<Expr> Values, bool Negated) : Expr;
     private sealed record Exists(Query Query) : Expr;
 
     private sealed record Item(Expr? Expr, string? Alias, string? Variable);
@@ -104,12 +102,6 @@ public sealed class SqlBatch
             if (c == '\'') { tokens.Add(new(Kind.Str, Quoted(s, ref i, 0, '\''))); continue; }
             if (c == '[') { tokens.Add(new(Kind.Quoted, Quoted(s, ref i, 0, ']'))); continue; }
             if (c == '"') { tokens.Add(new(Kind.Quoted, Quoted(s, ref i, 0, '"'))); continue; }
-            if (c == '0' && i + 1 < s.Length && (s[i + 1] == 'x' || s[i + 1] == 'X'))
-            {
-                for (i += 2; i < s.Length && Uri.IsHexDigit(s[i]); i++) { }
-                tokens.Add(new(Kind.Bin, s[(start + 2)..i]));
-                continue;
-            }
             if (char.IsDigit(c) || (c == '.' && i + 1 < s.Length && char.IsDigit(s[i + 1])))
             {
                 while (i < s.Length && (char.IsDigit(s[i]) || s[i] == '.')) i++;
@@ -157,8 +149,8 @@ public sealed class SqlBatch
 
     private Token Peek => _tokens[_pos];
 
-    private bool IsWord(string word, int ahead = 0) =>
-        _tokens[Math.Min(_pos + ahead, _tokens.Count - 1)] is { Kind: Kind.Word } t && t.Text.Equals(word, StringComparison.OrdinalIgnoreCase);
+    private bool IsWord(string word) =>
+        Peek is { Kind: Kind.Word } t && t.Text.Equals(word, StringComparison.OrdinalIgnoreCase);
 
     private bool Accept(string text)
     {
@@ -274,8 +266,7 @@ public sealed class SqlBatch
 
     private Action Use(string name) => () =>
     {
-        var database = Catalog.Database(name)
-            ?? throw new SqlError(911, $"Database '{name}' does not exist. Make sure that the name is entered correctly.");
+        var database = Catalog.Database(name) ?? throw Missing(name);
         Out.EnvChange(1, database.Name, _session.Database.Name);
         _session.Database = database;
         Out.Info(5701, $"Changed database context to '{database.Name}'.");
@@ -380,15 +371,14 @@ public sealed class SqlBatch
         var declaration = new SqlBatch(_session, args.Count > 1 ? Text(args[1].Value) : "", []);
         var inner = Variables();
         var outputs = new List<(string Inner, string Outer)>();
-        for (int i = 0; declaration.Peek.Kind != Kind.End; i++)
+        while (declaration.Peek.Kind != Kind.End)
         {
             string name = declaration.Variable();
             var type = declaration.Type(collate: false);
             declaration.Accept("OUTPUT");
             declaration.Accept("OUT");
             declaration.Accept(",");
-            var arg = args.Skip(2).FirstOrDefault(a => name.Equals(a.Name, StringComparison.OrdinalIgnoreCase))
-                ?? (i + 2 < args.Count && args[i + 2].Name == null ? args[i + 2] : null);
+            var arg = args.Skip(2).FirstOrDefault(a => name.Equals(a.Name, StringComparison.OrdinalIgnoreCase));
             inner[name] = (arg == null ? null : Converted(Eval(arg.Value, Scope.Empty), type), type);
             if (arg is { Output: true, Value: Param outer })
                 outputs.Add((name, outer.Name));
@@ -401,9 +391,8 @@ public sealed class SqlBatch
     /// <summary>sp_tablecollations_100: each column of a table with its collation, in TDS form and by name.</summary>
     private void TableCollations(List<string> procedure, Expr objectName)
     {
-        var database = procedure.Count >= 3 && procedure[^3] != "" ? Catalog.Database(procedure[^3]) ?? throw Missing(procedure[^3]) : _session.Database;
         var name = new SqlBatch(_session, Convert.ToString(Eval(objectName, Scope.Empty), CultureInfo.InvariantCulture) ?? "", []).MultiPartName();
-        var table = FindTable(name[^1].StartsWith('#') ? _session.Temp : database, name);
+        var table = FindTable(name[^1].StartsWith('#') ? _session.Temp : Database(procedure), name);
         Column[] columns =
         [
             new("colid", SqlType.Int, false), new("name", SqlType.SysName, false),
@@ -524,26 +513,15 @@ public sealed class SqlBatch
     private Action Drop()
     {
         Expect("TABLE");
-        bool ifExists = Accept("IF") && AcceptExists();
-        var names = new List<List<string>>();
-        do names.Add(MultiPartName());
-        while (Accept(","));
+        var name = MultiPartName();
         return () =>
         {
-            foreach (var name in names)
-            {
-                var database = Database(name);
-                var table = database.Table(name.Count >= 2 && name[^2] != "" ? name[^2] : "dbo", name[^1]);
-                if (table == null)
-                {
-                    if (ifExists)
-                        continue;
-                    throw new SqlError(3701, $"Cannot drop the table '{string.Join(".", name)}', because it does not exist or you do not have permission.", 11);
-                }
-                int index = database.Tables.IndexOf(table);
-                database.Tables.RemoveAt(index);
-                _session.Changed(() => database.Tables.Insert(index, table));
-            }
+            var database = Database(name);
+            var table = database.Table(SchemaName(name), name[^1])
+                ?? throw new SqlError(3701, $"Cannot drop the table '{string.Join(".", name)}', because it does not exist or you do not have permission.", 11);
+            int index = database.Tables.IndexOf(table);
+            database.Tables.RemoveAt(index);
+            _session.Changed(() => database.Tables.Insert(index, table));
             Out.Done(TokenWriter.DoneMore, 0, null);
         };
     }
@@ -563,26 +541,10 @@ public sealed class SqlBatch
         };
     }
 
-    private bool AcceptExists()
-    {
-        Expect("EXISTS");
-        return true;
-    }
-
     private Action InsertBulk()
     {
         var name = MultiPartName();
         var columns = ColumnList(definitions: false);
-        if (Accept("WITH"))
-        {
-            Expect("(");
-            while (!Accept(")"))
-            {
-                if (Peek.Kind == Kind.End)
-                    throw Syntax();
-                _pos++;
-            }
-        }
         return () =>
         {
             var table = FindTable(Database(name), name);
@@ -718,15 +680,18 @@ public sealed class SqlBatch
     private Database Database(List<string> name) =>
         name[^1].StartsWith('#') ? _session.Temp : name.Count >= 3 && name[^3] != "" ? Catalog.Database(name[^3]) ?? throw Missing(name[^3]) : _session.Database;
 
+    /// <summary>The schema a name gives, dbo when it gives none.</summary>
+    private static string SchemaName(List<string> name) => name.Count >= 2 && name[^2] != "" ? name[^2] : "dbo";
+
     private static string SchemaOf(Database database, List<string> name)
     {
-        string schema = name.Count >= 2 && name[^2] != "" ? name[^2] : "dbo";
+        string schema = SchemaName(name);
         return database.Schema(schema)
             ?? throw new SqlError(2760, $"The specified schema name \"{schema}\" either does not exist or you do not have permission to use it.");
     }
 
     private static Table FindTable(Database database, List<string> name) =>
-        database.Table(name.Count >= 2 && name[^2] != "" ? name[^2] : "dbo", name[^1])
+        database.Table(SchemaName(name), name[^1])
         ?? throw new SqlError(208, $"Invalid object name '{string.Join(".", name)}'.");
 
     /// <summary>The rows of a table or of one of the catalog views this server offers.</summary>
@@ -788,28 +753,15 @@ public sealed class SqlBatch
 
     private Expr AndExpression()
     {
-        var left = NotExpression();
+        var left = Comparison();
         while (Accept("AND"))
-            left = new Binary("AND", left, NotExpression());
+            left = new Binary("AND", left, Comparison());
         return left;
     }
-
-    private Expr NotExpression() => Accept("NOT") ? new Not(NotExpression()) : Comparison();
 
     private Expr Comparison()
     {
         var left = Additive();
-        if (IsWord("IN") || (IsWord("NOT") && IsWord("IN", 1)))
-        {
-            bool negated = Accept("NOT");
-            Expect("IN");
-            Expect("(");
-            var values = new List<Expr>();
-            do values.Add(Expression());
-            while (Accept(","));
-            Expect(")");
-            return new In(left, values, negated);
-        }
         if (Accept("IS"))
         {
             bool negated = Accept("NOT");
@@ -828,12 +780,8 @@ public sealed class SqlBatch
     private Expr Additive()
     {
         var left = Primary();
-        while (Peek.Kind == Kind.Sym && Peek.Text is "+" or "-")
-        {
-            string op = Peek.Text;
-            _pos++;
-            left = new Binary(op, left, Primary());
-        }
+        while (Accept("+"))
+            left = new Binary("+", left, Primary());
         return left;
     }
 
@@ -844,22 +792,13 @@ public sealed class SqlBatch
         {
             case Kind.Num:
                 _pos++;
-                if (int.TryParse(t.Text, CultureInfo.InvariantCulture, out int i))
-                    return new Lit(i, SqlType.Int);
-                if (long.TryParse(t.Text, CultureInfo.InvariantCulture, out long l))
-                    return new Lit(l, new SqlType("bigint"));
-                var d = decimal.Parse(t.Text, CultureInfo.InvariantCulture);
-                int scale = t.Text.Contains('.') ? t.Text.Length - t.Text.IndexOf('.') - 1 : 0;
-                return new Lit(d, new SqlType("numeric", Precision: (byte)Math.Max(t.Text.Count(char.IsDigit), 1), Scale: (byte)scale));
+                return new Lit(int.Parse(t.Text, CultureInfo.InvariantCulture), SqlType.Int);
             case Kind.Str:
                 _pos++;
                 return new Lit(t.Text, new SqlType("varchar", Math.Max(t.Text.Length, 1), Collation: _session.Database.Collation));
             case Kind.NStr:
                 _pos++;
                 return new Lit(t.Text, new SqlType("nvarchar", Math.Max(t.Text.Length, 1), Collation: _session.Database.Collation));
-            case Kind.Bin:
-                _pos++;
-                return new Lit(Convert.FromHexString(t.Text.Length % 2 == 1 ? "0" + t.Text : t.Text), new SqlType("varbinary", Math.Max(t.Text.Length / 2, 1)));
             case Kind.Var:
                 _pos++;
                 return t.Text.StartsWith("@@") ? new Global(t.Text[2..].ToUpperInvariant()) : new Param(t.Text);
@@ -870,8 +809,6 @@ public sealed class SqlBatch
             Expect(")");
             return inner;
         }
-        if (Accept("-"))
-            return new Binary("-", new Lit(0, SqlType.Int), Primary());
         if (Accept("NULL"))
             return new Lit(null, SqlType.Int);
         if (IsWord("EXISTS") && _tokens[_pos + 1].Text == "(")
@@ -928,13 +865,7 @@ public sealed class SqlBatch
                 : throw new SqlError(137, $"Must declare the scalar variable \"@@{g.Name}\".", 15);
             case Col c: return scope.Row[scope.Index(c.Name)];
             case Cast cast: return Converted(Eval(cast.Inner, scope), cast.Type);
-            case Not n: return Eval(n.Inner, scope) is bool b ? !b : null;
             case IsNull isNull: return (Eval(isNull.Inner, scope) == null) != isNull.Negated;
-            case In @in:
-                var tested = Eval(@in.Inner, scope);
-                if (tested == null)
-                    return null;
-                return @in.Values.Any(v => Eval(v, scope) is { } x && Compare(tested, x) == 0) != @in.Negated;
             case Exists exists: return Rows(exists.Query).Rows.Count > 0;
             case Binary { Op: "AND" } and: return Eval(and.Left, scope) is true && Eval(and.Right, scope) is true;
             case Binary { Op: "OR" } or: return Eval(or.Left, scope) is true || Eval(or.Right, scope) is true;
@@ -946,8 +877,6 @@ public sealed class SqlBatch
                 if (bin.Op == "+")
                     return left is string || right is string ? Convert.ToString(left, CultureInfo.InvariantCulture) + Convert.ToString(right, CultureInfo.InvariantCulture)
                         : Convert.ToDecimal(left, CultureInfo.InvariantCulture) + Convert.ToDecimal(right, CultureInfo.InvariantCulture);
-                if (bin.Op == "-")
-                    return Convert.ToDecimal(left, CultureInfo.InvariantCulture) - Convert.ToDecimal(right, CultureInfo.InvariantCulture);
                 int cmp = Compare(left, right);
                 return bin.Op switch { "=" => cmp == 0, "<>" or "!=" => cmp != 0, "<" => cmp < 0, ">" => cmp > 0, "<=" => cmp <= 0, _ => cmp >= 0 };
             case Call call: return Function(call, scope);
@@ -977,7 +906,7 @@ public sealed class SqlBatch
                     return null;
                 var parts = new SqlBatch(_session, objectName, []).MultiPartName();
                 var home = parts.Count >= 3 && parts[^3] != "" ? Catalog.Database(parts[^3]) : Database(parts);
-                return home?.Table(parts.Count >= 2 && parts[^2] != "" ? parts[^2] : "dbo", parts[^1])?.Id;
+                return home?.Table(SchemaName(parts), parts[^1])?.Id;
             case "HAS_PERMS_BY_NAME":
                 // The one login this server knows owns everything on it.
                 return 1;
@@ -1004,11 +933,11 @@ public sealed class SqlBatch
         Global => SqlType.Int,
         Col c => scope.Columns[scope.Index(c.Name)].Type,
         Cast cast => cast.Type,
-        Not or IsNull => new SqlType("bit"),
-        Binary { Op: "+" or "-" } bin when TypeOf(bin.Left, scope).IsCharacter => new SqlType("nvarchar", 4000, Collation: SqlType.DefaultCollation),
-        Binary { Op: "+" or "-" } => new SqlType("numeric", Precision: 38, Scale: 10),
+        IsNull => new SqlType("bit"),
+        Binary { Op: "+" } bin when TypeOf(bin.Left, scope).IsCharacter => new SqlType("nvarchar", 4000, Collation: SqlType.DefaultCollation),
+        Binary { Op: "+" } => new SqlType("numeric", Precision: 38, Scale: 10),
         Binary => new SqlType("bit"),
-        In or Exists => new SqlType("bit"),
+        Exists => new SqlType("bit"),
         Call { Name: "DB_ID" or "SCHEMA_ID" or "OBJECT_ID" or "HAS_PERMS_BY_NAME" } => SqlType.Int,
         Call { Name: "COALESCE" or "ISNULL" } call => TypeOf(call.Args[0], scope),
         Call { Name: "QUOTENAME" } => new SqlType("nvarchar", 258, Collation: SqlType.DefaultCollation),

@@ -29,6 +29,10 @@ public sealed record SqlType(string Name, int Length = 0, byte Precision = 0, by
         ["uniqueidentifier"] = (0x24, 0x24, 16),
     };
 
+    // The fixed-size types by the TDS type of their NOT NULL form.
+    private static readonly Dictionary<byte, string> FixedNames =
+        Sized.Where(p => p.Value.Fixed != p.Value.Token).ToDictionary(p => p.Value.Fixed, p => p.Key);
+
     /// <summary>Whether a NOT NULL column of this type is sent in its fixed-size TDS form, whose values carry no length.</summary>
     private bool SentFixed(bool nullable) => !nullable && Sized.TryGetValue(Name, out var s) && s.Fixed != s.Token;
 
@@ -63,16 +67,6 @@ public sealed record SqlType(string Name, int Length = 0, byte Precision = 0, by
             _ => new(name),
         };
     }
-
-    /// <summary>The type as SQL text, as in <c>varchar(40)</c>.</summary>
-    public override string ToString() => Name switch
-    {
-        "char" or "varchar" or "nchar" or "nvarchar" or "binary" or "varbinary" =>
-            $"{Name}({(Length == -1 ? "max" : Length.ToString(CultureInfo.InvariantCulture))})",
-        "decimal" or "numeric" => $"{Name}({Precision},{Scale})",
-        "time" or "datetime2" or "datetimeoffset" => $"{Name}({Scale})",
-        _ => Name,
-    };
 
     /// <summary>The numbers INFORMATION_SCHEMA.COLUMNS reports: character length, precision, scale, datetime precision.</summary>
     public (int? Chars, int? Precision, int? Scale, int? DatetimePrecision) Facts() => Name switch
@@ -160,20 +154,11 @@ public sealed record SqlType(string Name, int Length = 0, byte Precision = 0, by
     public static (SqlType Type, byte Token) ReadTypeInfo(BinaryReader r, bool inColumnMetadata)
     {
         byte t = r.ReadByte();
+        if (FixedNames.TryGetValue(t, out var fixedName))
+            return (new(fixedName), t);
         SqlType type;
         switch (t)
         {
-            case 0x30: type = new("tinyint"); break;
-            case 0x32: type = new("bit"); break;
-            case 0x34: type = new("smallint"); break;
-            case 0x38: type = new("int"); break;
-            case 0x7F: type = new("bigint"); break;
-            case 0x3B: type = new("real"); break;
-            case 0x3E: type = new("float"); break;
-            case 0x7A: type = new("smallmoney"); break;
-            case 0x3C: type = new("money"); break;
-            case 0x3A: type = new("smalldatetime"); break;
-            case 0x3D: type = new("datetime"); break;
             case 0x26 or 0x68 or 0x6D or 0x6E or 0x6F or 0x24:
                 int size = r.ReadByte();
                 type = new(Sized.First(p => p.Value.Token == t && (p.Value.Size == size || t is 0x68 or 0x24)).Key);
@@ -220,10 +205,10 @@ public sealed record SqlType(string Name, int Length = 0, byte Precision = 0, by
     /// </summary>
     public object? ReadValue(BinaryReader r, byte token, bool inRow)
     {
+        if (FixedNames.ContainsKey(token))
+            return Decode(r.ReadBytes(Sized[Name].Size));
         switch (token)
         {
-            case 0x30 or 0x32 or 0x34 or 0x38 or 0x7F or 0x3B or 0x3E or 0x7A or 0x3C or 0x3A or 0x3D:
-                return Decode(r.ReadBytes(Sized[Name].Size));
             case 0x62:
                 int total = r.ReadInt32();
                 if (total == 0)

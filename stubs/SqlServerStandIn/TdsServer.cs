@@ -85,7 +85,6 @@ public sealed class TdsServer : IDisposable
 /// <summary>One client connection: its login, current database, transaction and pending bulk load.</summary>
 public sealed class Session(TdsServer server, Stream stream, int id)
 {
-    private int _packetSize = 4096;
     private Database? _loginDatabase;
     private long _transactionId;
 
@@ -210,8 +209,8 @@ public sealed class Session(TdsServer server, Stream stream, int id)
         byte[] Bytes(int at) => b.AsSpan(Short(at), Short(at + 2) * 2).ToArray();
         string Text(int at) => Encoding.Unicode.GetString(Bytes(at));
 
-        _packetSize = Math.Clamp(BinaryPrimitives.ReadInt32LittleEndian(b.AsSpan(8)), 512, 32767);
-        Output.PacketData = _packetSize - 8;
+        int packetSize = Math.Clamp(BinaryPrimitives.ReadInt32LittleEndian(b.AsSpan(8)), 512, 32767);
+        Output.PacketData = packetSize - 8;
         string user = Text(40);
         // The password is sent with each byte's halves swapped and XORed with 0xA5.
         var password = Bytes(44).Select(x => (byte)((x ^ 0xA5) >> 4 | ((x ^ 0xA5) & 0x0F) << 4)).ToArray();
@@ -229,7 +228,7 @@ public sealed class Session(TdsServer server, Stream stream, int id)
         Output.EnvChange(7, Collations.Wire(target.Collation), []);
         Output.EnvChange(2, "us_english", "");
         Output.LoginAck(Server.Version);
-        Output.EnvChange(4, _packetSize.ToString(), "4096");
+        Output.EnvChange(4, packetSize.ToString(), "4096");
         Output.Done(0, 0, null);
     }
 
@@ -361,7 +360,7 @@ public sealed class Session(TdsServer server, Stream stream, int id)
 
     private void Send(byte type, byte[] payload)
     {
-        int chunk = _packetSize - 8;
+        int chunk = Output.PacketData;
         byte packet = 1;
         for (int offset = 0; offset < payload.Length || offset == 0; offset += chunk)
         {

@@ -60,20 +60,7 @@ public static class Format
     }
 
     /// <summary>The type as it is declared, e.g. "nvarchar(200)" or "decimal(19,4)".</summary>
-    public static string ColumnType(ColumnInfo column)
-    {
-        string type = column.TypeName;
-        string length = column.MaxLength == -1 ? "max" : column.MaxLength.ToString(CultureInfo.InvariantCulture);
-        return type switch
-        {
-            "varchar" or "char" or "varbinary" or "binary" => $"{type}({length})",
-            // The catalog counts these in bytes, two to a character.
-            "nvarchar" or "nchar" => $"{type}({(column.MaxLength == -1 ? "max" : (column.MaxLength / 2).ToString(CultureInfo.InvariantCulture))})",
-            "decimal" or "numeric" => $"{type}({column.Precision},{column.Scale})",
-            "datetime2" or "time" or "datetimeoffset" => $"{type}({column.Scale})",
-            _ => type,
-        };
-    }
+    public static string ColumnType(ColumnInfo column) => SqlServerCopier.TypeText(column, column.TypeName);
 
     /// <summary>
     /// A value as the preview grid shows it: NULL for null, and long binary or text values cut, so

@@ -124,14 +124,16 @@ public static class SqlServerCopier
             ? Mismatch(CsvExporter.Columns(table), existing)
             : null;
 
-    /// <summary>A column's type and nullability as SQL text, as in <c>varchar(40) NOT NULL</c>.</summary>
-    private static string Definition(ColumnInfo column)
-    {
+    /// <summary>A column's type as SQL text, as in <c>varchar(40)</c>.</summary>
+    private static string Definition(ColumnInfo column) =>
         // An alias type (as pubs' id) is created as its base type, which the target database has.
-        var type = (column.SystemTypeName ?? column.TypeName).ToLowerInvariant();
-        int length = type is "nchar" or "nvarchar" && column.MaxLength != -1 ? column.MaxLength / 2 : column.MaxLength;
-        return TypeText(type, length, column.Precision, column.Scale, column.Scale);
-    }
+        TypeText(column, (column.SystemTypeName ?? column.TypeName).ToLowerInvariant());
+
+    /// <summary>The column's type as it is declared when named <paramref name="type"/>, e.g. "nvarchar(200)" or "decimal(19,4)".</summary>
+    public static string TypeText(ColumnInfo column, string type) =>
+        // The catalog counts nchar and nvarchar lengths in bytes, two to a character.
+        TypeText(type, type is "nchar" or "nvarchar" && column.MaxLength != -1 ? column.MaxLength / 2 : column.MaxLength,
+            column.Precision, column.Scale, column.Scale);
 
     private static string TypeText(string type, int? length, int? precision, int? scale, int? fraction) => type switch
     {

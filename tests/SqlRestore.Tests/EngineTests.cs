@@ -151,6 +151,14 @@ public class EngineTests
         var steps = await Rows("striped/RestoreTimeStripe2.bak", both, "steps");
         Assert.Equal(Enumerable.Range(0, 30), steps.Select(r => (int)r[0]!));
         Assert.Equal(new DateTime(2017, 12, 15, 12, 49, 19, 447), steps[^1][1]);
+        // A stripe passed twice, or files that are not stripes of one backup, are not merged.
+        using (var stripe = BackupFile.Open(TestData.Path("striped/RestoreTimeStripe2a.bak")))
+        using (var pubs = BackupFile.Open(TestData.Path("pubs.bak")))
+        using (var other = BackupFile.Open(TestData.Path("dbareports.bak")))
+        {
+            Assert.Throws<InvalidOperationException>(() => BackupFile.MergeStripes([stripe, stripe]));
+            Assert.Throws<InvalidOperationException>(() => BackupFile.MergeStripes([pubs, other]));
+        }
 
         var chinook = await OpenSingle("stripe-missing/Chinook.bak");
         Assert.Equal([2], chinook.MissingStripes);

@@ -50,9 +50,11 @@ public sealed class BackupFile : IDisposable
         // Stripes are ordered by family sequence number, so each merged set's pages are built from
         // its parts in stripe order whatever order the files were passed in.
         var ordered = files.OrderBy(f => f.FamilySequenceNumber).ToList();
-        // All files must share one media set id. A file without a RAID stream keeps an empty id,
-        // so mixing it with striped files fails here.
-        if (ordered.Select(f => f.MediaSetId).Distinct().Count() != 1)
+        // All files must share one media set id, and each must be a different stripe. A file without
+        // a RAID stream keeps an empty id and number 1, so mixing it with striped files, passing
+        // several such files or passing a stripe twice fails here.
+        if (ordered.Select(f => f.MediaSetId).Distinct().Count() != 1 ||
+            ordered.Select(f => f.FamilySequenceNumber).Distinct().Count() != ordered.Count)
             throw new InvalidOperationException("These files do not belong to the same striped backup.");
 
         // Backup sets are interleaved on the media: every set has blocks on every stripe.

@@ -134,6 +134,17 @@ public class EngineTests
         Assert.Equal(Enumerable.Range(0, 30), steps.Select(r => (int)r[0]!));
         Assert.Equal(30, combined.Tables.Single(t => t.Name == "steps").RowCount);
         Assert.Equal((29, new DateTime(2019, 5, 2, 21, 15, 26, 243)), ((int)steps[^1][0]!, (DateTime)steps[^1][1]!));
+
+        // A damaged backup in the folder (its first file record cut to 8 bytes) is skipped in the search.
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        File.Copy(diff.BackupPath!, Path.Combine(folder, "diff.bak"));
+        File.Copy(full.BackupPath, Path.Combine(folder, "full.bak"));
+        var damaged = await File.ReadAllBytesAsync(full.BackupPath);
+        damaged[4378 + 4] = 8;
+        damaged[4378 + 5] = 0;
+        await File.WriteAllBytesAsync(Path.Combine(folder, "damaged.bak"), damaged);
+        var moved = diff with { BackupPath = Path.Combine(folder, "diff.bak") };
+        Assert.EndsWith("full.bak", Assert.Single(await inspector.FindBaseAsync(moved)).BackupPath);
     }
 
     [Fact]

@@ -225,7 +225,8 @@ public sealed class BackupInspector : IBackupInspector
                     });
                 }
             }
-            catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException or EncryptedBackupException)
+            catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException or EncryptedBackupException
+                                          or ArgumentOutOfRangeException or IndexOutOfRangeException)
             {
                 // A file that is not a readable backup simply has no base to offer.
             }

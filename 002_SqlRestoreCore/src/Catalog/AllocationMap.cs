@@ -270,7 +270,8 @@ public sealed class AllocationMap(PageStore pages)
             }
             iam = header.NextPage;
         }
-        return candidates;
+        // A page named both in a single page slot and in a marked extent is listed once.
+        return [.. candidates.Distinct()];
     }
 
     private Dictionary<long, List<PageEntry>> Scan(string reason)

@@ -61,6 +61,14 @@ public class RowFormatTests
         Assert.Equal("-100000000000000000000000000000000000.05", ValueDecoder.Decode(TypeId.Decimal,
             Convert.FromHexString("0005000000A036F400D946DAD510EE8507"), 38, 2, 0));
 
+    [Fact]
+    public void DecimalDefaultWithAScaleAbove28IsRead() =>
+        Assert.Equal(1.5m, MissingColumnDefault.FromDefinition("((1.5))", TypeId.Decimal, 30));
+
+    [Fact]
+    public void ScaledColumnstoreValueOfARealColumnIsAFloat() =>
+        Assert.IsType<float>(Core.Rows.Columnstore.ColumnstoreValues.FromScaledFloat(Column(1, TypeId.Real, 4), 314, 100));
+
     private static SysRsCol Column(int id, byte xtype, int length, int offset = 0) =>
         new(1, id, id, xtype | length << 8, 0, 0, 0, 0, offset, id, 0);
 

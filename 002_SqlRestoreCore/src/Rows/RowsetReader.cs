@@ -79,8 +79,9 @@ public static partial class MissingColumnDefault
                 (byte)TypeId.SmallInt => (short)number,
                 (byte)TypeId.Int => (int)number,
                 (byte)TypeId.BigInt => (long)number,
+                // A decimal holds at most 28 fraction digits, so a larger scale rounds to 28.
                 (byte)TypeId.Decimal or (byte)TypeId.Numeric =>
-                    Math.Round(number, scale),
+                    Math.Round(number, Math.Min(scale, (byte)28)),
                 (byte)TypeId.Money or (byte)TypeId.SmallMoney =>
                     Math.Round(number, 4),
                 (byte)TypeId.Float => (double)number,

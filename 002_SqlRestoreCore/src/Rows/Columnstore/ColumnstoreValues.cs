@@ -74,7 +74,7 @@ internal static class ColumnstoreValues
         // The id holds the value multiplied by the magnitude; id 314 with magnitude 100 gives
         // 3.14.
         var d = id / magnitude;
-        return c.XType == 59 ? (float)d : d;
+        return c.XType == 59 ? (object)(float)d : d;
     }
 
     private static long Pow10(int n)

@@ -197,7 +197,7 @@ public static class TableDetails
             }
             ReadOnlySpan<byte> text = r.Variable(2, out bool isNull);
             return ((Int32(r, 5), Int32(r, 9)),
-                isNull ? null : Encoding.UTF8.GetString(text));
+                isNull ? null : Encoding.Unicode.GetString(text));
         }))
         {
             // Parse<T> with a value tuple cannot return null, so every row, rejected ones

@@ -29,8 +29,10 @@ public sealed class CertificateKey : IDisposable
     public static CertificateKey Load(string certificatePath, string privateKeyPath, string password)
     {
         using var certificate = X509CertificateLoader.LoadCertificateFromFile(certificatePath);
-        var privateKey = PvkReader.Read(privateKeyPath, password);
+        // The public key is checked first, so a certificate without one fails before the private
+        // key is read.
         using var publicKey = certificate.GetRSAPublicKey() ?? throw new CryptographicException("The certificate has no RSA key.");
+        var privateKey = PvkReader.Read(privateKeyPath, password);
 
         // The moduli are compared so that a .pvk from another certificate fails here rather than
         // later as a failed decryption of every key.

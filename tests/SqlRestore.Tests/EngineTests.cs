@@ -137,6 +137,19 @@ public class EngineTests
     }
 
     [Fact]
+    public void DifferentialWhoseChangeMapLeavesOutExtentZeroIsStillComputed()
+    {
+        // The DCM page 1:6 sits at byte 57,856 and its bitmap 194 bytes further; extent 0 is still
+        // in the stream when its change bit is clear.
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "diff.bak");
+        var bytes = File.ReadAllBytes(TestData.Path("differential/RestoreTimeClean2.bak"));
+        bytes[57_856 + 194] &= 0xFE;
+        File.WriteAllBytes(path, bytes);
+        using var diff = BackupFile.Open(path);
+        Assert.True(diff.Sets[0].Pages!.IsComputed);
+    }
+
+    [Fact]
     public async Task StripesAreFoundAndAMissingOneIsReported()
     {
         var folder = Directory.CreateTempSubdirectory("stripe-").FullName;

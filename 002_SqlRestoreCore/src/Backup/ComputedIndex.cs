@@ -203,7 +203,8 @@ internal sealed class ComputedIndex
                 // Inverted so that a set bit means the extent is in the backup, the same sense as
                 // Bits.
                 ReadBitmap(buffer, interval.Bits, invert: true);
-                // A differential holds only the extents its DCM page marks as changed.
+                // A differential holds only the extents its DCM page marks as changed, besides the
+                // extents claimed below.
                 ulong[]? diff = null;
                 if (header.IsDifferential)
                 {
@@ -235,12 +236,13 @@ internal sealed class ComputedIndex
                     // Next PFS page: one every 8,088 pages.
                     e += 8088 - ((long)i * PagesPerInterval + e) % 8088;
                 }
-                // Allocation pages always lie in extent 0, so it is always present. For a
-                // differential, the DCM mask can still remove it.
+                // Allocation pages always lie in extent 0, so it is always present. A differential
+                // holds it and the PFS extents whether or not they changed, so the DCM mask keeps
+                // them.
                 claimed[0] |= 1; // extent 0 holds the allocation pages
                 for (var w = 0; w < WordsPerInterval; w++) interval.Bits[w] |= claimed[w];
                 if (diff != null)
-                    for (var w = 0; w < WordsPerInterval; w++) interval.Bits[w] &= diff[w];
+                    for (var w = 0; w < WordsPerInterval; w++) interval.Bits[w] &= diff[w] | claimed[w];
                 // Bits past the interval's extents name no extent and are cleared.
                 for (var n = (int)scope; n < WordsPerInterval * 64; n++)
                     interval.Bits[n / 64] &= ~(1UL << (n % 64));

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using SqlRestore.Core.Backup;
@@ -183,6 +184,23 @@ public class EngineTests
             Assert.DoesNotContain(first.Sets[0].Pages!.IndexNotes, n => n.Contains("index cache"));
         using var second = BackupFile.Open(path);
         Assert.Contains(second.Sets[0].Pages!.IndexNotes, n => n.StartsWith("index loaded from the index cache"));
+    }
+
+    [Fact]
+    public void CacheEntryWithAHugePageCountIsAMiss()
+    {
+        // One stripe alone is indexed by the linear pass, so its entry holds a page catalogue.
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "stripe.bak");
+        File.Copy(TestData.Path("striped/RestoreTimeStripe2.bak"), path);
+        string entry;
+        using (var first = BackupFile.Open(path))
+            entry = (string)typeof(IndexCache).GetMethod("FileOf", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [first])!;
+        var bytes = File.ReadAllBytes(entry);
+        Assert.Equal(2, bytes[58]); // the catalogue kind, then its page count
+        BitConverter.GetBytes(int.MaxValue).CopyTo(bytes, 59);
+        File.WriteAllBytes(entry, bytes);
+        using var second = BackupFile.Open(path);
+        Assert.DoesNotContain(second.Sets[0].Pages!.IndexNotes, n => n.Contains("index cache"));
     }
 
     [Fact]

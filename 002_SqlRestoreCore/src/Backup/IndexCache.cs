@@ -351,9 +351,10 @@ public static class IndexCache
         else if (kind == 2)
         {
             // int.MaxValue rejects only negative counts. Any larger bad count fails later, at the
-            // end of the stream or at the hash.
+            // end of the stream or at the hash; the dictionary is sized for no more entries than the
+            // file holds at 38 bytes each, so such a count cannot ask for more memory than there is.
             int pages = Checked(r.ReadInt32(), int.MaxValue);
-            entries   = new Dictionary<PageId, PageStore.PageInfo>(pages);
+            entries   = new Dictionary<PageId, PageStore.PageInfo>((int)Math.Min(pages, r.BaseStream.Length / 38));
             for (int i = 0; i < pages; i++)
             {
                 PageId id = new PageId(r.ReadInt16(), r.ReadInt32());

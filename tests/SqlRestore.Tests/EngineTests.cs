@@ -4,6 +4,7 @@ using System.Text;
 using SqlRestore.Core.Backup;
 using SqlRestore.Core.Export;
 using SqlRestore.Core.Inspection;
+using SqlRestore.Core.Pages;
 
 namespace SqlRestore.Tests;
 
@@ -184,6 +185,22 @@ public class EngineTests
             Assert.DoesNotContain(first.Sets[0].Pages!.IndexNotes, n => n.Contains("index cache"));
         using var second = BackupFile.Open(path);
         Assert.Contains(second.Sets[0].Pages!.IndexNotes, n => n.StartsWith("index loaded from the index cache"));
+    }
+
+    [Fact]
+    public void PageInfoAfterAFallBackGivesWhereThePageIs()
+    {
+        using var bak = BackupFile.Open(TestData.Path("pubs.bak"));
+        var set = bak.Sets[0];
+        // A persisted index one extent off: the boot page's slot holds page 1:17, and the read falls back.
+        var right = set.Pages!.Snapshot().Computed;
+        var wrong = new ComputedIndex { StreamLength = right.StreamLength };
+        wrong.Files[1] = new ComputedIndex.FileMap { FileId = 1, Offset = right.Files[1].Offset + 8 * 8192 };
+        wrong.Files[1].Intervals.AddRange(right.Files[1].Intervals);
+        var store = new PageStore(bak, set.DataStreams, wrong, null, false, 0, false, 0);
+        Assert.True(store.TryGetInfo(new PageId(1, 9), out var info));
+        Assert.True(set.Pages.TryGetInfo(new PageId(1, 9), out var real));
+        Assert.Equal(real.Offset, info.Offset);
     }
 
     [Fact]

@@ -462,9 +462,9 @@ public sealed class PageStore
     public bool TryGetInfo(PageId id, out PageInfo info)
     {
         Span<byte> h = stackalloc byte[PageHeader.Size];
-        // ReadStored may fall back and move the page. The offset reported is the one located
-        // before that read.
-        if (TryLocate(id, out var source, out long off, out byte layer) && ReadStored(id, h))
+        // ReadStored may fall back and move the page, so the page is located after that read, where
+        // it now is.
+        if (ReadStored(id, h) && TryLocate(id, out var source, out long off, out byte layer))
         {
             var hdr = PageHeader.Read(h);
             info = new PageInfo(off, hdr.Type, hdr.Level, hdr.FlagBits, hdr.AllocationUnitId, hdr.PrevPage, hdr.NextPage, layer);

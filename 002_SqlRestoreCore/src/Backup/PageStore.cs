@@ -115,7 +115,9 @@ public sealed class PageStore
         var total = _streams.Sum(s => s.Length);
         long done = 0;
         var chunk = new byte[PagesPerRead * PageSize];
+        // A fallback scans again the streams the constructor already counted.
         UnformattedPages = 0;
+        SkippedStreams = 0;
         for (int i = 0; i < _streams.Count; i++)
         {
             Scan(_streams[i], chunk, index, isFirst: i == 0,

@@ -72,6 +72,7 @@ public sealed class PageStore
             // The extra pages are kept next to the computed slots, and ReadRun skips any slot
             // whose page the extras also hold.
             foreach (var (id, info) in extras) computed.Extra[id] = info.Offset;
+            _otherUnformatted = UnformattedPages;
             progress?.Invoke(total, total);
             return;
         }
@@ -424,9 +425,9 @@ public sealed class PageStore
             run.Add(slot);
         }
         foreach (var p in ReadRun(run, chunk, extra, ref unformatted)) yield return p;
-        // The count is set only once the enumeration has run through all the slots, so it holds no
-        // value until the infos have been enumerated.
-        UnformattedPages = unformatted;
+        // The slots are counted only once the enumeration has run through all of them, so until the
+        // infos have been enumerated the count holds only the other streams' pages.
+        UnformattedPages = _otherUnformatted + unformatted;
 
         // The extras come from the other data streams and are read one by one.
         var page = new byte[PageHeader.Size];
@@ -569,6 +570,7 @@ public sealed class PageStore
         SkippedStreams = skippedStreams;
         IsIncomplete = isIncomplete;
         UnformattedPages = unformattedPages;
+        _otherUnformatted = unformattedPages;   // saved before any slot was counted
         if (scanned is not null) _encryptedPages = scanned.Values.Count(i => TdeDecryptor.IsEncryptedFlags(i.Flags));
         IndexNotes.Add(computed is not null
             ? "index loaded from the index cache (computed from the allocation pages)"
@@ -593,6 +595,10 @@ public sealed class PageStore
 
     /// <summary>Pages in the data streams whose header does not look like a page header.</summary>
     public long UnformattedPages { get; private set; }
+
+    /// <summary>The unformatted pages of the data streams after the first, which a computed index
+    /// scans when it is built; the count of its own slots is added to them.</summary>
+    private long _otherUnformatted;
 
     /// <summary>
     /// Whether the first data stream opens with a page that is neither a page header nor all zeros,

@@ -304,8 +304,12 @@ public sealed class PageStore
             {
                 var page = new byte[PageSize];
                 // Only a page whose header really says PFS is cached; otherwise null is cached, so
-                // the missing map is looked up only once.
-                _pfs[pfsId] = pfs = ReadStored(pfsId, page) && PageHeader.Read(page).Type == PageType.Pfs ? page : null;
+                // the missing map is looked up only once. An encrypted PFS page is read here without
+                // being decrypted, so it counts as no map and is not cached, since IsAllocated takes
+                // the cached pages as decrypted.
+                pfs = ReadStored(pfsId, page) && PageHeader.Read(page).Type == PageType.Pfs ? page : null;
+                if (pfs is not null && TdeDecryptor.IsEncrypted(pfs)) pfs = null;
+                else _pfs[pfsId] = pfs;
             }
         }
         // With no PFS to go by, whatever the index holds for the page is taken as allocated.

@@ -321,6 +321,9 @@ public sealed class PageStore
     /// </summary>
     private void FallBack(string reason)
     {
+        // The PFS cache is locked before the index, as the PFS checks do: they hold the cache while
+        // they read through the index, so the opposite order could deadlock with them.
+        lock (_pfs)
         lock (_lock)
         {
             // A second caller that gets here after a fallback has already run finds the computed

@@ -1,8 +1,10 @@
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using SqlRestore.Core.Backup;
 using SqlRestore.Core.Export;
 using SqlRestore.Core.Inspection;
+using SqlRestore.Core.Pages;
 
 namespace SqlRestore.Tests;
 
@@ -148,6 +150,19 @@ public class EngineTests
     }
 
     [Fact]
+    public void DifferentialWhoseChangeMapLeavesOutExtentZeroIsStillComputed()
+    {
+        // The DCM page 1:6 sits at byte 57,856 and its bitmap 194 bytes further; extent 0 is still
+        // in the stream when its change bit is clear.
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "diff.bak");
+        var bytes = File.ReadAllBytes(TestData.Path("differential/RestoreTimeClean2.bak"));
+        bytes[57_856 + 194] &= 0xFE;
+        File.WriteAllBytes(path, bytes);
+        using var diff = BackupFile.Open(path);
+        Assert.True(diff.Sets[0].Pages!.IsComputed);
+    }
+
+    [Fact]
     public async Task StripesAreFoundAndAMissingOneIsReported()
     {
         var folder = Directory.CreateTempSubdirectory("stripe-").FullName;
@@ -189,6 +204,39 @@ public class EngineTests
             Assert.DoesNotContain(first.Sets[0].Pages!.IndexNotes, n => n.Contains("index cache"));
         using var second = BackupFile.Open(path);
         Assert.Contains(second.Sets[0].Pages!.IndexNotes, n => n.StartsWith("index loaded from the index cache"));
+    }
+
+    [Fact]
+    public void PageInfoAfterAFallBackGivesWhereThePageIs()
+    {
+        using var bak = BackupFile.Open(TestData.Path("pubs.bak"));
+        var set = bak.Sets[0];
+        // A persisted index one extent off: the boot page's slot holds page 1:17, and the read falls back.
+        var right = set.Pages!.Snapshot().Computed;
+        var wrong = new ComputedIndex { StreamLength = right.StreamLength };
+        wrong.Files[1] = new ComputedIndex.FileMap { FileId = 1, Offset = right.Files[1].Offset + 8 * 8192 };
+        wrong.Files[1].Intervals.AddRange(right.Files[1].Intervals);
+        var store = new PageStore(bak, set.DataStreams, wrong, null, false, 0, false, 0);
+        Assert.True(store.TryGetInfo(new PageId(1, 9), out var info));
+        Assert.True(set.Pages.TryGetInfo(new PageId(1, 9), out var real));
+        Assert.Equal(real.Offset, info.Offset);
+    }
+
+    [Fact]
+    public void CacheEntryWithAHugePageCountIsAMiss()
+    {
+        // One stripe alone is indexed by the linear pass, so its entry holds a page catalogue.
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "stripe.bak");
+        File.Copy(TestData.Path("striped/RestoreTimeStripe2.bak"), path);
+        string entry;
+        using (var first = BackupFile.Open(path))
+            entry = (string)typeof(IndexCache).GetMethod("FileOf", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [first])!;
+        var bytes = File.ReadAllBytes(entry);
+        Assert.Equal(2, bytes[58]); // the catalogue kind, then its page count
+        BitConverter.GetBytes(int.MaxValue).CopyTo(bytes, 59);
+        File.WriteAllBytes(entry, bytes);
+        using var second = BackupFile.Open(path);
+        Assert.DoesNotContain(second.Sets[0].Pages!.IndexNotes, n => n.Contains("index cache"));
     }
 
     [Fact]

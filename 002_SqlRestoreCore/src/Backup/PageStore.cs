@@ -72,6 +72,7 @@ public sealed class PageStore
             // The extra pages are kept next to the computed slots, and ReadRun skips any slot
             // whose page the extras also hold.
             foreach (var (id, info) in extras) computed.Extra[id] = info.Offset;
+            _otherUnformatted = UnformattedPages;
             progress?.Invoke(total, total);
             return;
         }
@@ -115,7 +116,9 @@ public sealed class PageStore
         var total = _streams.Sum(s => s.Length);
         long done = 0;
         var chunk = new byte[PagesPerRead * PageSize];
+        // A fallback scans again the streams the constructor already counted.
         UnformattedPages = 0;
+        SkippedStreams = 0;
         for (int i = 0; i < _streams.Count; i++)
         {
             Scan(_streams[i], chunk, index, isFirst: i == 0,
@@ -301,8 +304,12 @@ public sealed class PageStore
             {
                 var page = new byte[PageSize];
                 // Only a page whose header really says PFS is cached; otherwise null is cached, so
-                // the missing map is looked up only once.
-                _pfs[pfsId] = pfs = ReadStored(pfsId, page) && PageHeader.Read(page).Type == PageType.Pfs ? page : null;
+                // the missing map is looked up only once. An encrypted PFS page is read here without
+                // being decrypted, so it counts as no map and is not cached, since IsAllocated takes
+                // the cached pages as decrypted.
+                pfs = ReadStored(pfsId, page) && PageHeader.Read(page).Type == PageType.Pfs ? page : null;
+                if (pfs is not null && TdeDecryptor.IsEncrypted(pfs)) pfs = null;
+                else _pfs[pfsId] = pfs;
             }
         }
         // With no PFS to go by, whatever the index holds for the page is taken as allocated.
@@ -314,6 +321,9 @@ public sealed class PageStore
     /// </summary>
     private void FallBack(string reason)
     {
+        // The PFS cache is locked before the index, as the PFS checks do: they hold the cache while
+        // they read through the index, so the opposite order could deadlock with them.
+        lock (_pfs)
         lock (_lock)
         {
             // A second caller that gets here after a fallback has already run finds the computed
@@ -422,9 +432,9 @@ public sealed class PageStore
             run.Add(slot);
         }
         foreach (var p in ReadRun(run, chunk, extra, ref unformatted)) yield return p;
-        // The count is set only once the enumeration has run through all the slots, so it holds no
-        // value until the infos have been enumerated.
-        UnformattedPages = unformatted;
+        // The slots are counted only once the enumeration has run through all of them, so until the
+        // infos have been enumerated the count holds only the other streams' pages.
+        UnformattedPages = _otherUnformatted + unformatted;
 
         // The extras come from the other data streams and are read one by one.
         var page = new byte[PageHeader.Size];
@@ -462,9 +472,9 @@ public sealed class PageStore
     public bool TryGetInfo(PageId id, out PageInfo info)
     {
         Span<byte> h = stackalloc byte[PageHeader.Size];
-        // ReadStored may fall back and move the page. The offset reported is the one located
-        // before that read.
-        if (TryLocate(id, out var source, out long off, out byte layer) && ReadStored(id, h))
+        // ReadStored may fall back and move the page, so the page is located after that read, where
+        // it now is.
+        if (ReadStored(id, h) && TryLocate(id, out var source, out long off, out byte layer))
         {
             var hdr = PageHeader.Read(h);
             info = new PageInfo(off, hdr.Type, hdr.Level, hdr.FlagBits, hdr.AllocationUnitId, hdr.PrevPage, hdr.NextPage, layer);
@@ -567,6 +577,7 @@ public sealed class PageStore
         SkippedStreams = skippedStreams;
         IsIncomplete = isIncomplete;
         UnformattedPages = unformattedPages;
+        _otherUnformatted = unformattedPages;   // saved before any slot was counted
         if (scanned is not null) _encryptedPages = scanned.Values.Count(i => TdeDecryptor.IsEncryptedFlags(i.Flags));
         IndexNotes.Add(computed is not null
             ? "index loaded from the index cache (computed from the allocation pages)"
@@ -591,6 +602,10 @@ public sealed class PageStore
 
     /// <summary>Pages in the data streams whose header does not look like a page header.</summary>
     public long UnformattedPages { get; private set; }
+
+    /// <summary>The unformatted pages of the data streams after the first, which a computed index
+    /// scans when it is built; the count of its own slots is added to them.</summary>
+    private long _otherUnformatted;
 
     /// <summary>
     /// Whether the first data stream opens with a page that is neither a page header nor all zeros,

@@ -159,6 +159,13 @@ public sealed class AppTests : IDisposable
         Assert.Equal(service.UnsupportedReason, banner.Message);
     }
 
+    [Fact]
+    public void AnUpdateFeedWithoutTlsFallsBackToTheDefaultFeed()
+    {
+        Assert.Equal("https://updates.example.org/feed", new VelopackUpdateService(" https://updates.example.org/feed", false).FeedUrl);
+        Assert.Equal(VelopackUpdateService.DefaultFeedUrl, new VelopackUpdateService("http://updates.example.org/feed", false).FeedUrl);
+    }
+
     sealed class Dialogs : IAppDialogs
     {
         public int Prompts;

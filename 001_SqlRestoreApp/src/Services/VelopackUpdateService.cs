@@ -23,8 +23,8 @@ public sealed class VelopackUpdateService : IUpdateService
 
     public VelopackUpdateService(string? feedUrl, bool betaChannel)
     {
-        // Any value that is not an absolute http or https URL, including null or blank, falls back
-        // to DefaultFeedUrl, so FeedUrl is never empty.
+        // Any value that is not an absolute https URL, including null, blank or plain http, falls
+        // back to DefaultFeedUrl, so FeedUrl is never empty and updates are never fetched without TLS.
         FeedUrl = ResolveFeedUrl(feedUrl);
         // Creation is deferred until first use, and a failure is kept in _error instead of thrown,
         // so constructing the service never fails.
@@ -67,7 +67,7 @@ public sealed class VelopackUpdateService : IUpdateService
 
     public static bool IsFeedUrl(string? value) =>
         Uri.TryCreate(value?.Trim(), UriKind.Absolute, out var uri)
-        && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp);
+        && uri.Scheme == Uri.UriSchemeHttps;
 
     /// <summary>
     /// Requires both an installed and a non-portable copy; a manager that failed to build also

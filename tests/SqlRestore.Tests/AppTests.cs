@@ -160,6 +160,17 @@ public sealed class AppTests : IDisposable
     }
 
     [Fact]
+    public async Task LaterDuringADownloadLeavesTheBannerClosed()
+    {
+        var banner = new UpdateBannerViewModel(new FakeUpdateService(), new AppSettings());
+        await banner.CheckAsync(userInitiated: false);
+        var download = banner.UpdateNowCommand.ExecuteAsync(null);
+        banner.LaterCommand.Execute(null);
+        await download;
+        Assert.Equal((false, UpdateState.Hidden), (banner.IsOpen, banner.State));
+    }
+
+    [Fact]
     public void AnUpdateFeedWithoutTlsFallsBackToTheDefaultFeed()
     {
         Assert.Equal("https://updates.example.org/feed", new VelopackUpdateService(" https://updates.example.org/feed", false).FeedUrl);

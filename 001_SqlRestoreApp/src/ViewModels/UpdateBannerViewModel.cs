@@ -37,6 +37,7 @@ public partial class UpdateBannerViewModel : ObservableObject
     private string _title = "";
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(StatusText))]
     private string _message = "";
 
     [ObservableProperty]
@@ -190,9 +191,11 @@ public partial class UpdateBannerViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            // A cancelled download offers the same update again.
-            Show(UpdateState.Available, InfoBarSeverity.Informational,
-                $"RalteVia Restore {_update.Version} is available", "The download was cancelled.");
+            // A download stopped by Later stays closed as Later left it; any other cancelled
+            // download offers the same update again.
+            if (!_downloadCts.IsCancellationRequested)
+                Show(UpdateState.Available, InfoBarSeverity.Informational,
+                    $"RalteVia Restore {_update.Version} is available", "The download was cancelled.");
         }
         catch (Exception ex)
         {

@@ -199,8 +199,8 @@ public partial class BackupViewModel : ObservableObject
     {
         // A new load cancels any load still running for this tab.
         _loadCts?.Cancel();
-        _loadCts = new CancellationTokenSource();
-        var ct = _loadCts.Token;
+        var cts = _loadCts = new CancellationTokenSource();
+        var ct = cts.Token;
         IsLoading = true;
         LoadError = null;
         try
@@ -225,7 +225,9 @@ public partial class BackupViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            LoadError = "Opening the backup file was cancelled.";
+            // A load replaced by a newer one leaves the error and the loading state to that one.
+            if (cts == _loadCts)
+                LoadError = "Opening the backup file was cancelled.";
             return null;
         }
         catch (Exception ex)
@@ -235,7 +237,8 @@ public partial class BackupViewModel : ObservableObject
         }
         finally
         {
-            IsLoading = false;
+            if (cts == _loadCts)
+                IsLoading = false;
         }
     }
 

@@ -247,6 +247,8 @@ public partial class App : Application
         }
         catch (ArgumentException) { return false; }
         catch (InvalidOperationException) { return false; }
+        // A process this user may not query, such as another user's, still counts as running.
+        catch (System.ComponentModel.Win32Exception) { return true; }
     }
 
     static async Task StartLicenseAsync(bool verify)
@@ -512,7 +514,9 @@ public partial class App : Application
         catch (Exception ex)
         {
             DebugLog.Write("snapshot failed: " + ex);
-            // Written next to the expected PNG, so a script that finds no image can read why.
+            // Written next to the expected PNG, so a script that finds no image can read why; the
+            // folder is made here too, since the failure may have come before Render made it.
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllText(path + ".error.txt", ex.ToString());
         }
         // A dialog opened for the capture is closed before the app shuts down.

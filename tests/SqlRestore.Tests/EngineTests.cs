@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using SqlRestore.Core.Backup;
+using SqlRestore.Core.Catalog;
 using SqlRestore.Core.Export;
 using SqlRestore.Core.Inspection;
 using SqlRestore.Core.Pages;
@@ -237,6 +238,21 @@ public class EngineTests
         File.WriteAllBytes(entry, bytes);
         using var second = BackupFile.Open(path);
         Assert.DoesNotContain(second.Sets[0].Pages!.IndexNotes, n => n.Contains("index cache"));
+    }
+
+    [Fact]
+    public void APageThatTheIamChainNamesTwiceIsListedOnce()
+    {
+        // authors' IAM page 1:285 (at byte 2,351,104, its bitmap record at 190) names data page 1:284 in
+        // a single page slot; marking extent 35 in its bitmap names the page a second time.
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "pubs.bak");
+        var bytes = File.ReadAllBytes(TestData.Path("pubs.bak"));
+        bytes[2_351_104 + 190 + 4 + 35 / 8] |= 1 << (35 % 8);
+        File.WriteAllBytes(path, bytes);
+        using var bak = BackupFile.Open(path);
+        var catalog = new DatabaseCatalog(bak.Sets[0]);
+        var (_, _, units) = catalog.BaseRowsets(catalog.Objects.First(o => o.Name == "authors").Id).First();
+        Assert.Equal([new PageId(1, 284)], catalog.Map.Pages(units.First(u => u.Type == AuType.InRow).Id).Select(p => p.Id));
     }
 
     [Fact]

@@ -210,12 +210,14 @@ public sealed class AllocationMap(PageStore pages)
         if (extents == null) return null;
 
         List<PageEntry> result = [];
+        // A page named both in a single page slot and in a marked extent is listed once.
+        HashSet<PageId> seen = [];
         Span<byte> header = stackalloc byte[HeaderSize];
         foreach (PageId id in extents)
         {
             // The bitmaps name every page of a marked extent, so pages of other units or
             // unallocated pages are filtered here.
-            if (!IsAllocated(id) || !pages.TryReadHeader(id, header)) continue;
+            if (!seen.Add(id) || !IsAllocated(id) || !pages.TryReadHeader(id, header)) continue;
             PageHeader page = PageHeader.Read(header);
             if (page.Type is PageType.Data or PageType.Index or PageType.Text or PageType.BlobOff
                 && page.AllocationUnitId == auid)
@@ -270,8 +272,7 @@ public sealed class AllocationMap(PageStore pages)
             }
             iam = header.NextPage;
         }
-        // A page named both in a single page slot and in a marked extent is listed once.
-        return [.. candidates.Distinct()];
+        return candidates;
     }
 
     private Dictionary<long, List<PageEntry>> Scan(string reason)

@@ -1004,12 +1004,12 @@ public partial class BackupViewModel : ObservableObject
 
         // The title names failures first and adds incomplete tables after them; notes alone give
         // "done, with notes".
-        string tt = result.Failed.Count > 0 ? $"{action}: {result.Failed.Count} {(result.Failed.Count == 1 ? "table was" : "tables were")} not {pastVerb}"
+        string warningTitle = result.Failed.Count > 0 ? $"{action}: {result.Failed.Count} {(result.Failed.Count == 1 ? "table was" : "tables were")} not {pastVerb}"
             : result.Incomplete.Count > 0 ? $"{action}: {result.Incomplete.Count} {(result.Incomplete.Count == 1 ? "table is" : "tables are")} incomplete"
             : action + ": done, with notes";
         if (result.Failed.Count > 0 && result.Incomplete.Count > 0)
-            tt += $", {result.Incomplete.Count} incomplete";
-        return (InfoBarSeverity.Warning, tt, done + "\n" + string.Join("\n", notes));
+            warningTitle += $", {result.Incomplete.Count} incomplete";
+        return (InfoBarSeverity.Warning, warningTitle, done + "\n" + string.Join("\n", notes));
     }
 
     private void ShowOperation(InfoBarSeverity severity, string title, string message, string? details = null)

@@ -452,11 +452,11 @@ public partial class BackupViewModel : ObservableObject
         // No duration when either time is missing or the finish is before the start.
         if (s.BackupStart is null || s.BackupFinish is null || s.BackupFinish < s.BackupStart)
             return "";
-        var take = s.BackupFinish.Value - s.BackupStart.Value;
+        var elapsed = s.BackupFinish.Value - s.BackupStart.Value;
         // Example: 1 h 5 min 30 s gives "(1 h 5 min)"; 90 s gives "(2 min)"; 45 s gives "(45 s)".
-        return take.TotalHours >= 1 ? $"  ({(int)take.TotalHours} h {take.Minutes} min)"
-            : take.TotalMinutes >= 1 ? $"  ({Math.Round(take.TotalMinutes):0} min)"
-            : $"  ({take.Seconds} s)";
+        return elapsed.TotalHours >= 1 ? $"  ({(int)elapsed.TotalHours} h {elapsed.Minutes} min)"
+            : elapsed.TotalMinutes >= 1 ? $"  ({Math.Round(elapsed.TotalMinutes):0} min)"
+            : $"  ({elapsed.Seconds} s)";
     }
 
     public IReadOnlyList<FileRow> Files => SelectedSet is not { } s ? Array.Empty<FileRow>()

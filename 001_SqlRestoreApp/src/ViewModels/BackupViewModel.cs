@@ -764,13 +764,13 @@ public partial class BackupViewModel : ObservableObject
     {
         // Each name is cut at its first dot, so schemas are counted case-insensitively. Every name
         // must hold a dot, as schema.table names do.
-        var names = tables.Select(t => t[..t.IndexOf('.')]).Distinct(StringComparer.OrdinalIgnoreCase).Count();
+        var schemaCount = tables.Select(t => t[..t.IndexOf('.')]).Distinct(StringComparer.OrdinalIgnoreCase).Count();
         var sample = string.Join(", ", tables.Take(5)) + (tables.Count > 5 ? ", …" : "");
         string named = tables.Count == 1 ? "The name of the schema of this table is"
-                     : names == 1 ? $"The name of the schema of these {tables.Count} tables is" : $"The names of the schemas of these {tables.Count} tables are";
+                     : schemaCount == 1 ? $"The name of the schema of these {tables.Count} tables is" : $"The names of the schemas of these {tables.Count} tables are";
         string result = copy
-            ? (tables.Count == 1 ? "It" : "They") + (names == 1 ? " would be created in a new schema of that name." : " would be created in new schemas of these names.")
-            : tables.Count == 1 ? "Its file gets that name." : names == 1 ? "Their files get that name." : "Their files get these names.";
+            ? (tables.Count == 1 ? "It" : "They") + (schemaCount == 1 ? " would be created in a new schema of that name." : " would be created in new schemas of these names.")
+            : tables.Count == 1 ? "Its file gets that name." : schemaCount == 1 ? "Their files get that name." : "Their files get these names.";
         return $"{named} not in the backup: {sample}. {result}";
     }
 

@@ -979,7 +979,7 @@ public partial class BackupViewModel : ObservableObject
     {
         // With a row limit, both the rows written and the rows in the source are shown, e.g. "1
         // table, 100 of 5,000 rows copied".
-        string done = result.RowLimit is { } limited_
+        string done = result.RowLimit != null
             ? $"{result.Tables} {(result.Tables == 1 ? "table" : "tables")}, {Format.Count(result.Rows)} of {Format.Count(result.SourceRows)} rows {pastVerb} to {result.Destination} (unlicensed preview). " +
               $"A license key {(pastVerb == "copied" ? "copies" : "exports")} all rows."
             : $"{result.Tables} {(result.Tables == 1 ? "table" : "tables")}, {Format.Count(result.Rows)} rows {pastVerb} to {result.Destination}.";

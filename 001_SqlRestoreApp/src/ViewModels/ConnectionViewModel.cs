@@ -226,7 +226,7 @@ public partial class ConnectionViewModel : ObservableObject
                 "DB_ID(@db)", conn);
             // An empty database name still goes as a parameter; the result is then ignored because
             // dbNote stays empty.
-            cmd.Parameters.AddWithValue("@db", (object)info.Database);
+            cmd.Parameters.AddWithValue("@db", info.Database);
             await using var reader = await cmd.ExecuteReaderAsync();
             await reader.ReadAsync();
             TestSucceeded = true;

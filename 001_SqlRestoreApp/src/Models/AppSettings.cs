@@ -202,10 +202,10 @@ public sealed class AppSettings
     /// <summary>Servers the user has connected to, most recent first.</summary>
     public List<SavedConnection> SavedConnections { get; set; } = new();
 
-    /// <summary>The last target the user picked, pre-filled on launch (#40).</summary>
+    /// <summary>The last target the user picked, pre-filled on launch.</summary>
     public SavedConnection? LastTarget { get; set; }
 
-    /// <summary>Where Export T-SQL/CSV last wrote, so the Save dialog reopens there (#40).</summary>
+    /// <summary>Where Export T-SQL/CSV last wrote, so the Save dialog reopens there.</summary>
     public string? LastExportFolder { get; set; }
 
     /// <summary>Certificates the user has imported for encrypted backups. Read back from the two

@@ -96,7 +96,7 @@ internal static class SampleData
             var unsupported = name == "Documents";                                   // compressed rows => demo the "only structure" state
 
             // Creation dates spread up to 900 days after the base date, plus up to 10 hours.
-            var created2 = created.AddDays(rng.Next(0, 900)).AddMinutes(rng.Next(0, 600));
+            var tableCreated = created.AddDays(rng.Next(0, 900)).AddMinutes(rng.Next(0, 600));
             // Modification dates fall within a 40-day window starting at 1 September 2026, plus up
             // to about a day of minutes.
             var modified = new DateTime(2026, 9, 1).AddDays(rng.Next(0, 40)).AddMinutes(rng.Next(0, 1400));
@@ -111,7 +111,7 @@ internal static class SampleData
                 IndexKB = indexPages,
                 UnusedKB = unusedPages,
                 ReservedKB = dataPages + indexPages + unusedPages,
-                Created = created2,
+                Created = tableCreated,
                 Modified = modified,
                 IsHeap = isHeap,
                 IndexCount = indexes + (isHeap ? 0 : 1),

@@ -88,7 +88,7 @@ internal static class SampleData
             var indexPages = Math.Max(indexes == 0 ? 0 : 16, (long)(dataPages * (0.04 + 0.07 * indexes) / 8) * 8 + (indexes == 0 ? 0 : 8));
             // Unused space is 0.5 % to 2.5 % of data plus index pages, rounded down to whole
             // pages, but never under one page.
-            var unusedPages = Math.Max(8, (long)(((double)(dataPages + indexPages)) * (0.005 + rng.NextDouble() * 0.02) / 8) * 8);
+            var unusedPages = Math.Max(8, (long)((dataPages + indexPages) * (0.005 + rng.NextDouble() * 0.02) / 8) * 8);
 
             // Heap status and the unreadable table are keyed by table name, not by schema and
             // name. Renaming these entries in Specs drops the special states.

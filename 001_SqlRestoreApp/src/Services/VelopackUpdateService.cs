@@ -154,15 +154,15 @@ public sealed class VelopackUpdateService : IUpdateService
     {
         // Throws if Handle is null or another type, so only results from this service's CheckAsync
         // may be passed in.
-        var (manager, velopack) = ((UpdateManager, UpdateInfo))update.Handle!;
-        await manager.DownloadUpdatesAsync(velopack, p => progress.Report(p), ct).ConfigureAwait(false);
+        var (manager, info) = ((UpdateManager, UpdateInfo))update.Handle!;
+        await manager.DownloadUpdatesAsync(info, p => progress.Report(p), ct).ConfigureAwait(false);
     }
 
     public void ApplyAndRestart(UpdateCheckResult update)
     {
-        var (manager, velopack) = ((UpdateManager, UpdateInfo))update.Handle!;
+        var (manager, info) = ((UpdateManager, UpdateInfo))update.Handle!;
         // Applies through the same manager that found the update, so a stable release found in
         // beta mode installs from the stable channel.
-        manager.ApplyUpdatesAndRestart(velopack.TargetFullRelease);
+        manager.ApplyUpdatesAndRestart(info.TargetFullRelease);
     }
 }

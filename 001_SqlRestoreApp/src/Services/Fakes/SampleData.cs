@@ -88,7 +88,7 @@ internal static class SampleData
             var indexPages = Math.Max(indexes == 0 ? 0 : 16, (long)(dataPages * (0.04 + 0.07 * indexes) / 8) * 8 + (indexes == 0 ? 0 : 8));
             // Unused space is 0.5 % to 2.5 % of data plus index pages, rounded down to whole
             // pages, but never under one page.
-            var unusedPages = Math.Max(8, (long)(((double)(dataPages + indexPages)) * (0.005 + rng.NextDouble() * 0.02) / 8) * 8);
+            var unusedPages = Math.Max(8, (long)((dataPages + indexPages) * (0.005 + rng.NextDouble() * 0.02) / 8) * 8);
 
             // Heap status and the unreadable table are keyed by table name, not by schema and
             // name. Renaming these entries in Specs drops the special states.
@@ -96,7 +96,7 @@ internal static class SampleData
             var unsupported = name == "Documents";                                   // compressed rows => demo the "only structure" state
 
             // Creation dates spread up to 900 days after the base date, plus up to 10 hours.
-            var created2 = created.AddDays(rng.Next(0, 900)).AddMinutes(rng.Next(0, 600));
+            var tableCreated = created.AddDays(rng.Next(0, 900)).AddMinutes(rng.Next(0, 600));
             // Modification dates fall within a 40-day window starting at 1 September 2026, plus up
             // to about a day of minutes.
             var modified = new DateTime(2026, 9, 1).AddDays(rng.Next(0, 40)).AddMinutes(rng.Next(0, 1400));
@@ -111,7 +111,7 @@ internal static class SampleData
                 IndexKB = indexPages,
                 UnusedKB = unusedPages,
                 ReservedKB = dataPages + indexPages + unusedPages,
-                Created = created2,
+                Created = tableCreated,
                 Modified = modified,
                 IsHeap = isHeap,
                 IndexCount = indexes + (isHeap ? 0 : 1),

@@ -23,14 +23,14 @@ public static partial class ValueDecoder {
 	/// The fallback returns the declared length for types that have no fixed size here.
 	/// </summary>
 	public static int FixedLength(byte xtype, int tiLength, byte precision, byte scale) => xtype switch {
-		0x7F => 8, 0x38 => 4, 0x34 => 2, 0x30 => 1, 0x68 => 1,
-		0x6A or 0x6C => DecimalLength(precision),
-		0x3C => 8, 0x7A => 4, 0x3E => 8, 0x3B => 4,
-		0x28 => 3, 0x29 => TimeLength(scale), 0x3D => 8, 0x2A => TimeLength(scale) + 3,
-		0x2B => TimeLength(scale) + 5, 0x3A => 4,
+		TypeId.BigInt => 8, TypeId.Int => 4, TypeId.SmallInt => 2, TypeId.TinyInt => 1, TypeId.Bit => 1,
+		TypeId.Decimal or TypeId.Numeric => DecimalLength(precision),
+		TypeId.Money => 8, TypeId.SmallMoney => 4, TypeId.Float => 8, TypeId.Real => 4,
+		TypeId.Date => 3, TypeId.Time => TimeLength(scale), TypeId.DateTime => 8, TypeId.DateTime2 => TimeLength(scale) + 3,
+		TypeId.DateTimeOffset => TimeLength(scale) + 5, TypeId.SmallDateTime => 4,
 		// binary, char and nchar take their declared length.
-		0xAD or 0xAF or 0xEF => tiLength,
-		0x24 => 16, 0xBD => 8,
+		TypeId.Binary or TypeId.Char or TypeId.NChar => tiLength,
+		TypeId.UniqueIdentifier => 16, TypeId.Timestamp => 8,
 		_ => tiLength,
 	};
 
@@ -45,37 +45,37 @@ public static partial class ValueDecoder {
 	/// </summary>
 	public static int TimeLength(int scale) => scale <= 2 ? 3 : scale <= 4 ? 4 : 5;
 
-	public static bool IsTextType(byte xtype) => xtype is 0x22 or 0x23 or 0x63;
+	public static bool IsTextType(byte xtype) => xtype is 0x22 or TypeId.Text or TypeId.NText;
 
 	/// <summary>
 	/// The span must be at least the length that FixedLength gives for the type, or the read
 	/// throws.
 	/// </summary>
 	public static object? Decode(byte xtype, ReadOnlySpan<byte> b, byte precision, byte scale, int collationId) => xtype switch {
-		0x7F => BinaryPrimitives.ReadInt64LittleEndian(b),
-		0x38 => BinaryPrimitives.ReadInt32LittleEndian(b),
-		0x34 => BinaryPrimitives.ReadInt16LittleEndian(b),
-		0x30 => b[0],
-		0x68 => b[0] != 0,
-		0x6A or 0x6C => DecimalValue(b, scale),
-		0x3C => MoneyValue(BinaryPrimitives.ReadInt64LittleEndian(b)),
-		0x7A => MoneyValue(BinaryPrimitives.ReadInt32LittleEndian(b)),
-		0x3E => BinaryPrimitives.ReadDoubleLittleEndian(b),
-		0x3B => BinaryPrimitives.ReadSingleLittleEndian(b),
-		0x28 => DateValue(b),
-		0x29 => TimeValue(b, scale),
-		0x3D => DateTimeValue(b),
-		0x2A => DateValue(b[TimeLength(scale)..]) + TimeValue(b, scale),
-		0x2B => DateTimeOffsetValue(b, scale),
+		TypeId.BigInt => BinaryPrimitives.ReadInt64LittleEndian(b),
+		TypeId.Int => BinaryPrimitives.ReadInt32LittleEndian(b),
+		TypeId.SmallInt => BinaryPrimitives.ReadInt16LittleEndian(b),
+		TypeId.TinyInt => b[0],
+		TypeId.Bit => b[0] != 0,
+		TypeId.Decimal or TypeId.Numeric => DecimalValue(b, scale),
+		TypeId.Money => MoneyValue(BinaryPrimitives.ReadInt64LittleEndian(b)),
+		TypeId.SmallMoney => MoneyValue(BinaryPrimitives.ReadInt32LittleEndian(b)),
+		TypeId.Float => BinaryPrimitives.ReadDoubleLittleEndian(b),
+		TypeId.Real => BinaryPrimitives.ReadSingleLittleEndian(b),
+		TypeId.Date => DateValue(b),
+		TypeId.Time => TimeValue(b, scale),
+		TypeId.DateTime => DateTimeValue(b),
+		TypeId.DateTime2 => DateValue(b[TimeLength(scale)..]) + TimeValue(b, scale),
+		TypeId.DateTimeOffset => DateTimeOffsetValue(b, scale),
 		// smalldatetime is two words: minutes past midnight, then days since 1900.
-		0x3A => Epoch1900.AddDays(BinaryPrimitives.ReadUInt16LittleEndian(b[2..])).AddMinutes(BinaryPrimitives.ReadUInt16LittleEndian(b)),
-		0x23 or 0xA7 or 0xAF => Collations.GetEncoding(collationId).GetString(b),
-		0x63 or 0xE7 or 0xEF => Encoding.Unicode.GetString(b),
-		0x22 or 0xA5 or 0xAD or 0xBD or 0xF0 => b.ToArray(),
-		0x24 => new Guid(b),
+		TypeId.SmallDateTime => Epoch1900.AddDays(BinaryPrimitives.ReadUInt16LittleEndian(b[2..])).AddMinutes(BinaryPrimitives.ReadUInt16LittleEndian(b)),
+		TypeId.Text or TypeId.Varchar or TypeId.Char => Collations.GetEncoding(collationId).GetString(b),
+		TypeId.NText or TypeId.NVarchar or TypeId.NChar => Encoding.Unicode.GetString(b),
+		0x22 or 0xA5 or TypeId.Binary or TypeId.Timestamp or 0xF0 => b.ToArray(),
+		TypeId.UniqueIdentifier => new Guid(b),
 		// A sql_variant carries its own base type.
 		0x62 => VariantValue(b),
-		0xF1 => BinaryXml.Decode(b),
+		TypeId.Xml => BinaryXml.Decode(b),
 		_ => b.ToArray(),
 	};
 
@@ -154,25 +154,25 @@ public static partial class ValueDecoder {
 		string? collation = null;
 		switch (type) {
 			// The properties here are precision then scale.
-			case 0x6A or 0x6C:
+			case TypeId.Decimal or TypeId.Numeric:
 				precision = b[2];
 				scale = b[3];
 				value = Decode(type, b[4..], precision, scale, 0);
 				break;
 			// The properties are a 2-byte field, read as a code page, a 4-byte value passed on as
 			// the collation, and then more bytes up to offset 8.
-			case 0xA7 or 0xAF or 0xE7 or 0xEF:
+			case TypeId.Varchar or TypeId.Char or TypeId.NVarchar or TypeId.NChar:
 				codePage = BinaryPrimitives.ReadUInt16LittleEndian(b[2..]);
 				int lcid = BinaryPrimitives.ReadInt32LittleEndian(b[4..]);
 				collation = SqlRestore.Core.Rows.Collations.Name(lcid);
 				value = Decode(type, b[8..], 0, 0, lcid);
 				break;
-			case 0xA5 or 0xAD:
+			case 0xA5 or TypeId.Binary:
 				codePage = BinaryPrimitives.ReadUInt16LittleEndian(b[2..]);
 				value = Decode(type, b[4..], 0, 0, 0);
 				break;
 			// Time-based types carry a single scale byte.
-			case 0x29 or 0x2A or 0x2B:
+			case TypeId.Time or TypeId.DateTime2 or TypeId.DateTimeOffset:
 				scale = b[2];
 				value = Decode(type, b[3..], 0, scale, 0);
 				break;

@@ -45,16 +45,16 @@ public static partial class MissingColumnDefault
             var raw = strings.Groups[1].Value.Replace("''", "'");
             return xtype switch
             {
-                (byte)TypeId.Text or (byte)TypeId.NText
-                    or (byte)TypeId.Char or (byte)TypeId.Varchar
-                    or (byte)TypeId.NChar or (byte)TypeId.NVarchar => raw,
-                (byte)TypeId.Date => DateTime.TryParse(
+                TypeId.Text or TypeId.NText
+                    or TypeId.Char or TypeId.Varchar
+                    or TypeId.NChar or TypeId.NVarchar => raw,
+                TypeId.Date => DateTime.TryParse(
                     raw, CultureInfo.InvariantCulture, DateTimeStyles.None,
                     out var d) ? d.Date : null,
-                (byte)TypeId.DateTime2 or (byte)TypeId.SmallDateTime or (byte)TypeId.DateTime
+                TypeId.DateTime2 or TypeId.SmallDateTime or TypeId.DateTime
                     => DateTime.TryParse(raw, CultureInfo.InvariantCulture,
                             DateTimeStyles.None, out var d2) ? d2 : null,
-                (byte)TypeId.UniqueIdentifier => Guid.TryParse(raw, out var g) ? g : null,
+                TypeId.UniqueIdentifier => Guid.TryParse(raw, out var g) ? g : null,
                 _ => null,
             };
         }
@@ -74,18 +74,18 @@ public static partial class MissingColumnDefault
             // below.
             return xtype switch
             {
-                (byte)TypeId.Bit => number != 0m,
-                (byte)TypeId.TinyInt => (byte)number,
-                (byte)TypeId.SmallInt => (short)number,
-                (byte)TypeId.Int => (int)number,
-                (byte)TypeId.BigInt => (long)number,
+                TypeId.Bit => number != 0m,
+                TypeId.TinyInt => (byte)number,
+                TypeId.SmallInt => (short)number,
+                TypeId.Int => (int)number,
+                TypeId.BigInt => (long)number,
                 // A decimal holds at most 28 fraction digits, so a larger scale rounds to 28.
-                (byte)TypeId.Decimal or (byte)TypeId.Numeric =>
+                TypeId.Decimal or TypeId.Numeric =>
                     Math.Round(number, Math.Min(scale, (byte)28)),
-                (byte)TypeId.Money or (byte)TypeId.SmallMoney =>
+                TypeId.Money or TypeId.SmallMoney =>
                     Math.Round(number, 4),
-                (byte)TypeId.Float => (double)number,
-                (byte)TypeId.Real => (float)number,
+                TypeId.Float => (double)number,
+                TypeId.Real => (float)number,
                 _ => null,
             };
         }
@@ -471,7 +471,7 @@ public sealed class RowsetReader
                     continue;
                 }
                 // Bit columns share a byte, so each one reads its own bit position.
-                row[c.Output] = c.XType == (byte)TypeId.Bit
+                row[c.Output] = c.XType == TypeId.Bit
                     ? (fixedBytes[0] & (1 << column.LeafBitPosition)) != 0
                     : ValueDecoder.Decode(c.XType, fixedBytes,
                         column.TiPrecision, column.TiScale, column.CollationId);

@@ -21,7 +21,6 @@ public sealed class LobReader(PageStore pages, CancellationToken cancellation = 
     public const long MaxLength = 0x7FFFFFFF;
 
     private const int Text16Length = 16;
-    private const int PageHeaderLength = 96;
     private const byte RootTree = 2;
     private const byte RootInline = 4;
     private const int InlineHeader = 12;
@@ -134,7 +133,7 @@ public sealed class LobReader(PageStore pages, CancellationToken cancellation = 
         int offset = PageHeader.SlotOffset(raw, slot);
         // At least fourteen bytes must fit, to read the record length and the type at offset
         // twelve.
-        if (offset < PageHeaderLength || offset + 14 > raw.Length)
+        if (offset < PageHeader.Size || offset + 14 > raw.Length)
         {
             throw new InvalidDataException(
                 $"The backup is damaged: LOB slot {slot} of page {page} points outside the page.");

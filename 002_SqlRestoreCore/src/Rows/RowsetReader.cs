@@ -259,7 +259,7 @@ public sealed class RowsetReader
     {
         // One page buffer is reused for every page, so decoded values must not keep references
         // into it.
-        var page = new byte[8192];
+        var page = new byte[PageHeader.PageSize];
         foreach (var entry in LeafPages())
         {
             // An unreadable leaf page is skipped whole and is not counted in SkippedRows.

@@ -263,7 +263,7 @@ internal sealed class ColumnstoreReader(
 
         // For datetimeoffset with nulls, a raw id equal to the segment's id base marks NULL; this
         // test must come before BaseId is added.
-        if (meta.EncodingType == 4 && hasNull && col.XType == 43 && id == seg.IdBase)
+        if (meta.EncodingType == 4 && hasNull && col.XType == TypeId.DateTimeOffset && id == seg.IdBase)
             return null; // NULL datetimeoffset values
 
         // Encoding 4 ids are stored relative to BaseId; the null marker test below compares
@@ -282,7 +282,7 @@ internal sealed class ColumnstoreReader(
                 if (!l.IsInteger)
                     throw new NotSupportedException(
                         $"Columnstore value encoding on a column of type {col.XType} is not supported.");
-                if (col.XType is 59 or 62) // real, float: ids hold the scaled double
+                if (col.XType is TypeId.Real or TypeId.Float) // real, float: ids hold the scaled double
                     return ColumnstoreValues.FromScaledFloat(col, id + meta.BaseId, meta.Magnitude);
                 return ColumnstoreValues.FromInteger(col, (long)((id + meta.BaseId) * meta.Magnitude));
 

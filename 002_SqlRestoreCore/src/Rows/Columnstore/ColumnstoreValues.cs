@@ -13,10 +13,12 @@ internal static class ColumnstoreValues
     /// <summary>True for sys type ids whose columnstore form is one 64-bit integer.</summary>
     public static bool IsInteger(SysRsCol c) => c.XType switch
     {
-        40 or 41 or 42 or 48 or 52 or 56 or 58 or 59 or 60 or 61 or 62 or 104 or 122 or 127 => true,
+        TypeId.Date or TypeId.Time or TypeId.DateTime2 or TypeId.TinyInt or TypeId.SmallInt or TypeId.Int
+            or TypeId.SmallDateTime or TypeId.Real or TypeId.Money or TypeId.DateTime or TypeId.Float
+            or TypeId.Bit or TypeId.SmallMoney or TypeId.BigInt => true,
         // decimal/numeric up to precision 18
-        106 or 108 => c.TiPrecision <= 18,
-        43 => c.TiScale <= 2, // datetimeoffset up to scale 2
+        TypeId.Decimal or TypeId.Numeric => c.TiPrecision <= 18,
+        TypeId.DateTimeOffset => c.TiScale <= 2, // datetimeoffset up to scale 2
         _ => false,
     };
 
@@ -26,25 +28,25 @@ internal static class ColumnstoreValues
     /// </summary>
     public static object? FromInteger(SysRsCol c, long v) => c.XType switch
     {
-        127 => v,
-        56 => (int)v,
-        52 => (short)v,
-        48 => (byte)v,
-        104 => v != 0,
-        106 or 108 => ValueDecoder.DecimalFrom(v < 0 ? -(BigInteger)v : (BigInteger)v, v >= 0, c.TiScale),
-        60 => ValueDecoder.MoneyValue(v),
-        122 => ValueDecoder.MoneyValue(v),
+        TypeId.BigInt => v,
+        TypeId.Int => (int)v,
+        TypeId.SmallInt => (short)v,
+        TypeId.TinyInt => (byte)v,
+        TypeId.Bit => v != 0,
+        TypeId.Decimal or TypeId.Numeric => ValueDecoder.DecimalFrom(v < 0 ? -(BigInteger)v : (BigInteger)v, v >= 0, c.TiScale),
+        TypeId.Money => ValueDecoder.MoneyValue(v),
+        TypeId.SmallMoney => ValueDecoder.MoneyValue(v),
         // float and real keep the bit pattern of the double
-        62 => BitConverter.Int64BitsToDouble(v),
-        59 => (float)BitConverter.Int64BitsToDouble(v),
-        61 => DateTimeOf(v),
-        58 => new DateTime(1900, 1, 1).AddDays(v >> 16).AddMinutes(v & 0xFFFF), // smalldatetime
-        40 => Epoch0001.AddDays(v), // date stores days since 0001-01-01
-        41 => TimeSpan.FromTicks(v), // time stores 100 ns ticks (scale 7)
-        42 => Epoch0001.AddDays(v >> 40).AddTicks(v & 0xFFFFFFFFFF), // datetime2 at scale 7
+        TypeId.Float => BitConverter.Int64BitsToDouble(v),
+        TypeId.Real => (float)BitConverter.Int64BitsToDouble(v),
+        TypeId.DateTime => DateTimeOf(v),
+        TypeId.SmallDateTime => new DateTime(1900, 1, 1).AddDays(v >> 16).AddMinutes(v & 0xFFFF), // smalldatetime
+        TypeId.Date => Epoch0001.AddDays(v), // date stores days since 0001-01-01
+        TypeId.Time => TimeSpan.FromTicks(v), // time stores 100 ns ticks (scale 7)
+        TypeId.DateTime2 => Epoch0001.AddDays(v >> 40).AddTicks(v & 0xFFFFFFFFFF), // datetime2 at scale 7
         // datetimeoffset: offset minutes in the top 16 bits, days from bit 24, and
         // units of 10 ms below.
-        43 => DatetimeOffsetOf(v),
+        TypeId.DateTimeOffset => DatetimeOffsetOf(v),
         _ => throw new NotSupportedException($"Columnstore integer values of type {c.XType} are not supported."),
     };
 
@@ -74,7 +76,7 @@ internal static class ColumnstoreValues
         // The id holds the value multiplied by the magnitude; id 314 with magnitude 100 gives
         // 3.14.
         var d = id / magnitude;
-        return c.XType == 59 ? (object)(float)d : d;
+        return c.XType == TypeId.Real ? (object)(float)d : d;
     }
 
     private static long Pow10(int n)

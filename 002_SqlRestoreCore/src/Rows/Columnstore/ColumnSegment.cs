@@ -119,42 +119,42 @@ internal sealed class ColumnSegment {
 		// can be found by block and index.
 		var blockRows = new int[blocks + 1];
 		int filled = 0;
-		for (int block2 = 0; block2 < blocks; block2++) {
-			blockRows[block2] = filled;
-			int blockBytes = I32(blob, headerCell + 36 + 4 * block2);
+		for (int blockIndex = 0; blockIndex < blocks; blockIndex++) {
+			blockRows[blockIndex] = filled;
+			int blockBytes = I32(blob, headerCell + 36 + 4 * blockIndex);
 			if (blockBytes < 12 || block + blockBytes > blob.Length)
-				throw Bad($"has block {block2} of {blockBytes} bytes beyond its end");
+				throw Bad($"has block {blockIndex} of {blockBytes} bytes beyond its end");
 			int flags = BinaryPrimitives.ReadUInt16LittleEndian(blob.AsSpan(block + 4));
 			int decodedLength = BinaryPrimitives.ReadUInt16LittleEndian(blob.AsSpan(block + 6));
-			int blockRows2 = I32(blob, block + 8);
+			int rowsInBlock = I32(blob, block + 8);
 			ReadOnlySpan<byte> content;
 			if (flags == 0) content = blob.AsSpan(block + 12, blockBytes - 12);
 			else if (flags == 1) content = SqlRestore.Core.Compression.XpressHuffman.DecompressChunk(blob.AsSpan(block + 14, blockBytes - 14));
-			else throw Bad($"has block {block2} with unknown flags {flags}");
-			if (blockRows2 < 0 || filled + blockRows2 > rows) throw Bad($"has block {block2} with {blockRows2} rows beyond its {rows}");
+			else throw Bad($"has block {blockIndex} with unknown flags {flags}");
+			if (rowsInBlock < 0 || filled + rowsInBlock > rows) throw Bad($"has block {blockIndex} with {rowsInBlock} rows beyond its {rows}");
 			int at = (int)data.Length;
 			// 65535 marks a block of variable-length values. Any other value is a fixed width per
 			// row.
 			if (decodedLength != 65535) {
-				if (content.Length < blockRows2 * decodedLength) throw Bad($"has block {block2} shorter than its {blockRows2} rows of {decodedLength} bytes");
-				for (int i = 0; i < blockRows2; i++) { starts[filled + i] = at + i * decodedLength; lengths[filled + i] = decodedLength; }
-				data.Write(content[..(blockRows2 * decodedLength)]);
+				if (content.Length < rowsInBlock * decodedLength) throw Bad($"has block {blockIndex} shorter than its {rowsInBlock} rows of {decodedLength} bytes");
+				for (int i = 0; i < rowsInBlock; i++) { starts[filled + i] = at + i * decodedLength; lengths[filled + i] = decodedLength; }
+				data.Write(content[..(rowsInBlock * decodedLength)]);
 			} else {
-				if (content.Length < 2 * blockRows2) throw Bad($"has block {block2} shorter than its {blockRows2} offsets");
-				int chars = content.Length - 2 * blockRows2;
+				if (content.Length < 2 * rowsInBlock) throw Bad($"has block {blockIndex} shorter than its {rowsInBlock} offsets");
+				int chars = content.Length - 2 * rowsInBlock;
 				int last = chars;
 				// Offsets are stored in reverse order after the characters, and each row ends
 				// where the next row starts, so the loop walks backwards from the end.
-				for (int i = blockRows2 - 1; i >= 0; i--) {
-					int offset = BinaryPrimitives.ReadUInt16LittleEndian(content[(chars + 2 * (blockRows2 - 1 - i))..]);
+				for (int i = rowsInBlock - 1; i >= 0; i--) {
+					int offset = BinaryPrimitives.ReadUInt16LittleEndian(content[(chars + 2 * (rowsInBlock - 1 - i))..]);
 					// 65534 marks a NULL.
 					if (offset == 65534) { starts[filled + i] = -1; lengths[filled + i] = -1; }
-					else if (offset > last) throw Bad($"has block {block2} with a row starting at {offset} after its end {last}");
+					else if (offset > last) throw Bad($"has block {blockIndex} with a row starting at {offset} after its end {last}");
 					else { starts[filled + i] = at + offset; lengths[filled + i] = last - offset; last = offset; }
 				}
 				data.Write(content[..chars]);
 			}
-			filled += blockRows2;
+			filled += rowsInBlock;
 			block += blockBytes;
 		}
 		if (filled != rows) throw Bad($"has blocks for {filled} of its {rows} block rows");
@@ -180,9 +180,9 @@ internal sealed class ColumnSegment {
 			for (int i = 0; i < runIds; i++) {
 				// When a run covers a single block row, that value is repeated for every row in
 				// the run.
-				int block2 = runRows == 1 ? seen : seen + i;
-				rowStart[outRuns + i] = starts[block2];
-				rowLength[outRuns + i] = lengths[block2];
+				int blockRow = runRows == 1 ? seen : seen + i;
+				rowStart[outRuns + i] = starts[blockRow];
+				rowLength[outRuns + i] = lengths[blockRow];
 			}
 			outRuns += runIds;
 			seen = end;

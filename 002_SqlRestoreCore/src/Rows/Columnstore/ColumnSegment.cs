@@ -47,8 +47,8 @@ internal sealed class ColumnSegment {
 		int bytesPacked = I32(blob, p + 36);
 		long idBase = IdBase = BinaryPrimitives.ReadInt64LittleEndian(blob.AsSpan(p + 40));
 		// The runs start after a 48-byte header and valuesCount 8-byte cells.
-		int p2 = p + 48 + 8 * valuesCount;
-		if (idWidthBits > 64 || valuesCount < 0 || p2 > blob.Length) throw Bad("has a damaged header");
+		int at = p + 48 + 8 * valuesCount;
+		if (idWidthBits > 64 || valuesCount < 0 || at > blob.Length) throw Bad("has a damaged header");
 		long[] ids = new long[this.Rows];
 		int filled = 0;
 		// Encoding 4 stores runs in 16-byte cells: an 8-byte start, a 4-byte count and a 4-byte
@@ -56,13 +56,13 @@ internal sealed class ColumnSegment {
 		int cellWidth = Meta.EncodingType == 4 ? 16 : 8;
 		var runs = new List<(long Start, int Count, bool HasPacked)>();
 		while (true) {
-			if (p2 + cellWidth > blob.Length) throw Bad("has a run list without an end");
+			if (at + cellWidth > blob.Length) throw Bad("has a run list without an end");
 			long start = cellWidth == 16
-				? BinaryPrimitives.ReadInt64LittleEndian(blob.AsSpan(p2))
-				: I32(blob, p2);
-			int count = I32(blob, p2 + cellWidth - (cellWidth == 16 ? 8 : 4));
-			bool hasPacked = cellWidth == 16 ? BinaryPrimitives.ReadInt32LittleEndian(blob.AsSpan(p2 + 12)) != 0 : start < 0;
-			p2 += cellWidth;
+				? BinaryPrimitives.ReadInt64LittleEndian(blob.AsSpan(at))
+				: I32(blob, at);
+			int count = I32(blob, at + cellWidth - (cellWidth == 16 ? 8 : 4));
+			bool hasPacked = cellWidth == 16 ? BinaryPrimitives.ReadInt32LittleEndian(blob.AsSpan(at + 12)) != 0 : start < 0;
+			at += cellWidth;
 			// An all-zero cell ends the run list.
 			if (start == 0 && count == 0 && !hasPacked) break;
 			if (count < 0 || filled + count > this.Rows) throw Bad($"has runs for more than its {this.Rows} rows");
@@ -71,7 +71,7 @@ internal sealed class ColumnSegment {
 		}
 		// The runs must cover every row exactly.
 		if (filled != this.Rows) throw Bad($"has runs for {filled} of its {this.Rows} rows");
-		if (p2 + bytesPacked * 8L > blob.Length) throw Bad("is shorter than its packed ids");
+		if (at + bytesPacked * 8L > blob.Length) throw Bad("is shorter than its packed ids");
 		// A 64-bit width needs a full mask, because 1L << 64 wraps around to 1.
 		long mask = idWidthBits == 64 ? -1 : (1L << idWidthBits) - 1;
 		// Ids never straddle words; for example, 10-bit ids fit 6 to a word, and the 4 bits left
@@ -89,7 +89,7 @@ internal sealed class ColumnSegment {
 			if (perWord == 0) throw Bad("packs ids in 0 bits");
 			for (int i = 0; i < count; i++) {
 				if (word >= bytesPacked) throw Bad("has fewer packed ids than its runs say");
-				long raw = BinaryPrimitives.ReadInt64LittleEndian(blob.AsSpan(p2 + 8 * word));
+				long raw = BinaryPrimitives.ReadInt64LittleEndian(blob.AsSpan(at + 8 * word));
 				// Packed ids are offsets that get idBase added back.
 				ids[filled++] = (idWidthBits == 64 ? raw : (raw >> (slot * idWidthBits)) & mask) + idBase;
 				if (++slot == perWord) { slot = 0; word++; }

@@ -114,10 +114,10 @@ internal sealed class ColumnstoreDictionary
             throw Bad("is shorter than its offsets");
         }
 
-        int parts0 = (int)lastPart + 1;
-        _parts = new Part[parts0];
-        int partsAt = offsetsAt + (4 * parts0);
-        for (int part = 0; part < parts0; part++)
+        int partCount = (int)lastPart + 1;
+        _parts = new Part[partCount];
+        int partsAt = offsetsAt + (4 * partCount);
+        for (int part = 0; part < partCount; part++)
         {
             int partLength = I32(offsetsAt + (4 * part));
             if (partLength < 28 || (long)partsAt + partLength > blob.Length)
@@ -168,7 +168,7 @@ internal sealed class ColumnstoreDictionary
 
         // A sentinel start after the last entry lets Bytes always read the next start to find
         // where an entry ends.
-        _starts[startPages] = ((long)(parts0 - 1) << 32) | _parts[parts0 - 1].End;
+        _starts[startPages] = ((long)(partCount - 1) << 32) | _parts[partCount - 1].End;
     }
 
     private InvalidDataException Bad(string what) =>

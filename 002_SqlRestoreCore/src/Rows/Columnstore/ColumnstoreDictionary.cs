@@ -32,7 +32,7 @@ internal sealed class ColumnstoreDictionary
         Count = (int)meta.EntryCount;
         // The catalog keeps the last id and the count, so the first id is derived: last 99 with 10
         // entries gives ids 90 to 99. Unchecked keeps a damaged count from throwing here.
-        FirstId = (int)unchecked(meta.LastId - Count + 1);
+        FirstId = unchecked(meta.LastId - Count + 1);
         _starts = [];
         _parts = [];
         if (blob.Length < 56)

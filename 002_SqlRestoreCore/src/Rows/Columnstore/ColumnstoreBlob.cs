@@ -21,7 +21,7 @@ internal static class ColumnstoreBlob
             throw new InvalidDataException($"Columnstore {what} is shorter than its prefix.");
         }
 
-        using var out_ = new MemoryStream();
+        using var output = new MemoryStream();
         int at = 4;
         // Chunks run until fewer than 8 bytes remain for another chunk header, so trailing bytes
         // shorter than a header are ignored.
@@ -32,7 +32,7 @@ internal static class ColumnstoreBlob
             at += 8;
             // Lengths are checked before use so a damaged header cannot read past the blob or grow
             // the output beyond what a byte array holds.
-            if (length < 0 || xpress < 0 || at + xpress > blob.Length || out_.Length + length > int.MaxValue)
+            if (length < 0 || xpress < 0 || at + xpress > blob.Length || output.Length + length > int.MaxValue)
             {
                 throw new InvalidDataException($"Columnstore {what} has a damaged chunk ({length}, {xpress} bytes).");
             }
@@ -41,7 +41,7 @@ internal static class ColumnstoreBlob
             // is.
             if (xpress == length)
             {
-                out_.Write(blob, at, length); // Stored when compressing would not have paid off.
+                output.Write(blob, at, length); // Stored when compressing would not have paid off.
             }
             else
             {
@@ -49,12 +49,12 @@ internal static class ColumnstoreBlob
                 // The chunk's length sizes the output buffer, so each chunk must decompress to
                 // exactly that many bytes.
                 XpressHuffman.Decompress(blob.AsSpan(at, xpress), part);
-                out_.Write(part);
+                output.Write(part);
             }
 
             at += xpress;
         }
 
-        return out_.ToArray();
+        return output.ToArray();
     }
 }

@@ -32,7 +32,7 @@ internal sealed class ColumnstoreDictionary
         Count = (int)meta.EntryCount;
         // The catalog keeps the last id and the count, so the first id is derived: last 99 with 10
         // entries gives ids 90 to 99. Unchecked keeps a damaged count from throwing here.
-        FirstId = (int)unchecked(meta.LastId - Count + 1);
+        FirstId = unchecked(meta.LastId - Count + 1);
         _starts = [];
         _parts = [];
         if (blob.Length < 56)
@@ -114,10 +114,10 @@ internal sealed class ColumnstoreDictionary
             throw Bad("is shorter than its offsets");
         }
 
-        int parts0 = (int)lastPart + 1;
-        _parts = new Part[parts0];
-        int partsAt = offsetsAt + (4 * parts0);
-        for (int part = 0; part < parts0; part++)
+        int partCount = (int)lastPart + 1;
+        _parts = new Part[partCount];
+        int partsAt = offsetsAt + (4 * partCount);
+        for (int part = 0; part < partCount; part++)
         {
             int partLength = I32(offsetsAt + (4 * part));
             if (partLength < 28 || (long)partsAt + partLength > blob.Length)
@@ -168,7 +168,7 @@ internal sealed class ColumnstoreDictionary
 
         // A sentinel start after the last entry lets Bytes always read the next start to find
         // where an entry ends.
-        _starts[startPages] = ((long)(parts0 - 1) << 32) | _parts[parts0 - 1].End;
+        _starts[startPages] = ((long)(partCount - 1) << 32) | _parts[partCount - 1].End;
     }
 
     private InvalidDataException Bad(string what) =>

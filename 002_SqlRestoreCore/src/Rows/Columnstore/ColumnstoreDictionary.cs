@@ -193,7 +193,7 @@ internal sealed class ColumnstoreDictionary
     /// <summary>
     /// A text entry's bytes. A value kept out on a LOB tree comes back empty; <paramref name="lob"/> says where.
     /// </summary>
-    public byte[] Bytes(long id, out (PageId Root, int Length)? lob)
+    public byte[] Bytes(long id, out (PageId Root, int Slot)? lob)
     {
         lob = null;
         int entry = (int)(id - FirstId);
@@ -300,7 +300,7 @@ internal sealed class ColumnstoreDictionary
 
         if (value[0] == 0x11 && value.Length >= 22)
         {
-            // A 0x11 value holds the LOB root's file id at 18, page number at 14 and value length
+            // A 0x11 value holds the LOB root's file id at 18, page number at 14 and record slot
             // at 20, hence 22 bytes at least.
             lob = (new PageId(BinaryPrimitives.ReadInt16LittleEndian(value.AsSpan(18)),
                 BinaryPrimitives.ReadInt32LittleEndian(value.AsSpan(14))), BinaryPrimitives.ReadUInt16LittleEndian(value.AsSpan(20)));

@@ -319,7 +319,7 @@ internal sealed class ColumnstoreReader(
                 // Entries too large for the dictionary point to an off-row record, which is
                 // fetched and unwrapped in place of the inline bytes.
                 if (off is { } descriptor)
-                    bytes = OffRowValue(_lobs.ReadRecord(descriptor.Item1, descriptor.Item2));
+                    bytes = OffRowValue(_lobs.ReadRecord(descriptor.Root, descriptor.Slot));
                 return ValueDecoder.Decode(col.XType, bytes, col.TiPrecision, col.TiScale, col.CollationId);
 
             // Encoding 4 stores the 64-bit value itself once it is rebased.

@@ -20,16 +20,9 @@ public static class SystemTables
     public const int SysAllocUnits = 7;
     public const int SysSchObjs = 34;
     public const int SysCsRowGroups = 35;
-    /// <summary>
-    /// This constant also serves as the byte offset 41 in ReadRowsets, where it reads the final
-    /// 16-bit field.
-    /// </summary>
     public const int SysColPars = 41;
     public const int SysScalarTypes = 50;
     public const int SysIdxStats = 54;
-    /// <summary>
-    /// This constant also serves as the byte offset 60 in ReadCsColSegments, where it reads MinDataId.
-    /// </summary>
     public const int SysSeObjValues = 60;
     public const int SysCsColSegments = 62;
     public const int SysCsDictionaries = 63;
@@ -50,7 +43,7 @@ public static class SystemTables
             I32(r, 24), I32(r, 28), I32(r, 32), I64(r, 36),
             BinaryPrimitives.ReadDoubleLittleEndian(r.Fixed(44, 8)),
             I32(r, 52), I32(r, 56),
-            I64(r, SysSeObjValues), I64(r, 68), I64(r, 76),
+            I64(r, 60), I64(r, 68), I64(r, 76),
             I64(r, 84), r.Fixed(92, 16).ToArray()));
 
     /// <summary>sys.column_store_dictionaries — one row per dictionary.</summary>
@@ -72,7 +65,7 @@ public static class SystemTables
     public static List<SysRowset> ReadRowsets(PageStore pages, AllocationMap map) =>
         Read(pages, map, SysRowsets, r => new SysRowset(
             I64(r, 4), r.Fixed(12, 1)[0], I32(r, 13), I32(r, 17), I32(r, 21), I32(r, 25),
-            I64(r, 31), r.Fixed(39, 1)[0], I16(r, SysColPars)));
+            I64(r, 31), r.Fixed(39, 1)[0], I16(r, 41)));
 
     /// <summary>sys.sysallocunits — the allocation units (IN_ROW / LOB_DATA / ROW_OVERFLOW) of each rowset.</summary>
     public static List<SysAllocUnit> ReadAllocUnits(PageStore pages, AllocationMap map) =>

@@ -23,7 +23,7 @@ public static class SystemTables
     public const int SysColPars = 41;
     public const int SysScalarTypes = 50;
     public const int SysIdxStats = 54;
-    public const int SysSeObjValues = 60;
+    public const int SysObjValues = 60;
     public const int SysCsColSegments = 62;
     public const int SysCsDictionaries = 63;
     public const int SysClsObjs = 64;
@@ -131,7 +131,7 @@ public static class SystemTables
         var texts = new Dictionary<int, string>();
         // Only rows whose byte at offset 4 is 1 and whose 32-bit field at offset 9 is 0 are read,
         // which keeps class 1, subid 0.
-        var rows = Read(pages, map, SysSeObjValues, r =>
+        var rows = Read(pages, map, SysObjValues, r =>
             {
                 // The third variable column is the stored text; a null column is carried through
                 // as a null text and dropped below.

@@ -18,7 +18,7 @@ public static class TableDetails
     /// <summary>sysschobjs.id of sys.sysiscols.</summary>
     private const int SysIsCols = 55;
     /// <summary>sysschobjs.id of sys.sysobjvalues — the computed-column formulas.</summary>
-    private const int SysSeObjValues = 60;
+    private const int SysObjValues = 60;
 
     /// <summary>
     /// Fills in the column flags and computed formulas, and replaces each table's
@@ -187,7 +187,7 @@ public static class TableDetails
         DatabaseCatalog catalog)
     {
         var definitions = new Dictionary<(int, int), string>();
-        foreach (var (key, formula) in Read<((int, int), string?)>(catalog, SysSeObjValues, r =>
+        foreach (var (key, formula) in Read<((int, int), string?)>(catalog, SysObjValues, r =>
         {
             // The row is used only when the byte at offset 4 is 2. The object id is at offset 5
             // and the column id at offset 9, so this layout is unaligned and unlike sys.sysiscols.

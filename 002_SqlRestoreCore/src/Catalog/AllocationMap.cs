@@ -17,7 +17,7 @@ public sealed class AllocationMap(PageStore pages)
     private const int PageSize = 8192;
     public const long SysAllocUnitsId = 458752;
     /// <summary>Offset inside the boot page of the pointer to the first sysallocunits page.</summary>
-    public const int BootFirstSysIndexesOffset = 96 + 516;
+    public const int BootFirstSysIndexesOffset = HeaderSize + 516;
     private static readonly PageId BootPage = new(1, 9);
 
     private readonly object _lock = new();

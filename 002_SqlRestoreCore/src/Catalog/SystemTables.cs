@@ -165,7 +165,7 @@ public static class SystemTables
         var rows = new List<T>();
         // One 8 KB buffer is reused for every page, so each record is parsed into a row before the
         // next page overwrites it.
-        var buffer = new byte[8192];
+        var buffer = new byte[PageHeader.PageSize];
         // Both index 0 and index 1 units are walked, so a table stored either as a heap or as a
         // clustered index is read, and each is read once.
         foreach (long unit in allocationUnits)

@@ -52,7 +52,7 @@ public sealed class TdeDecryptor : IDisposable
     {
         // The search starts after the 96-byte page header and takes the first match. Each
         // candidate needs 28 bytes: a length of 20, the thumbprint, and a key length.
-        for (var offset = 0x60; offset + 4 + 20 + 4 <= bootPage.Length; offset++)
+        for (var offset = PageHeader.Size; offset + 4 + 20 + 4 <= bootPage.Length; offset++)
         {
             if (BinaryPrimitives.ReadInt32LittleEndian(bootPage[offset..]) != 20)
             {
@@ -103,7 +103,7 @@ public sealed class TdeDecryptor : IDisposable
         // The page id from the header, the rest of the IV stays zero.
         page.Slice(32, 6).CopyTo(iv);
 
-        Span<byte> data = page[96..];
+        Span<byte> data = page[PageHeader.Size..];
         // The ciphertext is decrypted in place with no padding. The data after the header must be
         // a whole number of 16-byte blocks, or DecryptCbc throws.
         _aes.DecryptCbc(data, iv, data, PaddingMode.None);

@@ -220,7 +220,7 @@ public static class TableDetails
     {
         var result = new List<T>();
         // The buffer holds one 8192-byte page and is reused for every page read.
-        Span<byte> page = stackalloc byte[8192];
+        Span<byte> page = stackalloc byte[PageHeader.PageSize];
         // A catalog table's rows live in either its heap (index 0) or its clustered index (1), so
         // both allocation units are walked and whichever holds pages contributes.
         foreach (int index in new[] { 0, 1 })

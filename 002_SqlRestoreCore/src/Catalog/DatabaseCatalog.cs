@@ -76,8 +76,8 @@ public sealed class DatabaseCatalog
     /// Rowgroups of every columnstore index of the database.
     /// </summary>
     public IReadOnlyList<SysCsRowGroup> CsRowGroups => _csRowGroups ??= SystemTables.ReadCsRowGroups(
-        Pages, Map, Rowsets.Where(r => r.OwnerType == 1 && r.ObjectId == 35)
-            .SelectMany(r => AllocationUnits.Where(a => a.OwnerId == r.RowsetId && a.Type == 1))
+        Pages, Map, Rowsets.Where(r => r.OwnerType == 1 && r.ObjectId == SystemTables.SysCsRowGroups)
+            .SelectMany(r => AllocationUnits.Where(a => a.OwnerId == r.RowsetId && a.Type == AuType.InRow))
             .Select(a => a.Id));
 
     /// <summary>
@@ -152,7 +152,7 @@ public sealed class DatabaseCatalog
                 {
                     reserved += a.ReservedPages;
                     used += a.UsedPages;
-                    if (rs.IndexId <= 1) dataPages += a.Type == 1 ? a.DataPages : a.UsedPages;
+                    if (rs.IndexId <= 1) dataPages += a.Type == AuType.InRow ? a.DataPages : a.UsedPages;
                 }
                 if (rs.IndexId <= 1) rows += rs.Rows;
             }

@@ -87,15 +87,15 @@ public readonly ref struct CompressedRecord
                     // Codes 2 to 9 hold 1 to 8 bytes: the length is the code minus 1.
                     p += Nibble(i) - 1;
                     break;
-                case 12:
+                case (int)CdCode.Symbol1:
                     _positions[i] = p;
                     p++;
                     break;
-                case 13:
+                case (int)CdCode.Symbol2:
                     _positions[i] = p;
                     p += 2;
                     break;
-                case 10:
+                case (int)CdCode.Long:
                     // A long data column keeps its index among the long data entries, not a record
                     // offset.
                     _positions[i] = longData++;
@@ -157,9 +157,9 @@ public readonly ref struct CompressedRecord
         return (byte)code switch
         {
             >= 2 and <= 9 => _r.Slice(_positions[at], (byte)code - 1),
-            12 => _r.Slice(_positions[at], 1),
-            13 => _r.Slice(_positions[at], 2),
-            10 => AnchorValue(_positions[at], out complex),
+            (byte)CdCode.Symbol1 => _r.Slice(_positions[at], 1),
+            (byte)CdCode.Symbol2 => _r.Slice(_positions[at], 2),
+            (byte)CdCode.Long => AnchorValue(_positions[at], out complex),
             _ => default,
         };
     }

@@ -258,10 +258,9 @@ public sealed class CompressionInfo
                 throw new InvalidDataException("The anchor record of the page lies outside the page.");
             }
 
-            var start = at;
             // The anchor record has the same CD layout as a data record, so the shared scratch
             // array is reused for it.
-            var anchor = new CompressedRecord(c[start..anchorEnd], ref scratch);
+            var anchor = new CompressedRecord(c[at..anchorEnd], ref scratch);
             anchors = new byte[anchor.ColumnCount + 1][];
             for (var column = 1; column <= anchor.ColumnCount; column++)
             {
@@ -290,8 +289,7 @@ public sealed class CompressionInfo
                 throw new InvalidDataException("The dictionary of the page lies outside the page.");
             }
 
-            var start = at;
-            var d = c[start..dictionaryEnd];
+            var d = c[at..dictionaryEnd];
             var count = BinaryPrimitives.ReadUInt16LittleEndian(d);
             dictionary = new byte[count][];
             // Entry bytes start after the count and one 2-byte end offset per entry; each end is
@@ -307,8 +305,7 @@ public sealed class CompressionInfo
                     throw new InvalidDataException($"Dictionary entry {i} of the page lies outside the dictionary.");
                 }
 
-                var start1 = at1;
-                dictionary[i] = d[start1..end].ToArray();
+                dictionary[i] = d[at1..end].ToArray();
                 at1 = end;
             }
         }

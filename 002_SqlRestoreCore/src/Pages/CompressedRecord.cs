@@ -294,19 +294,19 @@ public sealed class CompressionInfo
             dictionary = new byte[count][];
             // Entry bytes start after the count and one 2-byte end offset per entry; each end is
             // relative to the dictionary start.
-            var at1 = 2 + 2 * count;
+            var entryAt = 2 + 2 * count;
             for (var i = 0; i < count; i++)
             {
                 var end = BinaryPrimitives.ReadUInt16LittleEndian(d[(2 + 2 * i)..]);
                 // An end below the previous end or past the dictionary would give a negative or
                 // overlong slice.
-                if (end < at1 | end > d.Length)
+                if (end < entryAt | end > d.Length)
                 {
                     throw new InvalidDataException($"Dictionary entry {i} of the page lies outside the dictionary.");
                 }
 
-                dictionary[i] = d[at1..end].ToArray();
-                at1 = end;
+                dictionary[i] = d[entryAt..end].ToArray();
+                entryAt = end;
             }
         }
 

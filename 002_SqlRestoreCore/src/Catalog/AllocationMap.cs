@@ -120,14 +120,14 @@ public sealed class AllocationMap(PageStore pages)
     /// <summary>A heap's pages from its IAM pages, in file and page order. When the chain cannot be read, the map's data pages are used.</summary>
     private IEnumerable<PageEntry> HeapPages(long auid, SysAllocUnit unit)
     {
-        List<PageId>? extents = IamCandidates(unit.FirstIam);
-        if (extents == null) { foreach (PageEntry p in DataPages(auid)) yield return p; yield break; }
+        List<PageId>? candidates = IamCandidates(unit.FirstIam);
+        if (candidates == null) { foreach (PageEntry p in DataPages(auid)) yield return p; yield break; }
         // The candidate list can hold the same page from a single page slot and a bitmap extent;
         // sorting puts duplicates side by side so the check against the last id drops them.
-        extents.Sort((a, b) => a.FileId == b.FileId ? a.PageNumber.CompareTo(b.PageNumber) : a.FileId.CompareTo(b.FileId));
+        candidates.Sort((a, b) => a.FileId == b.FileId ? a.PageNumber.CompareTo(b.PageNumber) : a.FileId.CompareTo(b.FileId));
         byte[] header = new byte[HeaderSize];
         PageId last = default;
-        foreach (PageId id in extents)
+        foreach (PageId id in candidates)
         {
             if (id == last) continue;
             last = id;
@@ -206,14 +206,14 @@ public sealed class AllocationMap(PageStore pages)
     /// <summary>The pages linked through an allocation unit's IAM chain. Returns <c>null</c> when the chain cannot be followed.</summary>
     private List<PageEntry>? FromIamChain(long auid, PageId firstIam)
     {
-        List<PageId>? extents = IamCandidates(firstIam);
-        if (extents == null) return null;
+        List<PageId>? candidates = IamCandidates(firstIam);
+        if (candidates == null) return null;
 
         List<PageEntry> result = [];
         // A page named both in a single page slot and in a marked extent is listed once.
         HashSet<PageId> seen = [];
         Span<byte> header = stackalloc byte[HeaderSize];
-        foreach (PageId id in extents)
+        foreach (PageId id in candidates)
         {
             // The bitmaps name every page of a marked extent, so pages of other units or
             // unallocated pages are filtered here.
@@ -256,8 +256,8 @@ public sealed class AllocationMap(PageStore pages)
                 return null;
             for (int i = 0; i < 8; i++)
             {
-                PageId extent = PageId.Read(buffer.AsSpan(single + 46 + i * 6, 6));
-                if (!extent.IsNull && extent.FileId > 0 && extent.PageNumber >= 0) candidates.Add(extent);
+                PageId page = PageId.Read(buffer.AsSpan(single + 46 + i * 6, 6));
+                if (!page.IsNull && page.FileId > 0 && page.PageNumber >= 0) candidates.Add(page);
             }
             int bits = bitmap + 4;
             // 511232 pages over 8 per extent gives 63904 extents, read as 7988 bitmap bytes, low

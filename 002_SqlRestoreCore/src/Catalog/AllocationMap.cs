@@ -153,8 +153,7 @@ public sealed class AllocationMap(PageStore pages)
             return _scanned.GetValueOrDefault(auid) ?? [];
         try
         {
-            bool known = _units.TryGetValue(auid, out SysAllocUnit? unit);
-            if (known)
+            if (_units.TryGetValue(auid, out SysAllocUnit? unit))
             {
                 // A known unit without an IAM page has no pages.
                 if (unit!.FirstIam.IsNull) return [];

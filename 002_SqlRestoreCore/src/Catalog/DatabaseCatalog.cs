@@ -265,9 +265,9 @@ public sealed class DatabaseCatalog
     /// </summary>
     public IEnumerable<(SysRowset Rowset, List<SysRsCol> Columns, List<SysAllocUnit> Units)> BaseRowsets(int objectId)
     {
-        var rowsetsByObject = Rowsets.Where(r => r.OwnerType == 1 && r.ObjectId == objectId
+        var rowsets = Rowsets.Where(r => r.OwnerType == 1 && r.ObjectId == objectId
             && r.IndexId <= 1).OrderBy(r => r.PartitionNumber);
-        foreach (var rs in rowsetsByObject)
+        foreach (var rs in rowsets)
         {
             var rsCols = RowsetColumns.Where(c => c.RowsetId == rs.RowsetId).OrderBy(c => c.ColumnId).ToList();
             var units = AllocationUnits.Where(a => a.OwnerId == rs.RowsetId).ToList();

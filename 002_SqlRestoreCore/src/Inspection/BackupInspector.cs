@@ -118,7 +118,7 @@ public sealed class BackupInspector : IBackupInspector
             {
                 // The with expression makes a copy, and the stripe report replaces the set's own
                 // warning.
-                var whole = summary with
+                summary = summary with
                 {
                     StripeFiles = resolved.Files, StripeCount = backup.FamilyCount, MissingStripes = missingStripes,
                     Warning = StripeReport(summary) ?? summary.Warning,
@@ -130,7 +130,6 @@ public sealed class BackupInspector : IBackupInspector
                             $"({(missingStripes.Count == 1 ? "file" : "files")} {string.Join(", ", missingStripes)} of {backup.FamilyCount}). " +
                             $"Put all files of the backup in the same folder to read it."),
                 };
-                summary = whole;
             }
             sets.Add(summary);
         }

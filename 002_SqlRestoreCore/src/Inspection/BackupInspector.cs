@@ -250,8 +250,7 @@ public sealed class BackupInspector : IBackupInspector
     {
         var h = set.Header;
         // A set with a Base is the result of combining a differential with its full backup.
-        BackupKind OpenedAs() => set.Base is not null ? BackupKind.FullWithDifferential : KindOf(set);
-        var kind = OpenedAs();
+        var kind = set.Base is not null ? BackupKind.FullWithDifferential : KindOf(set);
         var files = h.Files.Select(f => new DatabaseFileInfo(
             FileId: f.FileId,
             LogicalName: f.LogicalName,

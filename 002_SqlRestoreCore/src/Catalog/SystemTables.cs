@@ -20,17 +20,10 @@ public static class SystemTables
     public const int SysAllocUnits = 7;
     public const int SysSchObjs = 34;
     public const int SysCsRowGroups = 35;
-    /// <summary>
-    /// This constant also serves as the byte offset 41 in ReadRowsets, where it reads the final
-    /// 16-bit field.
-    /// </summary>
     public const int SysColPars = 41;
     public const int SysScalarTypes = 50;
     public const int SysIdxStats = 54;
-    /// <summary>
-    /// This constant also serves as the byte offset 60 in ReadCsColSegments, where it reads MinDataId.
-    /// </summary>
-    public const int SysSeObjValues = 60;
+    public const int SysObjValues = 60;
     public const int SysCsColSegments = 62;
     public const int SysCsDictionaries = 63;
     public const int SysClsObjs = 64;
@@ -50,7 +43,7 @@ public static class SystemTables
             I32(r, 24), I32(r, 28), I32(r, 32), I64(r, 36),
             BinaryPrimitives.ReadDoubleLittleEndian(r.Fixed(44, 8)),
             I32(r, 52), I32(r, 56),
-            I64(r, SysSeObjValues), I64(r, 68), I64(r, 76),
+            I64(r, 60), I64(r, 68), I64(r, 76),
             I64(r, 84), r.Fixed(92, 16).ToArray()));
 
     /// <summary>sys.column_store_dictionaries — one row per dictionary.</summary>
@@ -72,7 +65,7 @@ public static class SystemTables
     public static List<SysRowset> ReadRowsets(PageStore pages, AllocationMap map) =>
         Read(pages, map, SysRowsets, r => new SysRowset(
             I64(r, 4), r.Fixed(12, 1)[0], I32(r, 13), I32(r, 17), I32(r, 21), I32(r, 25),
-            I64(r, 31), r.Fixed(39, 1)[0], I16(r, SysColPars)));
+            I64(r, 31), r.Fixed(39, 1)[0], I16(r, 41)));
 
     /// <summary>sys.sysallocunits — the allocation units (IN_ROW / LOB_DATA / ROW_OVERFLOW) of each rowset.</summary>
     public static List<SysAllocUnit> ReadAllocUnits(PageStore pages, AllocationMap map) =>
@@ -138,7 +131,7 @@ public static class SystemTables
         var texts = new Dictionary<int, string>();
         // Only rows whose byte at offset 4 is 1 and whose 32-bit field at offset 9 is 0 are read,
         // which keeps class 1, subid 0.
-        var rows = Read(pages, map, SysSeObjValues, r =>
+        var rows = Read(pages, map, SysObjValues, r =>
             {
                 // The third variable column is the stored text; a null column is carried through
                 // as a null text and dropped below.
@@ -172,7 +165,7 @@ public static class SystemTables
         var rows = new List<T>();
         // One 8 KB buffer is reused for every page, so each record is parsed into a row before the
         // next page overwrites it.
-        var buffer = new byte[8192];
+        var buffer = new byte[PageHeader.PageSize];
         // Both index 0 and index 1 units are walked, so a table stored either as a heap or as a
         // clustered index is read, and each is read once.
         foreach (long unit in allocationUnits)

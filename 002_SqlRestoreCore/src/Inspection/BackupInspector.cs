@@ -118,7 +118,7 @@ public sealed class BackupInspector : IBackupInspector
             {
                 // The with expression makes a copy, and the stripe report replaces the set's own
                 // warning.
-                var whole = summary with
+                summary = summary with
                 {
                     StripeFiles = resolved.Files, StripeCount = backup.FamilyCount, MissingStripes = missingStripes,
                     Warning = StripeReport(summary) ?? summary.Warning,
@@ -130,7 +130,6 @@ public sealed class BackupInspector : IBackupInspector
                             $"({(missingStripes.Count == 1 ? "file" : "files")} {string.Join(", ", missingStripes)} of {backup.FamilyCount}). " +
                             $"Put all files of the backup in the same folder to read it."),
                 };
-                summary = whole;
             }
             sets.Add(summary);
         }
@@ -251,8 +250,7 @@ public sealed class BackupInspector : IBackupInspector
     {
         var h = set.Header;
         // A set with a Base is the result of combining a differential with its full backup.
-        BackupKind OpenedAs() => set.Base is not null ? BackupKind.FullWithDifferential : KindOf(set);
-        var kind = OpenedAs();
+        var kind = set.Base is not null ? BackupKind.FullWithDifferential : KindOf(set);
         var files = h.Files.Select(f => new DatabaseFileInfo(
             FileId: f.FileId,
             LogicalName: f.LogicalName,

@@ -87,15 +87,15 @@ public readonly ref struct CompressedRecord
                     // Codes 2 to 9 hold 1 to 8 bytes: the length is the code minus 1.
                     p += Nibble(i) - 1;
                     break;
-                case 12:
+                case (int)CdCode.Symbol1:
                     _positions[i] = p;
                     p++;
                     break;
-                case 13:
+                case (int)CdCode.Symbol2:
                     _positions[i] = p;
                     p += 2;
                     break;
-                case 10:
+                case (int)CdCode.Long:
                     // A long data column keeps its index among the long data entries, not a record
                     // offset.
                     _positions[i] = longData++;
@@ -157,9 +157,9 @@ public readonly ref struct CompressedRecord
         return (byte)code switch
         {
             >= 2 and <= 9 => _r.Slice(_positions[at], (byte)code - 1),
-            12 => _r.Slice(_positions[at], 1),
-            13 => _r.Slice(_positions[at], 2),
-            10 => AnchorValue(_positions[at], out complex),
+            (byte)CdCode.Symbol1 => _r.Slice(_positions[at], 1),
+            (byte)CdCode.Symbol2 => _r.Slice(_positions[at], 2),
+            (byte)CdCode.Long => AnchorValue(_positions[at], out complex),
             _ => default,
         };
     }
@@ -258,10 +258,9 @@ public sealed class CompressionInfo
                 throw new InvalidDataException("The anchor record of the page lies outside the page.");
             }
 
-            var start = at;
             // The anchor record has the same CD layout as a data record, so the shared scratch
             // array is reused for it.
-            var anchor = new CompressedRecord(c[start..anchorEnd], ref scratch);
+            var anchor = new CompressedRecord(c[at..anchorEnd], ref scratch);
             anchors = new byte[anchor.ColumnCount + 1][];
             for (var column = 1; column <= anchor.ColumnCount; column++)
             {
@@ -290,26 +289,24 @@ public sealed class CompressionInfo
                 throw new InvalidDataException("The dictionary of the page lies outside the page.");
             }
 
-            var start = at;
-            var d = c[start..dictionaryEnd];
+            var d = c[at..dictionaryEnd];
             var count = BinaryPrimitives.ReadUInt16LittleEndian(d);
             dictionary = new byte[count][];
             // Entry bytes start after the count and one 2-byte end offset per entry; each end is
             // relative to the dictionary start.
-            var at1 = 2 + 2 * count;
+            var entryAt = 2 + 2 * count;
             for (var i = 0; i < count; i++)
             {
                 var end = BinaryPrimitives.ReadUInt16LittleEndian(d[(2 + 2 * i)..]);
                 // An end below the previous end or past the dictionary would give a negative or
                 // overlong slice.
-                if (end < at1 | end > d.Length)
+                if (end < entryAt | end > d.Length)
                 {
                     throw new InvalidDataException($"Dictionary entry {i} of the page lies outside the dictionary.");
                 }
 
-                var start1 = at1;
-                dictionary[i] = d[start1..end].ToArray();
-                at1 = end;
+                dictionary[i] = d[entryAt..end].ToArray();
+                entryAt = end;
             }
         }
 

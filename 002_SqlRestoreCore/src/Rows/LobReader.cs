@@ -27,9 +27,9 @@ public sealed class LobReader(PageStore pages, CancellationToken cancellation = 
     private const int LobPointerLength = 12;
     private const int LobDataRecordHeader = 20;
     private const int DataFragmentHeader = 14;
-    private const int IntermediateFilesStart = 20;
+    private const int IntermediateEntriesStart = 20;
     private const int IntermediatePointerLength = 16;
-    private const int InlineFilesStart = 24;
+    private const int InlineEntriesStart = 24;
 
     private const int RecordData = 0;
     private const int Intermediate = 2;
@@ -166,7 +166,7 @@ public sealed class LobReader(PageStore pages, CancellationToken cancellation = 
                 int count = BinaryPrimitives.ReadUInt16LittleEndian(record[16..]);
                 for (int i = 0; i < count; i++)
                 {
-                    int at = IntermediateFilesStart + (IntermediatePointerLength * i);
+                    int at = IntermediateEntriesStart + (IntermediatePointerLength * i);
                     // A count that runs past the record stops at the last whole entry.
                     if (at + IntermediatePointerLength > record.Length)
                     {
@@ -186,7 +186,7 @@ public sealed class LobReader(PageStore pages, CancellationToken cancellation = 
                 int count = BinaryPrimitives.ReadUInt16LittleEndian(record[16..]);
                 for (int i = 0; i < count; i++)
                 {
-                    int at = InlineFilesStart + (LobPointerLength * i);
+                    int at = InlineEntriesStart + (LobPointerLength * i);
                     if (at + LobPointerLength > record.Length)
                     {
                         break;

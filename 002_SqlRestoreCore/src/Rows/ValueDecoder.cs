@@ -163,9 +163,9 @@ public static partial class ValueDecoder {
 			// the collation, and then more bytes up to offset 8.
 			case TypeId.Varchar or TypeId.Char or TypeId.NVarchar or TypeId.NChar:
 				codePage = BinaryPrimitives.ReadUInt16LittleEndian(b[2..]);
-				int lcid = BinaryPrimitives.ReadInt32LittleEndian(b[4..]);
-				collation = SqlRestore.Core.Rows.Collations.Name(lcid);
-				value = Decode(type, b[8..], 0, 0, lcid);
+				int collationId = BinaryPrimitives.ReadInt32LittleEndian(b[4..]);
+				collation = SqlRestore.Core.Rows.Collations.Name(collationId);
+				value = Decode(type, b[8..], 0, 0, collationId);
 				break;
 			case 0xA5 or TypeId.Binary:
 				codePage = BinaryPrimitives.ReadUInt16LittleEndian(b[2..]);

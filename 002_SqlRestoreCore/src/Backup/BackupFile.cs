@@ -304,7 +304,7 @@ public sealed class BackupFile : IDisposable
         Span<byte> raw = stackalloc byte[4];
         // The software name's tape address sits 28 bytes into the TAPE block's own fields, which
         // start after the 52-byte common header.
-        ReadAt(tape.Offset + 52 + 28, raw);
+        ReadAt(tape.Offset + MtfReader.BlockHeaderSize + 28, raw);
         return ReadString(tape, raw, tape.StringType);
     }
 
@@ -401,7 +401,7 @@ public sealed class BackupFile : IDisposable
     private uint ReadSetAttributes(MtfBlock sset)
     {
         Span<byte> raw = stackalloc byte[4];
-        ReadAt(sset.Offset + 52, raw);
+        ReadAt(sset.Offset + MtfReader.BlockHeaderSize, raw);
         return BinaryPrimitives.ReadUInt32LittleEndian(raw);
     }
 
@@ -425,7 +425,7 @@ public sealed class BackupFile : IDisposable
         // The 64 bytes are the SSET fields after the 52-byte common header. The offsets below are
         // relative to them: the position at 10, tape addresses at 12, 16 and 24, the date at 36
         // and the GUID at 48 to 64.
-        ReadAt(sset.Offset + 52, raw);
+        ReadAt(sset.Offset + MtfReader.BlockHeaderSize, raw);
         return new BackupSet
         {
             Position = BinaryPrimitives.ReadUInt16LittleEndian(raw[10..]),

@@ -25,7 +25,7 @@ public sealed class MtfStream
 {
     public required string Id { get; init; }            // e.g. SPAD
     public long HeaderOffset { get; init; }
-    public long DataOffset => HeaderOffset + 22;
+    public long DataOffset => HeaderOffset + MtfReader.StreamHeaderSize;
     public ushort FileSystemAttributes { get; init; }
     public ushort MediaFormatAttributes { get; init; }
     public long Length { get; init; }

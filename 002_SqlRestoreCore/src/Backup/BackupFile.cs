@@ -3,6 +3,7 @@ using System.Text;
 using SqlRestore.Core.Compression;
 using SqlRestore.Core.Crypto;
 using SqlRestore.Core.Mtf;
+using SqlRestore.Core.Pages;
 
 namespace SqlRestore.Core.Backup;
 
@@ -198,7 +199,7 @@ public sealed class BackupFile : IDisposable
         if (pages.IsEmpty || !pages.HasEncryptedPages()) return;
 
         // the boot page holds the database encryption key, encrypted with the user certificate
-        Span<byte> bootRaw = stackalloc byte[8192];
+        Span<byte> bootRaw = stackalloc byte[PageHeader.PageSize];
         if (!pages.TryReadRaw(TdeDecryptor.BootPage, bootRaw) || TdeDecryptor.FindEncryptedKey(bootRaw) is not { } found)
             return;
         pages.TdeThumbprint = found.Item1;
@@ -229,7 +230,7 @@ public sealed class BackupFile : IDisposable
     internal void ReadAt(long offset, Span<byte> buffer)
     {
         // buffers larger than a page are read directly, bypassing the block cache
-        if (buffer.Length > 8192)
+        if (buffer.Length > PageHeader.PageSize)
         {
             ReadSequential(offset, buffer);
             return;

@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Text;
 using SqlRestore.Core.Mtf;
+using SqlRestore.Core.Pages;
 
 namespace SqlRestore.Core.Backup;
 
@@ -93,7 +94,7 @@ public sealed class BackupHeader
                 LogicalName: Str(r, 0x30) ?? "",
                 PhysicalName: Str(r, 0x34) ?? "",
                 SizeBytes: (long)BinaryPrimitives.ReadUInt64LittleEndian(r.AsSpan(0x28)),
-                BackupSizeBytes: (long)BinaryPrimitives.ReadUInt32LittleEndian(r.AsSpan(0x18)) * 8192)).ToList(),
+                BackupSizeBytes: (long)BinaryPrimitives.ReadUInt32LittleEndian(r.AsSpan(0x18)) * PageHeader.PageSize)).ToList(),
         };
     }
 

@@ -269,7 +269,7 @@ internal sealed class ComputedIndex
     {
         var at = PageHeader.SlotOffset(page, 1) + 4; // a bitmap page's record starts past its header
         // The bitmap must start after the 96-byte page header and fit inside the page.
-        if (at < 96 || at + BitmapBytes > PageSize)
+        if (at < PageHeader.Size || at + BitmapBytes > PageSize)
             throw new InvalidDataException("An allocation page with its bitmap out of place.");
         for (var w = 0; w < WordsPerInterval; w++)
         {
@@ -298,7 +298,7 @@ internal sealed class ComputedIndex
     static bool Verify(BackupFile file, ComputedIndex index, out string reason)
     {
         var pfsCache = new Dictionary<PageId, byte[]>();
-        var page = new byte[96];
+        var page = new byte[PageHeader.Size];
         // A fixed seed picks the same sample every time, so a failure repeats.
         var rng = new Random(12345);
         var verified = 0;

@@ -234,7 +234,7 @@ internal sealed class ComputedIndex
                     // PFS page, before stepping by 8,088.
                     if (e == 0) e = 1;
                     // Next PFS page: one every 8,088 pages.
-                    e += 8088 - ((long)i * PagesPerInterval + e) % 8088;
+                    e += AllocationPages.PfsInterval - ((long)i * PagesPerInterval + e) % AllocationPages.PfsInterval;
                 }
                 // Allocation pages always lie in extent 0, so it is always present. A differential
                 // holds it and the PFS extents whether or not they changed, so the DCM mask keeps

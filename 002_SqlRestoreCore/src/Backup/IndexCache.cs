@@ -322,7 +322,7 @@ public static class IndexCache
             bitmap = new ComputedIndex { IsDifferential = diff, StreamLength = streamLength };
             // The count limits reject corrupt counts before they drive a loop or an allocation.
             // 32,767 is the largest value a short FileId can take.
-            int maps = Checked(r.ReadInt32(), 32_767);
+            int maps = Checked(r.ReadInt32(), short.MaxValue);
             for (int i = 0; i < maps; i++)
             {
                 var m = new ComputedIndex.FileMap { FileId = r.ReadInt16(), Offset = r.ReadInt64() };

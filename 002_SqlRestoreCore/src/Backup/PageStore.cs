@@ -210,7 +210,7 @@ public sealed class PageStore
     {
         // The count must lie between 1 and 255, since the layer is stored in a byte and the top
         // layer's file is needed.
-        if (layers.Count is > 255 or 0) throw new ArgumentOutOfRangeException(nameof(layers));
+        if (layers.Count is > byte.MaxValue or 0) throw new ArgumentOutOfRangeException(nameof(layers));
         _file = layers[^1]._file;
         _streams = [];
         _layers = [.. layers];

@@ -119,7 +119,7 @@ internal sealed class ComputedIndex
                     var first = (i * ExtentsPerInterval + w * 64 + b) * PagesPerExtent;
                     for (var p = 0; p < PagesPerExtent; p++, page++)
                     {
-                        var offset = file.Offset + page * (long)PageSize;
+                        var offset = file.Offset + page * PageSize;
                         // Slots stop at the first page that runs past the stream, so pages after
                         // it are never listed.
                         if (offset + PageSize > StreamLength) yield break;

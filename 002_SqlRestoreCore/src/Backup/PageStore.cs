@@ -189,7 +189,7 @@ public sealed class PageStore
             }
             // Progress is reported in bytes counted from the stream's first whole page, and the
             // caller adds the bytes of the streams already done.
-            progress(((long)(start + pages)) * PageSize);
+            progress((start + pages) * PageSize);
         }
     }
 

@@ -322,8 +322,7 @@ public sealed class BackupFile : IDisposable
         ReadAt(block.Offset + offset, data);
         // String type 2 means UTF-16 little endian; any other type is read as ASCII. Trailing null
         // padding is removed.
-        var value = (stringType == 2 ? Encoding.Unicode.GetString(data) : Encoding.ASCII.GetString(data)).TrimEnd('\0');
-        return value;
+        return (stringType == 2 ? Encoding.Unicode.GetString(data) : Encoding.ASCII.GetString(data)).TrimEnd('\0');
     }
 
     /// <summary>

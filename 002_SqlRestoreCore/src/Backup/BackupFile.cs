@@ -3,6 +3,7 @@ using System.Text;
 using SqlRestore.Core.Compression;
 using SqlRestore.Core.Crypto;
 using SqlRestore.Core.Mtf;
+using SqlRestore.Core.Pages;
 
 namespace SqlRestore.Core.Backup;
 
@@ -198,7 +199,7 @@ public sealed class BackupFile : IDisposable
         if (pages.IsEmpty || !pages.HasEncryptedPages()) return;
 
         // the boot page holds the database encryption key, encrypted with the user certificate
-        Span<byte> bootRaw = stackalloc byte[8192];
+        Span<byte> bootRaw = stackalloc byte[PageHeader.PageSize];
         if (!pages.TryReadRaw(TdeDecryptor.BootPage, bootRaw) || TdeDecryptor.FindEncryptedKey(bootRaw) is not { } found)
             return;
         pages.TdeThumbprint = found.Item1;
@@ -229,7 +230,7 @@ public sealed class BackupFile : IDisposable
     internal void ReadAt(long offset, Span<byte> buffer)
     {
         // buffers larger than a page are read directly, bypassing the block cache
-        if (buffer.Length > 8192)
+        if (buffer.Length > PageHeader.PageSize)
         {
             ReadSequential(offset, buffer);
             return;
@@ -304,7 +305,7 @@ public sealed class BackupFile : IDisposable
         Span<byte> raw = stackalloc byte[4];
         // The software name's tape address sits 28 bytes into the TAPE block's own fields, which
         // start after the 52-byte common header.
-        ReadAt(tape.Offset + 52 + 28, raw);
+        ReadAt(tape.Offset + MtfReader.BlockHeaderSize + 28, raw);
         return ReadString(tape, raw, tape.StringType);
     }
 
@@ -321,8 +322,7 @@ public sealed class BackupFile : IDisposable
         ReadAt(block.Offset + offset, data);
         // String type 2 means UTF-16 little endian; any other type is read as ASCII. Trailing null
         // padding is removed.
-        var value = (stringType == 2 ? Encoding.Unicode.GetString(data) : Encoding.ASCII.GetString(data)).TrimEnd('\0');
-        return value;
+        return (stringType == 2 ? Encoding.Unicode.GetString(data) : Encoding.ASCII.GetString(data)).TrimEnd('\0');
     }
 
     /// <summary>
@@ -401,7 +401,7 @@ public sealed class BackupFile : IDisposable
     private uint ReadSetAttributes(MtfBlock sset)
     {
         Span<byte> raw = stackalloc byte[4];
-        ReadAt(sset.Offset + 52, raw);
+        ReadAt(sset.Offset + MtfReader.BlockHeaderSize, raw);
         return BinaryPrimitives.ReadUInt32LittleEndian(raw);
     }
 
@@ -425,7 +425,7 @@ public sealed class BackupFile : IDisposable
         // The 64 bytes are the SSET fields after the 52-byte common header. The offsets below are
         // relative to them: the position at 10, tape addresses at 12, 16 and 24, the date at 36
         // and the GUID at 48 to 64.
-        ReadAt(sset.Offset + 52, raw);
+        ReadAt(sset.Offset + MtfReader.BlockHeaderSize, raw);
         return new BackupSet
         {
             Position = BinaryPrimitives.ReadUInt16LittleEndian(raw[10..]),

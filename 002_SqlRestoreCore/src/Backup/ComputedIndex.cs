@@ -119,7 +119,7 @@ internal sealed class ComputedIndex
                     var first = (i * ExtentsPerInterval + w * 64 + b) * PagesPerExtent;
                     for (var p = 0; p < PagesPerExtent; p++, page++)
                     {
-                        var offset = file.Offset + page * (long)PageSize;
+                        var offset = file.Offset + page * PageSize;
                         // Slots stop at the first page that runs past the stream, so pages after
                         // it are never listed.
                         if (offset + PageSize > StreamLength) yield break;
@@ -234,7 +234,7 @@ internal sealed class ComputedIndex
                     // PFS page, before stepping by 8,088.
                     if (e == 0) e = 1;
                     // Next PFS page: one every 8,088 pages.
-                    e += 8088 - ((long)i * PagesPerInterval + e) % 8088;
+                    e += AllocationPages.PfsInterval - ((long)i * PagesPerInterval + e) % AllocationPages.PfsInterval;
                 }
                 // Allocation pages always lie in extent 0, so it is always present. A differential
                 // holds it and the PFS extents whether or not they changed, so the DCM mask keeps
@@ -269,7 +269,7 @@ internal sealed class ComputedIndex
     {
         var at = PageHeader.SlotOffset(page, 1) + 4; // a bitmap page's record starts past its header
         // The bitmap must start after the 96-byte page header and fit inside the page.
-        if (at < 96 || at + BitmapBytes > PageSize)
+        if (at < PageHeader.Size || at + BitmapBytes > PageSize)
             throw new InvalidDataException("An allocation page with its bitmap out of place.");
         for (var w = 0; w < WordsPerInterval; w++)
         {
@@ -298,7 +298,7 @@ internal sealed class ComputedIndex
     static bool Verify(BackupFile file, ComputedIndex index, out string reason)
     {
         var pfsCache = new Dictionary<PageId, byte[]>();
-        var page = new byte[96];
+        var page = new byte[PageHeader.Size];
         // A fixed seed picks the same sample every time, so a failure repeats.
         var rng = new Random(12345);
         var verified = 0;

@@ -189,7 +189,7 @@ public sealed class PageStore
             }
             // Progress is reported in bytes counted from the stream's first whole page, and the
             // caller adds the bytes of the streams already done.
-            progress(((long)(start + pages)) * PageSize);
+            progress((start + pages) * PageSize);
         }
     }
 
@@ -210,7 +210,7 @@ public sealed class PageStore
     {
         // The count must lie between 1 and 255, since the layer is stored in a byte and the top
         // layer's file is needed.
-        if (layers.Count is > 255 or 0) throw new ArgumentOutOfRangeException(nameof(layers));
+        if (layers.Count is > byte.MaxValue or 0) throw new ArgumentOutOfRangeException(nameof(layers));
         _file = layers[^1]._file;
         _streams = [];
         _layers = [.. layers];

@@ -46,7 +46,7 @@ internal static class ColumnstoreValues
         TypeId.DateTime2 => Epoch0001.AddDays(v >> 40).AddTicks(v & 0xFFFFFFFFFF), // datetime2 at scale 7
         // datetimeoffset: offset minutes in the top 16 bits, days from bit 24, and
         // units of 10 ms below.
-        TypeId.DateTimeOffset => DatetimeOffsetOf(v),
+        TypeId.DateTimeOffset => DateTimeOffsetOf(v),
         _ => throw new NotSupportedException($"Columnstore integer values of type {c.XType} are not supported."),
     };
 
@@ -59,7 +59,7 @@ internal static class ColumnstoreValues
         return ValueDecoder.DateTimeValue(bytes);
     }
 
-    private static DateTimeOffset DatetimeOffsetOf(long v)
+    private static DateTimeOffset DateTimeOffsetOf(long v)
     {
         // The top 16 bits are a signed minute offset; 0xFED4 reads as -300, that is UTC-05:00.
         var offset = TimeSpan.FromMinutes((short)(v >> 48));

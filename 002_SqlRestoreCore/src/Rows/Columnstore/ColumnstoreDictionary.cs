@@ -208,19 +208,19 @@ internal sealed class ColumnstoreDictionary
             throw Bad($"has entry {entry} in part {part} of {_parts.Length}");
         }
 
-        Part parts = _parts[part];
+        Part entryPart = _parts[part];
         long from = _starts[entry] & 0xFFFFFFFFL;
         // An entry that is the last in its part has a next start in another part, so it ends at
         // its own part's End instead.
-        long to = ((int)(_starts[entry + 1] >> 32) == part) ? (_starts[entry + 1] & 0xFFFFFFFFL) : parts.End;
+        long to = ((int)(_starts[entry + 1] >> 32) == part) ? (_starts[entry + 1] & 0xFFFFFFFFL) : entryPart.End;
 
         byte[] value;
-        if (parts.Huffman is null)
+        if (entryPart.Huffman is null)
         {
             // A plain entry: one or two length bytes, then the value.
-            long start = parts.DataAt + from;
-            long end = parts.DataAt + to;
-            if (from < 0 || end > parts.DataAt + parts.End || end > _blob.Length || start >= end)
+            long start = entryPart.DataAt + from;
+            long end = entryPart.DataAt + to;
+            if (from < 0 || end > entryPart.DataAt + entryPart.End || end > _blob.Length || start >= end)
             {
                 throw Bad($"has a damaged entry {entry}");
             }
@@ -245,14 +245,14 @@ internal sealed class ColumnstoreDictionary
         else
         {
             // A Huffman coded entry: one or two length symbols, then one symbol per byte.
-            ReadOnlySpan<byte> bits = _blob.AsSpan(parts.BitsAt);
+            ReadOnlySpan<byte> bits = _blob.AsSpan(entryPart.BitsAt);
             // In a Huffman part a start is a bit position, and decoding must stop exactly at the
             // next start for the entry to count as whole.
             long bit = from;
-            int head = parts.Huffman.Next(bits, ref bit);
-            int second = HuffmanDecoder.HasSecondLengthSymbol(head) ? parts.Huffman.Next(bits, ref bit) : 0;
+            int head = entryPart.Huffman.Next(bits, ref bit);
+            int second = HuffmanDecoder.HasSecondLengthSymbol(head) ? entryPart.Huffman.Next(bits, ref bit) : 0;
             int length = HuffmanDecoder.Length(head, second);
-            if (parts.Narrow && (length & 1) != 0)
+            if (entryPart.Narrow && (length & 1) != 0)
             {
                 throw Bad($"has an entry {entry} of {length} bytes where UTF-16 units were expected");
             }
@@ -260,18 +260,18 @@ internal sealed class ColumnstoreDictionary
             value = new byte[length];
             // Narrow parts code only the low byte of each UTF-16 unit; the high bytes stay zero,
             // so the length must be even.
-            if (parts.Narrow)
+            if (entryPart.Narrow)
             {
                 for (int i = 0; i < length; i += 2)
                 {
-                    value[i] = (byte)parts.Huffman.Next(bits, ref bit);
+                    value[i] = (byte)entryPart.Huffman.Next(bits, ref bit);
                 }
             }
             else
             {
                 for (int i = 0; i < length; i++)
                 {
-                    value[i] = (byte)parts.Huffman.Next(bits, ref bit);
+                    value[i] = (byte)entryPart.Huffman.Next(bits, ref bit);
                 }
             }
 

@@ -82,26 +82,26 @@ internal sealed class ColumnstoreDictionary
             throw Bad("is shorter than its header");
         }
 
-        int startPages = I32(64);
+        int startCount = I32(64);
         // Each start needs an entry, and the count read at offset 16 plus one must also cover the
         // catalog's count.
-        if (startPages < Count || I32(16) + 1 < Count)
+        if (startCount < Count || I32(16) + 1 < Count)
         {
-            throw Bad($"has {startPages} entries where the catalog says {Count}");
+            throw Bad($"has {startCount} entries where the catalog says {Count}");
         }
 
         int startsAt = 88;
-        if (startsAt + (8L * (startPages - 1)) + 4 > blob.Length)
+        if (startsAt + (8L * (startCount - 1)) + 4 > blob.Length)
         {
             throw Bad("is shorter than its offsets");
         }
 
-        // The offsets table holds startPages - 1 eight-byte starts, because entry 0 always starts
+        // The offsets table holds startCount - 1 eight-byte starts, because entry 0 always starts
         // at part 0, offset 0, and that slot stays zero.
-        int offsetsAt = startsAt + (8 * (startPages - 1));
-        _starts = new long[startPages + 1];
+        int offsetsAt = startsAt + (8 * (startCount - 1));
+        _starts = new long[startCount + 1];
         long lastPart = 0;
-        for (int i = 1; i < startPages; i++)
+        for (int i = 1; i < startCount; i++)
         {
             _starts[i] = I64(startsAt + (8 * (i - 1)));
             // The top 32 bits of a start name its part and the low 32 bits give its offset there;
@@ -168,7 +168,7 @@ internal sealed class ColumnstoreDictionary
 
         // A sentinel start after the last entry lets Bytes always read the next start to find
         // where an entry ends.
-        _starts[startPages] = ((long)(partCount - 1) << 32) | _parts[partCount - 1].End;
+        _starts[startCount] = ((long)(partCount - 1) << 32) | _parts[partCount - 1].End;
     }
 
     private InvalidDataException Bad(string what) =>

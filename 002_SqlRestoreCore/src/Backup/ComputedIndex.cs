@@ -26,7 +26,7 @@ internal sealed class ComputedIndex
     /// <summary>Bytes of an allocation bitmap.</summary>
     public const int BitmapBytes = 7988;
     const int WordsPerInterval = 999;
-    const int PageSize = 8192;
+    const int PageSize = PageHeader.PageSize;
 
     internal sealed class Interval
     {

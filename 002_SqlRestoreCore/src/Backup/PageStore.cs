@@ -23,7 +23,7 @@ namespace SqlRestore.Core.Backup;
 /// </summary>
 public sealed class PageStore
 {
-    private const int PageSize = 8192;
+    private const int PageSize = PageHeader.PageSize;
     private const int PagesPerRead = 256;
 
     private readonly BackupFile _file;

@@ -13,8 +13,8 @@ public sealed class AllocationMap(PageStore pages)
     private const int PagesPerExtent = 8;
     private const int GamIntervalPages = 511232;
     private const int GamExtentsPerInterval = GamIntervalPages / PagesPerExtent;
-    private const int HeaderSize = 96;
-    private const int PageSize = 8192;
+    private const int HeaderSize = PageHeader.Size;
+    private const int PageSize = PageHeader.PageSize;
     public const long SysAllocUnitsId = 458752;
     /// <summary>Offset inside the boot page of the pointer to the first sysallocunits page.</summary>
     public const int BootFirstSysIndexesOffset = HeaderSize + 516;

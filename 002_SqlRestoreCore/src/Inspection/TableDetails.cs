@@ -18,7 +18,7 @@ public static class TableDetails
     /// <summary>sysschobjs.id of sys.sysiscols.</summary>
     private const int SysIsCols = 55;
     /// <summary>sysschobjs.id of sys.sysobjvalues — the computed-column formulas.</summary>
-    private const int SysObjValues = 60;
+    private const int SysObjValues = SystemTables.SysObjValues;
 
     /// <summary>
     /// Fills in the column flags and computed formulas, and replaces each table's
